@@ -1,0 +1,1686 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using Chilkat;
+using Dropbox.Api;
+using DDEngine;
+using XMLManager;
+using System.Xml.Serialization;
+using SysazoDDCPro;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Microsoft.CSharp;
+using System.Runtime.CompilerServices;
+
+namespace DDCDropBox
+{
+    public class DropBoxREDEClassification
+    {
+
+        #region Variables
+
+        
+        private XMLManager.Profile m_ObjProfile;
+
+        #endregion
+
+        #region Methods
+
+        #region CreateAndModifyEncryption
+        /// <summary>
+        /// Reverses the input, then reads it two hex digits at a time. Each byte is combined with a
+        /// fixed value and narrowed back to a byte, which becomes one character. An odd length
+        /// leaves a single final digit that is parsed on its own.
+        /// </summary>
+        private static string DecryptString(string input)
+        {
+            input = new string(input.Reverse().ToArray());
+            string text = "";
+            while (input.Length > 0)
+            {
+                string text2 = (input.Length > 1) ? input.Substring(0, 2) : input;
+                input = ((input.Length > 2) ? input.Substring(2) : "");
+                byte b = Convert.ToByte(text2, 16);
+                int num2 = (int)b;
+                num2 ^= 9000;
+                byte b2 = (byte)num2;
+                text = text + (char)b2;
+            }
+            return text;
+        }
+        #endregion CreateAndModifyEncryption
+
+        #region WriteErrorLog
+        
+        /// <summary>
+        /// Appends one timestamped line to "&lt;fileName&gt;.txt" in the log folder, which defaults
+        /// to Logs\DropboxLog beside the assembly. Nothing is written if the folder does not exist.
+        /// Any .txt file in the folder larger than 1 MB is deleted after each write, so logs reset
+        /// instead of growing without bound. All errors are ignored.
+        /// </summary>
+        public void WriteErrorLog(string fileName, string Error, string LogFolderpath = "", bool bIsFailed = false, bool bIsSQL = false)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(LogFolderpath))
+                {
+                    string exepath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                    LogFolderpath = exepath.TrimEnd('\\') + @"\Logs\DropboxLog";
+
+                }
+                if (Directory.Exists(LogFolderpath))
+                {
+
+                    File.AppendAllText(LogFolderpath + "\\" + fileName + ".txt", System.DateTime.Now.ToString() + "      " + Error + Environment.NewLine);
+
+                    IEnumerable<string> logList = Directory.EnumerateFiles(LogFolderpath, "*.txt");
+
+                    foreach (string file in logList)
+                    {
+                        if (File.Exists(file))
+                        {
+                            if (GetFileSizeInMB(file) > 1)
+                            {
+                                File.Delete(file);
+                            }
+                        }
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private double GetFileSizeInMB(string str_FilePath)
+        {
+            double double_FileSize = 0;
+            try
+            {
+                FileInfo finfo = new FileInfo(str_FilePath);
+                long sizeBytes = finfo.Length;
+                // For example, 1,572,864 bytes / 1024 / 1024 = 1.5 MB.
+                double_FileSize = sizeBytes /1024.0f/1024.0f;
+            }
+            catch (Exception ex)
+            {
+            }
+            return double_FileSize;
+        }
+        #endregion
+
+        #region GetCurrentPath
+        /// <summary>
+        /// The entry assembly's location is treated as a directory by appending "\". GetParent of
+        /// that is the executable's folder, and Parent moves one level up, to the folder above the
+        /// executable's folder.
+        /// </summary>
+        internal static string GetCurrentPath
+        {
+            get
+            {
+                string path = Assembly.GetEntryAssembly().Location;
+                path = path.TrimEnd('\\');
+                return Directory.GetParent(path.EndsWith("\\") ? path : path + "\\").Parent.FullName;
+            }
+        }
+        #endregion
+
+        #region DecryptString2
+        /// <summary>
+        /// Same pairing as DecryptString, but each byte is mapped through the system default code
+        /// page to a UTF-16 character. Any parse error, including an odd-length input, stops
+        /// decoding and returns what has been decoded so far.
+        /// </summary>
+        internal static string DecryptString2(string inputString)
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            try
+            {
+                string temp = "";
+                foreach (char c in inputString.Reverse<char>())
+                {
+                    temp += c;
+                }
+                while (temp.Length > 0)
+                {
+                    string t = temp.Substring(0, 2);
+                    temp = temp.Substring(2);
+                    byte b = Convert.ToByte(t, 16);
+
+                    int utf8Byte = Convert.ToInt32(b);
+                    utf8Byte ^= 9000;
+                    byte[] s = { (byte)utf8Byte };
+                    var uni = Encoding.Convert(Encoding.Default, Encoding.Unicode, s);
+                    sb.Append(Convert.ToChar(uni[0]));
+                }
+            }
+            catch
+            {
+
+            }
+
+            return sb.ToString();
+        }
+        #endregion
+
+        #region DB Connection
+        /// <summary>
+        /// Returns an empty string when no profile is set, and SqlConnection then fails to open.
+        /// The profile's DBConnectionString is split on "&lt;/" and the text after the last "&gt;"
+        /// in each piece is taken. The pieces are server, database, user, password and
+        /// authentication type, in that order.
+        /// </summary>
+        private string GetCentralDbConnString()
+        {
+            string centralDBConnString = string.Empty;
+            SqlConnectionStringBuilder objCentralDBConnection = new SqlConnectionStringBuilder();
+
+            if (m_ObjProfile != null)
+            {
+                string schema = m_ObjProfile.DBConnectionString.ToString();
+                var split = Regex.Split(schema, "</");
+                var DBServer = Regex.Split(split[0], ">").LastOrDefault();
+                var DBName = Regex.Split(split[1], ">").LastOrDefault();
+                var Username = Regex.Split(split[2], ">").LastOrDefault();
+                var Password = Regex.Split(split[3], ">").LastOrDefault();
+                var AuthType = Regex.Split(split[4], ">").LastOrDefault();
+                if (split.Length > 3)
+                {
+
+                    objCentralDBConnection.DataSource = DBServer;
+                    objCentralDBConnection.IntegratedSecurity = true;
+                    // Authentication type 0 means SQL login with the stored, encrypted password.
+                    // Any other number keeps Windows integrated security.
+                    if (int.Parse(AuthType) == 0)
+                    {
+                        objCentralDBConnection.IntegratedSecurity = false;
+                        objCentralDBConnection.UserID = Username;
+                        objCentralDBConnection.Password = SysazoEncryption.DecryptString(Password);
+                    }
+                    objCentralDBConnection.InitialCatalog = DBName;
+                }
+
+                // "Integrated Security=True" is rewritten as SSPI, and the explicit False entry is
+                // removed, because False is the default when a user ID and password are given.
+                return centralDBConnString = objCentralDBConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
+            }
+
+            return centralDBConnString;
+        }
+
+        /// <summary>
+        /// Runs a non-query against the central database. Errors are only logged to the
+        /// "DropBoxSQL" file and never reach the caller.
+        /// </summary>
+        private void ExecuteCommand(string sqlCommand, params SqlParameter[] sqlParameters)
+        {
+            try
+            {
+
+                string centralDBConnString = GetCentralDbConnString();
+                using (SqlConnection dbConnection = new SqlConnection(centralDBConnString))
+                {
+                    using (SqlCommand dbCommand = new SqlCommand(sqlCommand, dbConnection))
+                    {
+                        dbCommand.Parameters.AddRange(sqlParameters);
+                        dbConnection.Open();
+                        dbCommand.ExecuteNonQuery();
+                        dbConnection.Close();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteErrorLog("DropBoxSQL", "Error " + ex.Message.ToString(), "", false, false);
+            }
+        }
+
+        public DropBoxFileData ExecuteCommand_GetData(string sqlCommand)
+        {
+            return ExecuteCommand_GetData(sqlCommand, new SqlParameter[0]);
+        }
+
+        /// <summary>
+        /// Only ReservedStr2 is read. If several rows match, the last row's value wins. If there
+        /// are none or the query fails, existingTag keeps its default.
+        /// </summary>
+        private DropBoxFileData ExecuteCommand_GetData(string sqlCommand, params SqlParameter[] sqlParameters)
+        {
+            DropBoxFileData dropBoxFileData = new DropBoxFileData();
+            try
+            {
+
+                string centralDBConnString = GetCentralDbConnString();
+                using (SqlConnection dbConnection = new SqlConnection(centralDBConnString))
+                {
+                    using (SqlCommand dbCommand = new SqlCommand(sqlCommand, dbConnection))
+                    {
+                        dbCommand.Parameters.AddRange(sqlParameters);
+                        dbConnection.Open();
+                        using (SqlDataReader dbReader = dbCommand.ExecuteReader())
+                        {
+                            while (dbReader.Read())
+                            {
+                                dropBoxFileData.existingTag = dbReader["ReservedStr2"].ToString();
+                            }
+                            dbConnection.Close();
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteErrorLog("DropBoxSQL", "Error " + ex.Message.ToString(), "", false, false);
+
+            }
+            return dropBoxFileData;
+        }
+
+        #endregion DB
+
+        #region DropBoxFileInfo
+        /// <summary>
+        /// Returns the server-modified time converted to local time as "yyyy-MM-dd HH:mm:ss". It
+        /// returns an empty string when the request fails, the status is not 200, or parsing
+        /// throws. The team admin ID is looked up first because team-scoped calls need the
+        /// Dropbox-API-Select-Admin header.
+        /// </summary>
+        public string GetFileLastModifyTime(Chilkat.Rest rest, string strFilePath, string lAuthenticationString)
+        {
+            string lFileModifyTime = string.Empty;
+            try
+            {
+                // Headers are cleared here and again inside the admin lookup, so that the lookup's
+                // Authorization header does not duplicate the one added below.
+                rest.ClearAllHeaders();
+                string strTeamMemberID = GetUserTeamMemberID_ForREAndDE(rest, lAuthenticationString);
+                JsonObject jsonReqBody = new JsonObject();
+
+                jsonReqBody.UpdateString("path", strFilePath);
+                jsonReqBody.UpdateBool("include_media_info", false);
+                jsonReqBody.UpdateBool("include_deleted", false);
+                jsonReqBody.UpdateBool("include_has_explicit_shared_members", false);
+
+                rest.AddHeader("Authorization", "Bearer " + lAuthenticationString);
+                rest.AddHeader("Content-Type", "application/json");
+                rest.AddHeader("Dropbox-API-Select-Admin", strTeamMemberID);
+
+                string strRpCont = rest.FullRequestString("POST", "/2/files/get_metadata", jsonReqBody.Emit());
+
+                if (!rest.LastMethodSuccess)
+                {
+                    return string.Empty;
+                }
+
+                int myRespStatusCode = rest.ResponseStatusCode;
+                if (myRespStatusCode != 200)
+                {
+                    return string.Empty;
+                }
+
+
+                dynamic c = Newtonsoft.Json.Linq.JObject.Parse(strRpCont);
+                string server_modified = c.server_modified;
+                var csd = Convert.ToDateTime(server_modified);
+                var serverTime = csd.ToLocalTime();
+                lFileModifyTime = serverTime.ToString("yyyy") + "-" + serverTime.ToString("MM") + "-" + serverTime.ToString("dd") + " " + serverTime.ToString("HH") + ":" + serverTime.ToString("mm") + ":" + serverTime.ToString("ss");
+
+            }
+            catch (Exception ex)
+            {
+            }
+            return lFileModifyTime;
+        }
+
+        #endregion
+
+        #region Tag Method
+        /// <summary>
+        /// Asks the team endpoint for the authenticated admin and cuts team_member_id out of the
+        /// raw JSON text. The match relies on the exact spacing and a following comma, and returns
+        /// an empty string when the text does not match.
+        /// </summary>
+        public string GetUserTeamMemberID_ForREAndDE(Chilkat.Rest rest, string authenticationString)
+        {
+            string strTeamMemberID = "";
+            try
+            {
+                rest.ClearAllHeaders();
+
+                rest.AddHeader("Authorization", "Bearer " + authenticationString);
+                bool success;
+                Chilkat.StringBuilder adb = new Chilkat.StringBuilder();
+                success = rest.FullRequestNoBodySb("POST", "/2/team/token/get_authenticated_admin", adb);
+
+                strTeamMemberID = adb.GetAfterBetween("{\"team_member_id\": \"", "", "\",");
+
+            }
+            catch (Exception ex)
+            {
+            }
+            return strTeamMemberID;
+
+        }
+
+        /// <summary>
+        /// Returns false and logs the reason when the Chilkat bundle cannot be unlocked. REST calls
+        /// should not be attempted after a false result.
+        /// </summary>
+        public bool UnBlockApi_ForREAndDE()
+        {
+            try
+            {
+                Chilkat.Global UnblockAssembly = new Chilkat.Global();
+
+                bool UnlockBundle = UnblockAssembly.UnlockBundle("YOUR_CHILKAT_UNLOCK_CODE");
+
+                if (UnlockBundle != true)
+                {
+                    string ErrorMessage = "Error: Chilkat Licensing Error";
+                    WriteErrorLog("DropBox-UnBlockApi", ErrorMessage, "", false, false);
+                    return false;
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                WriteErrorLog("DropBox-UnBlockApi", ex.Message.ToString(), "", false, false);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Re-scans the selected files against their profile and writes a new tag for each one.
+        /// Successful records are collected into "common" and written to a ".DBxtmp" file once all
+        /// files in a group are done. Failed or missing files get an error row, and their stored
+        /// sensitive data row is deleted.
+        /// </summary>
+        public void ClassifySelectedDropbox(List<DropBoxDeclassification> pDropBoxReclassificationDetail, Lazy<List<Profile>> pProfileList)
+        {
+            WriteErrorLog("DropBox-Reclassification","Reclassification function entered","",false,false);
+            try
+            {
+                var common = "";
+                if (pDropBoxReclassificationDetail.Count > 0)
+                {
+                    string ServerName = string.Empty;
+                    string FilePath = string.Empty;
+                    string pProfileId = string.Empty;
+
+                    int nProfileId = 0;
+                    string DatasetName = "";
+
+                    #region Get Blocks At a Time
+
+
+                    var GroupbyFilePath = pDropBoxReclassificationDetail.ToList().GroupBy(x => x.FilePath);
+                    WriteErrorLog("DropBox-Reclassification", "Profile ID: " + pDropBoxReclassificationDetail.FirstOrDefault().ProfileId + " and Object Count: " + pDropBoxReclassificationDetail.Count, "", false, false);
+
+                    foreach (var item in GroupbyFilePath)
+                    {
+                        FilePath = item.FirstOrDefault().FilePath;
+                        pProfileId = pDropBoxReclassificationDetail.FirstOrDefault().ProfileId;
+
+                        nProfileId =int.Parse(pProfileId);
+
+                        ServerName = pDropBoxReclassificationDetail.FirstOrDefault().ServerName;
+
+                        WriteErrorLog("DropBox-Reclassification", "File Path: " + FilePath, "", false, false);
+                        WriteErrorLog("DropBox-Reclassification", "Objects under the above Folder: " + item.Count(), "", false, false);
+
+                        bool isProfileFound = false;
+
+                        List<DropBoxDeclassification> NewlistOfClassifyObjectDetail = new List<DropBoxDeclassification>();
+
+                        for (int i = 0; i < item.Count(); i++)
+                        {
+                            DropBoxDeclassification objofClassifyObjFileDetail = new DropBoxDeclassification();
+                            objofClassifyObjFileDetail.ContentType = item.ElementAt(i).ContentType;
+                            objofClassifyObjFileDetail.FileId = item.ElementAt(i).FileId;
+                            objofClassifyObjFileDetail.FolderName = item.ElementAt(i).FolderName;
+                            objofClassifyObjFileDetail.ProfileId = item.ElementAt(i).ProfileId;                      
+                            objofClassifyObjFileDetail.FolderPath = item.ElementAt(i).FolderPath;
+                            objofClassifyObjFileDetail.FilePath = item.ElementAt(i).FilePath;
+                            objofClassifyObjFileDetail.ServerName = item.ElementAt(i).ServerName;
+                            objofClassifyObjFileDetail.FileName = item.ElementAt(i).FileName;
+                            objofClassifyObjFileDetail.ObjectType = item.ElementAt(i).ObjectType;
+
+                            NewlistOfClassifyObjectDetail.Add(objofClassifyObjFileDetail);
+                        }
+
+                        try
+                        {
+                            var buid3 = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
+                            var buid2 = new XMLManager.Profile();
+
+                            buid2 = buid3.FirstOrDefault();
+                            // Must be set before ErrorReport or ExecuteCommand, because those
+                            // build the connection string from this profile. While it is null, the
+                            // connection string is empty.
+                            m_ObjProfile = buid2;
+
+                            if (buid2 != null)
+                            {
+                                DatasetName = buid2.Name;
+                                var sharefolders = buid2.Dataset.Sharefolders;
+                                // A profile qualifies only if one of its share folders uses the
+                                // same server name as the request. The comparison is an exact
+                                // string match.
+                                var aa = sharefolders.Where(x => x.Server.Equals(ServerName));
+                                if (aa.Count() != 0)
+                                {
+                                    isProfileFound = true;
+                                }
+                            }
+
+                            if (isProfileFound)
+                            {
+                                WriteErrorLog("DropBox-Reclassification", "Profile Found with Folder selected in it","",false,false);
+                                DataDiscovery dataDiscovery = new DataDiscovery(buid2);
+
+
+                                if(pDropBoxReclassificationDetail.Count > 0)
+                                {
+                                    var UserName = buid2.Dataset.Username;
+                                    WriteErrorLog("DropBox-Reclassification", "Access Token retrieved","",false,false);
+                                    var Password = string.Empty;
+                                    try
+                                    {
+                                        if (string.IsNullOrEmpty(Password))
+                                        {
+                                            Password = buid2.Dataset.TemplateId;
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Password = buid2.Dataset.TemplateId;
+                                    }
+                                    WriteErrorLog("DropBox-Reclassification", "Template ID:" + Password,"",false,false);
+
+                                    try
+                                    {
+                                        DDCDropBoxMain objDropBoxMain = new DDCDropBoxMain();
+                                        DropBoxFileDetail dropBoxFileDetail = new DropBoxFileDetail();
+
+                                        Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(UserName);
+                                        if (rest != null)
+                                        {
+                                            var logs = new DropboxClient(UserName);
+                                            try
+                                            {
+                                                WriteErrorLog("DropBox-Reclassification", "Connection Created Successfully","",false,false);
+                                                var GroupbyFilePath1 = NewlistOfClassifyObjectDetail.ToList().GroupBy(x => x.FilePath);
+
+                                                foreach (var item2 in GroupbyFilePath1)
+                                                {
+
+                                                    FilePath = item2.FirstOrDefault().FilePath;
+                                                    string strFolderName = item2.ElementAt(0).FolderName;
+                                                    string strFileName = item2.ElementAt(0).FileName;
+                                                    WriteErrorLog("DropBox-Reclassification", "Processing File Name: " + strFileName,"",false,false);
+                                                    #region mask
+
+                                                    // LastIndexOf returns -1 for a path with no dot, so
+                                                    // Substring(-1) throws. The catch around the file
+                                                    // loop then abandons the remaining files in this
+                                                    // group.
+                                                    dropBoxFileDetail.strFileExtention = FilePath.Substring(FilePath.LastIndexOf('.')).ToLower();
+                                                    dropBoxFileDetail.strFolderName = strFolderName;
+                                                    dropBoxFileDetail.strFolderPath = strFolderName;
+                                                    dropBoxFileDetail.strFilePath = FilePath;
+                                                    dropBoxFileDetail.strFileName = strFileName;
+                                                    dropBoxFileDetail.strTemplateID = Password;
+                                                    dropBoxFileDetail.strServerName = ServerName;
+                                                    dropBoxFileDetail.strProfileID = int.Parse(pProfileId);
+                                                    // A file type entry that contains one of these
+                                                    // characters at index 1 or later is treated as a
+                                                    // wildcard pattern. Such entries are excluded from
+                                                    // the exact-extension list.
+                                                    string WildCardString = "&?[]!-#*%";
+                                                    List<string> WildCardString1 = new List<string>();
+                                                    List<string> WildCardString2 = new List<string>();
+
+                                                    if (buid2.FileMask.Mode == "Include Selected")
+                                                    {
+                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+
+                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        {
+                                                            // File types are normalised to a leading-dot
+                                                            // extension. For example, "*.docx", ".docx" and
+                                                            // "docx" all become ".docx".
+                                                            if (value.StartsWith("*."))
+                                                            {
+                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                            }
+                                                            else if (value.StartsWith("."))
+                                                            {
+                                                                WildCardString2.Add(value);
+                                                            }
+                                                            else
+                                                            {
+                                                                WildCardString2.Add("." + value);
+                                                            }
+                                                        }
+
+                                                        // Except compares against the raw mask entries,
+                                                        // while the list holds normalised forms. A wildcard
+                                                        // entry is removed only when its normalised form
+                                                        // equals the raw entry.
+                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                        
+                                                    }
+                                                    else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                    {
+                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+
+                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        {
+                                                            if (value.StartsWith("*."))
+                                                            {
+                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                            }
+                                                            else if (value.StartsWith("."))
+                                                            {
+                                                                WildCardString2.Add(value);
+                                                            }
+                                                            else
+                                                            {
+                                                                WildCardString2.Add("." + value);
+                                                            }
+                                                        }
+                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                    }
+
+                                                    List<string> ImageFileExtention = new List<string>();
+                                                    ImageFileExtention.Add(".png");
+                                                    ImageFileExtention.Add(".jpg");
+                                                    ImageFileExtention.Add(".bmp");
+                                                    ImageFileExtention.Add(".tif");
+                                                    ImageFileExtention.Add(".gif");
+                                                    ImageFileExtention.Add(".ico");
+                                                    ImageFileExtention.Add(".tga");
+                                                    ImageFileExtention.Add(".pcx");
+                                                    ImageFileExtention.Add(".wbmp");
+                                                    ImageFileExtention.Add(".wmf");
+                                                    ImageFileExtention.Add(".jp2");
+                                                    ImageFileExtention.Add(".jpc");
+                                                    ImageFileExtention.Add(".pgx");
+                                                    ImageFileExtention.Add(".pnm");
+                                                    ImageFileExtention.Add(".ras");
+                                                    ImageFileExtention.Add(".mng");
+                                                    ImageFileExtention.Add(".ska");
+                                                    ImageFileExtention.Add(".raw");
+                                                    ImageFileExtention.Add(".psd");
+                                                    ImageFileExtention.Add(".tiff");
+                                                    ImageFileExtention.Add(".jpeg");
+                                                    ImageFileExtention.Add(".pcx");
+                                                    ImageFileExtention.Add(".ska");
+                                                    ImageFileExtention.Add(".emf");
+
+                                                    if (!string.IsNullOrEmpty(FilePath))
+                                                    {
+                                                        var contentType = FilePath.Substring(FilePath.LastIndexOf('.')).ToLower();
+                                                        var fileExtension = FilePath.Substring(FilePath.LastIndexOf('.') + 1).ToLower();
+                                                        int refIntValue = 0;
+                                                        // A purely numeric extension such as ".001" bypasses
+                                                        // the include and exclude masks entirely. The image
+                                                        // check below still applies to it.
+                                                        bool isNumberExtension = Int32.TryParse(fileExtension, out refIntValue);
+                                                        if (!isNumberExtension)
+                                                        {
+                                                            // In include mode, a file is skipped unless its
+                                                            // extension is in the list. In exclude mode, it is
+                                                            // skipped when its extension is in the list. Any
+                                                            // other mode value applies no mask.
+                                                            if (buid2.FileMask.Mode == "Include Selected")
+                                                            {
+                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                {
+
+                                                                }
+                                                                else
+                                                                {
+                                                                    continue;
+                                                                }
+                                                            }
+                                                            else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                            {
+                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                {
+                                                                    continue;
+                                                                }
+                                                            }
+                                                        }
+                                                        // When OCR is off, image extensions are skipped
+                                                        // because their content cannot be scanned.
+                                                        if (buid2.FileMask.OCREnabled == 0)
+                                                        {
+                                                            if (ImageFileExtention.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                            {
+                                                                continue;
+                                                            }
+                                                        }
+                                                    }
+                                                    #endregion mask
+
+                                                    bool isOCR = false;
+                                                    if (buid2.FileMask.OCREnabled == 1)
+                                                    {
+                                                        isOCR = true;
+                                                    }
+
+                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main_RE(rest, buid2, dataDiscovery, logs, dropBoxFileDetail, UserName, isOCR);
+
+                                                    // The flag is reset to true so that the detail
+                                                    // object, which is reused across files, does not
+                                                    // carry the failure into the next file.
+                                                    if (!dropBoxFileDetail.bIsSuccess)
+                                                    {
+                                                        dropBoxFileDetail.bIsSuccess = true;
+                                                        WriteErrorLog("DropBox-Reclassification", dropBoxFileDetail.strErrorMessage.ToString() + dropBoxFileDetail.strFilePath,"",false,false);
+                                                        // This doubled-quote form goes only into the
+                                                        // parameterised error row. The DELETE uses the raw
+                                                        // path.
+                                                        var strFilePath = FilePath.Replace("'", "''");
+                                                        ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: " + dropBoxFileDetail.strErrorMessage, "Low");
+
+                                                        string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
+                                                                WHERE FilePath = @FilePath";
+
+                                                        ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
+                                                    }
+                                                    else
+                                                    {
+
+
+                                                        // The profile checksum is passed to TagIntoFile as
+                                                        // the old checksum. The new checksum is the file's
+                                                        // server-modified time in ticks.
+                                                        string OldChecksum = buid2.ProfileChecksum.ToString();
+                                                        string strCreationTime = GetFileLastModifyTime(rest, FilePath, UserName);
+                                                        // An empty time means the get_metadata call failed
+                                                        // or returned a non-200 status. The file is treated
+                                                        // as missing and its stored sensitive data row is
+                                                        // removed.
+                                                        if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
+                                                        {
+                                                            var strFilePath = FilePath.Replace("'", "''");
+                                                            string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
+                                                                WHERE FilePath = @FilePath";
+                                                            ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
+                                                            WriteErrorLog("DropBox-Reclassification", "Could not reclassify: Object could not be found  " + dropBoxFileDetail.strFilePath,"",false,false);
+                                                            ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+
+
+                                                        }
+                                                        else if (!string.IsNullOrEmpty(dropBoxFileDetail.strFilePath) && !string.IsNullOrEmpty(dropBoxFileDetail.strTagSting) && !string.IsNullOrEmpty(dropBoxFileDetail.strTagCompliance) && !string.IsNullOrEmpty(dropBoxFileDetail.strDBTag) && !String.IsNullOrEmpty(OldChecksum) && !string.IsNullOrEmpty(strCreationTime))
+                                                        {
+                                                            WriteErrorLog("DropBox-Reclassification", "classified file path:  " + dropBoxFileDetail.strFilePath,"",false,false);
+                                                            using (Tagging objTagfunc = new Tagging())
+                                                            {
+                                                                string strModifyTime = GetFileLastModifyTime(rest, dropBoxFileDetail.strFilePath, UserName);
+                                                                if (string.IsNullOrEmpty(strModifyTime))
+                                                                {
+                                                                    WriteErrorLog("DropBox-Reclassification", "File not found","",false,false);
+                                                                    var strFilePath = FilePath.Replace("'", "''");
+                                                                    ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+
+                                                                    continue;
+                                                                }
+                                                                dropBoxFileDetail = objDropBoxMain.GetDropBoxTagsCompressionfuntionForDB(dropBoxFileDetail);
+
+                                                                // Ticks of the server-modified time, parsed back
+                                                                // from the local "yyyy-MM-dd HH:mm:ss" string,
+                                                                // become the new checksum. Sub-second precision is
+                                                                // lost, so the same modification always yields the
+                                                                // same value.
+                                                                DateTime dtobj = Convert.ToDateTime(strCreationTime);
+                                                                long date1 = dtobj.Ticks;
+                                                                string NewChecksum = date1.ToString();
+
+                                                                // The third tag field has the form
+                                                                // "<COUNT><MVT><RLT>". For example, 4, 250 and 3
+                                                                // give "<4><250><3>".
+                                                                if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, NewChecksum, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", UserName))
+                                                                {
+                                                                    var currentTime1 = DateTime.Now;
+                                                                    string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
+
+                                                                    dropBoxFileDetail.strLastClassifyTime = formattedString;
+                                                                    dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref common);
+                                                                    WriteErrorLog("DropBox-Reclassification", "Reclassification data saved in local folder","",false,false);
+
+                                                                }
+                                                            }
+                                                        }
+                                                    }
+                                                }
+                                                // Accumulated success records are flushed after each
+                                                // path group, and the buffer is cleared so that the
+                                                // next group starts empty.
+                                                if (!string.IsNullOrEmpty(common))
+                                                {
+                                                    DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(common, DatasetName, ".DBxtmp");
+                                                    common = string.Empty;
+                                                    WriteErrorLog("DropBox-Reclassification", "Success records processed","",false,false);
+                                                }
+                                            }
+                                            catch (Exception ex)
+                                            {
+
+                                            }
+
+
+                                            finally
+                                            {
+                                                // The Dropbox client is disposed even when
+                                                // processing throws. The exception itself is
+                                                // swallowed.
+                                                logs.Dispose();
+                                            }
+
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+
+                                    }
+                                }
+
+                            }
+                            else
+                            {
+                                // When no profile matches, one error row is written per folder
+                                // name in this group, not per selected object.
+                                var OD_Data = item.ToList().GroupBy(x => x.FolderName);
+
+                                WriteErrorLog("DropBox-Reclassification", "No profile found with the same id or with the same Folder selected","",false,false);
+                                foreach (var itemName in OD_Data)
+                                {
+                                    string serverName = itemName.ElementAt(0).ServerName;
+                                    string fileName = itemName.ElementAt(0).FileName;
+                                    string filePath = itemName.ElementAt(0).FilePath;
+                                    string folderName = itemName.ElementAt(0).FolderName;
+                                    string Id = itemName.ElementAt(0).FileId.ToString();
+                                    ErrorReport(nProfileId, serverName, fileName, folderName, filePath, Id, "Could not reclassify: No matching profile found", "Low");
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                        }
+                    }
+                    #endregion
+                }
+            }
+            catch (Exception ex)
+            {
+                
+            }
+        }
+
+        /// <summary>
+        /// Same flow as ClassifySelectedDropbox, but it calls ProcessValidFile_Main, does not set
+        /// m_ObjProfile, and passes the raw modify-time string as the new checksum instead of its
+        /// ticks.
+        /// </summary>
+        public void ClassifySelectedDropbox_test(List<DropBoxDeclassification> pDropBoxReclassificationDetail, Lazy<List<Profile>> pProfileList)
+        {
+             WriteErrorLog("DropBox-Reclassification","Reclassification function entered","",false,false);
+            try
+            {
+                if (pDropBoxReclassificationDetail.Count > 0)
+                {
+
+
+                    string ServerName = string.Empty;
+                    string FilePath = string.Empty;
+                    string pProfileId = string.Empty;
+
+                    int nProfileId = 0;
+                    string DatasetName = "";
+                    var common = "";
+
+                    #region Get Blocks At a Time
+
+                    
+                    var GroupbyFilePath = pDropBoxReclassificationDetail.ToList().GroupBy(x => x.FilePath);
+                    WriteErrorLog("DropBox-Reclassification", "Profile ID: " + pDropBoxReclassificationDetail.FirstOrDefault().ProfileId + " and Object Count: " + pDropBoxReclassificationDetail.Count, "", false, false);
+
+                    foreach (var item in GroupbyFilePath)
+                    {
+                        FilePath = item.FirstOrDefault().FilePath;
+                        pProfileId = pDropBoxReclassificationDetail.FirstOrDefault().ProfileId;
+
+                        nProfileId =int.Parse(pProfileId);
+
+                        ServerName = pDropBoxReclassificationDetail.FirstOrDefault().ServerName;
+
+                        WriteErrorLog("DropBox-Reclassification", "File Path: " + FilePath, "", false, false);
+                        WriteErrorLog("DropBox-Reclassification", "Objects under the above Folder: " + item.Count(), "", false, false);
+
+                        bool isProfileFound = false;
+
+                        List<DropBoxDeclassification> NewlistOfClassifyObjectDetail = new List<DropBoxDeclassification>();
+
+                        for (int i = 0; i < item.Count(); i++)
+                        {
+                            DropBoxDeclassification objofClassifyObjFileDetail = new DropBoxDeclassification();
+                            objofClassifyObjFileDetail.ContentType = item.ElementAt(i).ContentType;
+                            objofClassifyObjFileDetail.FileId = item.ElementAt(i).FileId;
+                            objofClassifyObjFileDetail.FolderName = item.ElementAt(i).FolderName;
+                            objofClassifyObjFileDetail.ProfileId = item.ElementAt(i).ProfileId;                           
+                            objofClassifyObjFileDetail.FolderPath = item.ElementAt(i).FolderPath;
+                            objofClassifyObjFileDetail.FilePath = item.ElementAt(i).FilePath;
+                            objofClassifyObjFileDetail.ServerName = item.ElementAt(i).ServerName;
+                            objofClassifyObjFileDetail.FileName = item.ElementAt(i).FileName;
+                            objofClassifyObjFileDetail.ObjectType = item.ElementAt(i).ObjectType;
+
+                            NewlistOfClassifyObjectDetail.Add(objofClassifyObjFileDetail);
+                        }
+
+                        try
+                        {
+                            var buid3 = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
+                            var buid2 = new XMLManager.Profile();
+
+                            buid2 = buid3.FirstOrDefault();
+
+                            if (buid2 != null)
+                            {
+                                DatasetName = buid2.Name;
+                                var sharefolders = buid2.Dataset.Sharefolders;
+                                var aa = sharefolders.Where(x => x.Server.Equals(ServerName));
+                                if (aa.Count() != 0)
+                                {
+                                    isProfileFound = true;
+                                }
+                            }
+
+                            if (isProfileFound)
+                            {
+                                WriteErrorLog("DropBox-Reclassification", "Profile Found with Folder selected in it","",false,false);
+                                DataDiscovery dataDiscovery = new DataDiscovery(buid2);
+
+
+                                if(pDropBoxReclassificationDetail.Count > 0)
+                                {
+                                    var UserName = buid2.Dataset.Username;
+                                    var Password = string.Empty;
+                                    try
+                                    {
+                                        Password = buid2.Dataset.TemplateId;
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Password = buid2.Dataset.TemplateId;
+                                    }
+
+                                    try
+                                    {
+                                        DDCDropBoxMain objDropBoxMain = new DDCDropBoxMain();
+                                        DropBoxFileDetail dropBoxFileDetail = new DropBoxFileDetail();
+
+                                        Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(UserName);
+                                        if (rest != null)
+                                        {
+                                            var logs = new DropboxClient(UserName);
+                                            try
+                                            {
+                                                WriteErrorLog("DropBox-Reclassification", "Connection Created Successfully","",false,false);
+                                                var GroupbyFilePath1 = NewlistOfClassifyObjectDetail.ToList().GroupBy(x => x.FilePath);
+
+                                                foreach (var item2 in GroupbyFilePath1)
+                                                {
+
+                                                    FilePath = item2.FirstOrDefault().FilePath;
+                                                    string strFolderName = item2.ElementAt(0).FolderName;
+                                                    string strFileName = item2.ElementAt(0).FileName;
+                                                    WriteErrorLog("DropBox-Reclassification", "Processing File Name: " + strFileName,"",false,false);
+                                                    #region mask
+
+                                                    dropBoxFileDetail.strFileExtention = FilePath.Substring(FilePath.LastIndexOf('.')).ToLower();
+                                                    dropBoxFileDetail.strFolderName = strFolderName;
+                                                    dropBoxFileDetail.strFolderPath = strFolderName;
+                                                    dropBoxFileDetail.strFilePath = FilePath;
+                                                    dropBoxFileDetail.strFileName = strFileName;
+                                                    dropBoxFileDetail.strTemplateID = Password;
+                                                    dropBoxFileDetail.strServerName = ServerName;
+                                                    dropBoxFileDetail.strProfileID = int.Parse(pProfileId);
+                                                    string WildCardString = "&?[]!-#*%";
+                                                    List<string> WildCardString1 = new List<string>();
+                                                    List<string> WildCardString2 = new List<string>();
+
+                                                    if (buid2.FileMask.Mode == "Include Selected")
+                                                    {
+                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+
+                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        {
+                                                            if (value.StartsWith("*."))
+                                                            {
+                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                            }
+                                                            else if (value.StartsWith("."))
+                                                            {
+                                                                WildCardString2.Add(value);
+                                                            }
+                                                            else
+                                                            {
+                                                                WildCardString2.Add("." + value);
+                                                            }
+                                                        }
+
+                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                        
+                                                    }
+                                                    else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                    {
+                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+
+                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        {
+                                                            if (value.StartsWith("*."))
+                                                            {
+                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                            }
+                                                            else if (value.StartsWith("."))
+                                                            {
+                                                                WildCardString2.Add(value);
+                                                            }
+                                                            else
+                                                            {
+                                                                WildCardString2.Add("." + value);
+                                                            }
+                                                        }
+                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                    }
+
+                                                    List<string> ImageFileExtention = new List<string>();
+                                                    ImageFileExtention.Add(".png");
+                                                    ImageFileExtention.Add(".jpg");
+                                                    ImageFileExtention.Add(".bmp");
+                                                    ImageFileExtention.Add(".tif");
+                                                    ImageFileExtention.Add(".gif");
+                                                    ImageFileExtention.Add(".ico");
+                                                    ImageFileExtention.Add(".tga");
+                                                    ImageFileExtention.Add(".pcx");
+                                                    ImageFileExtention.Add(".wbmp");
+                                                    ImageFileExtention.Add(".wmf");
+                                                    ImageFileExtention.Add(".jp2");
+                                                    ImageFileExtention.Add(".jpc");
+                                                    ImageFileExtention.Add(".pgx");
+                                                    ImageFileExtention.Add(".pnm");
+                                                    ImageFileExtention.Add(".ras");
+                                                    ImageFileExtention.Add(".mng");
+                                                    ImageFileExtention.Add(".ska");
+                                                    ImageFileExtention.Add(".raw");
+                                                    ImageFileExtention.Add(".psd");
+                                                    ImageFileExtention.Add(".tiff");
+                                                    ImageFileExtention.Add(".jpeg");
+                                                    ImageFileExtention.Add(".pcx");
+                                                    ImageFileExtention.Add(".ska");
+                                                    ImageFileExtention.Add(".emf");
+
+                                                    if (!string.IsNullOrEmpty(FilePath))
+                                                    {
+                                                        var contentType = FilePath.Substring(FilePath.LastIndexOf('.')).ToLower();
+                                                        var fileExtension = FilePath.Substring(FilePath.LastIndexOf('.') + 1).ToLower();
+                                                        int refIntValue = 0;
+                                                        bool isNumberExtension = Int32.TryParse(fileExtension, out refIntValue);
+                                                        if (!isNumberExtension)
+                                                        {
+                                                            if (buid2.FileMask.Mode == "Include Selected")
+                                                            {
+                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                {
+
+                                                                }
+                                                                else
+                                                                {
+                                                                    continue;
+                                                                }
+                                                            }
+                                                            else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                            {
+                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                {
+                                                                    continue;
+                                                                }
+                                                            }
+                                                        }
+                                                        if (buid2.FileMask.OCREnabled == 0)
+                                                        {
+                                                            if (ImageFileExtention.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                            {
+                                                                continue;
+                                                            }
+                                                        }
+                                                    }
+                                                    #endregion mask
+
+                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main(rest, buid2, dataDiscovery, logs, dropBoxFileDetail, UserName);
+
+                                                    if (!dropBoxFileDetail.bIsSuccess)
+                                                    {
+                                                        dropBoxFileDetail.bIsSuccess = true;
+                                                        var strFilePath = FilePath.Replace("'", "''");
+                                                        ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+
+                                                    }
+                                                    else
+                                                    {
+
+                                                        string OldChecksum = buid2.ProfileChecksum.ToString();
+                                                        string strCreationTime = GetFileLastModifyTime(rest, FilePath, UserName);
+                                                        if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
+                                                        {
+                                                            var strFilePath = FilePath.Replace("'", "''");
+                                                            string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
+                                                                WHERE FilePath = @FilePath";
+                                                            ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
+                                                            ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+
+
+                                                        }
+                                                        else if (!string.IsNullOrEmpty(dropBoxFileDetail.strFilePath) && !string.IsNullOrEmpty(dropBoxFileDetail.strTagSting) && !string.IsNullOrEmpty(dropBoxFileDetail.strTagCompliance) && !string.IsNullOrEmpty(dropBoxFileDetail.strDBTag) && !String.IsNullOrEmpty(OldChecksum) && !string.IsNullOrEmpty(strCreationTime))
+                                                        {
+                                                            WriteErrorLog("DropBox-Reclassification", "classified file path:  " + dropBoxFileDetail.strFilePath,"",false,false);
+                                                            using (Tagging objTagfunc = new Tagging())
+                                                            {
+
+                                                                dropBoxFileDetail = objDropBoxMain.GetDropBoxTagsCompressionfuntionForDB(dropBoxFileDetail);
+
+                                                                if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, strCreationTime, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", UserName))
+                                                                {
+                                                                    var currentTime1 = DateTime.Now;
+                                                                    string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
+
+                                                                    dropBoxFileDetail.strLastClassifyTime = formattedString;
+                                                                    dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref common);
+                                                                    WriteErrorLog("DropBox-Reclassification", "Reclassification data saved in local folder","",false,false);
+
+                                                                }
+                                                            }
+                                                        }
+                                                    }
+                                                }
+                                                if (!string.IsNullOrEmpty(common))
+                                                {
+                                                    DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(common, DatasetName, ".DBxtmp");
+                                                    common = string.Empty;
+                                                    WriteErrorLog("DropBox-Reclassification", "Success records processed","",false,false);
+                                                }
+
+                                            }
+                                            catch (Exception ex)
+                                            {
+
+                                            }
+                                            finally
+                                            {
+                                                logs.Dispose();
+                                            }
+
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+
+                                    }
+                                }
+
+                            }
+                            else
+                            {
+                                var OD_Data = item.ToList().GroupBy(x => x.FolderName);
+
+                                WriteErrorLog("DropBox-Reclassification", "No profile found with the same id or with the same Folder selected","",false,false);
+
+                                foreach (var itemName in OD_Data)
+                                {
+                                    string serverName = itemName.ElementAt(0).ServerName;
+                                    string fileName = itemName.ElementAt(0).FileName;
+                                    string filePath = itemName.ElementAt(0).FilePath;
+                                    string folderName = itemName.ElementAt(0).FolderName;
+                                    string Id = itemName.ElementAt(0).FileId.ToString();
+                                    ErrorReport(nProfileId, serverName, fileName, folderName, filePath, Id, "Could not reclassify: No matching profile found", "Low");
+                                }
+
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+
+                        }
+                    }
+                    #endregion
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Appends the image extensions to the caller's list without clearing it first. ".pcx" and
+        /// ".ska" are added twice.
+        /// </summary>
+        public void FillImageFileExtention(ref List<string> ImageFileExtention)
+        {
+            ImageFileExtention.Add(".png");
+            ImageFileExtention.Add(".jpg");
+            ImageFileExtention.Add(".bmp");
+            ImageFileExtention.Add(".tif");
+            ImageFileExtention.Add(".gif");
+            ImageFileExtention.Add(".ico");
+            ImageFileExtention.Add(".tga");
+            ImageFileExtention.Add(".pcx");
+            ImageFileExtention.Add(".wbmp");
+            ImageFileExtention.Add(".wmf");
+            ImageFileExtention.Add(".jp2");
+            ImageFileExtention.Add(".jpc");
+            ImageFileExtention.Add(".pgx");
+            ImageFileExtention.Add(".pnm");
+            ImageFileExtention.Add(".ras");
+            ImageFileExtention.Add(".mng");
+            ImageFileExtention.Add(".ska");
+            ImageFileExtention.Add(".raw");
+            ImageFileExtention.Add(".psd");
+            ImageFileExtention.Add(".tiff");
+            ImageFileExtention.Add(".jpeg");
+            ImageFileExtention.Add(".pcx");
+            ImageFileExtention.Add(".ska");
+            ImageFileExtention.Add(".emf");
+        }
+        #endregion
+        /// <summary>
+        /// Public error text holder. No method shown here assigns it.
+        /// </summary>
+        public string ErrorString = "";
+        /// <summary>
+        /// Inserts one row into tblDropBoxErrorInfo, stamped with the local time and this machine's
+        /// name. The unused columns are set to empty strings.
+        /// </summary>
+        private void ErrorReport(int nProfileId, string pServerName, string pFileName, string pFolderName, string pFilePath, string pId, string ErrorMsg, string Criticality)
+        {
+            try
+            {
+                System.DateTime dt = System.DateTime.Now;
+                string lToDate = dt.ToString("yyyy") + "-" + dt.ToString("MM") + "-" + dt.ToString("dd") + " " + dt.ToString("HH") + ":" + dt.ToString("mm") + ":" + dt.ToString("ss");
+
+                string sqlstr2 = "INSERT INTO [tblDropBoxErrorInfo] (ProfileId,ServerName,ClassifierType,AgentServer,FileName,FolderName,FilePath,FileNameId,SiteCollectionURL,WebURL,ListName,ObjectType,ErrorMessage,ErrorTime,Criticality) Values (@ProfileId, @ServerName, N'', @AgentServer, @FileName, @FolderName, @FilePath, @FileNameId, N'', N'', N'', N'', @ErrorMessage, @ErrorTime, @Criticality)";
+                ExecuteCommand(sqlstr2,
+                    new SqlParameter("@ProfileId", nProfileId),
+                    new SqlParameter("@ServerName", pServerName),
+                    new SqlParameter("@AgentServer", System.Environment.MachineName),
+                    new SqlParameter("@FileName", pFileName),
+                    new SqlParameter("@FolderName", pFolderName),
+                    new SqlParameter("@FilePath", pFilePath),
+                    new SqlParameter("@FileNameId", pId),
+                    new SqlParameter("@ErrorMessage", ErrorMsg),
+                    new SqlParameter("@ErrorTime", lToDate),
+                    new SqlParameter("@Criticality", Criticality));
+
+
+            }
+            catch (Exception ex)
+            {
+                WriteErrorLog("ODSQL", "Error " + ex.Message.ToString(),"",false,false);
+            }
+        }
+
+        /// <summary>
+        /// Splits on ";" with no trimming or removal of empty entries. For example, "a;;b" gives
+        /// "a", "" and "b". A null input returns an empty list.
+        /// </summary>
+        public List<string> GetPatternInList(string strPatternList)
+        {
+            List<string> result = new List<string>();
+            try
+            {
+                result = strPatternList.Split(';').ToList();
+            }
+            catch (Exception ex)
+            {
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Removes the selected content types from each file's sensitivity tag. It rewrites the tag
+        /// with the remaining patterns and updates the stored classification row, or deletes the
+        /// row and clears the tag when nothing remains. Files are grouped by FilePath. The profile
+        /// ID and server name are taken from the first entry of the whole list and applied to every
+        /// group.
+        /// </summary>
+        public void DeClassifyODDropBox(List<DropBoxDeclassification> pDropBoxDeclassificationDetail, Lazy<List<Profile>> pProfileList)
+        {
+            try
+            {
+                WriteErrorLog("DropBox-Declassification", "Declassification function entered","",false,false);
+
+                if (pDropBoxDeclassificationDetail.Count > 0)
+                {
+                    WriteErrorLog("DropBox-Declassification", "Profile ID: " + pDropBoxDeclassificationDetail.FirstOrDefault().ProfileId + " and Object Count: "+ pDropBoxDeclassificationDetail.Count,"",false,false);
+                    var GroupbyFilePath = pDropBoxDeclassificationDetail.ToList().GroupBy(x => x.FilePath);
+
+                    foreach (var item in GroupbyFilePath)
+                    {
+                        var FilePath = item.FirstOrDefault().FilePath;
+                        WriteErrorLog("DropBox-Declassification", "File Path: " + FilePath,"",false,false);
+                        WriteErrorLog("DropBox-Declassification", "Objects under the above Folder: " + item.Count(),"",false,false);
+                        string ServerName = pDropBoxDeclassificationDetail.FirstOrDefault().ServerName;
+                        string pProfileId = pDropBoxDeclassificationDetail.FirstOrDefault().ProfileId;
+
+                        // int.Parse throws on a non-numeric profile ID. The outer catch then ends
+                        // the whole run silently.
+                        int nProfileId = int.Parse(pProfileId);
+                        bool isProfileFound = false;
+
+                        List<DropBoxDeclassification> NewlistOfClassifyObjectDetail = new List<DropBoxDeclassification>();
+
+                        for (int i = 0; i < item.Count(); i++)
+                        {
+                            DropBoxDeclassification objofClassifyObjFileDetail = new DropBoxDeclassification();
+                            objofClassifyObjFileDetail.ContentType = item.ElementAt(i).ContentType;
+                            objofClassifyObjFileDetail.FileId = item.ElementAt(i).FileId;
+                            objofClassifyObjFileDetail.FolderName = item.ElementAt(i).FolderName;
+                            objofClassifyObjFileDetail.ProfileId = item.ElementAt(i).ProfileId;
+                            objofClassifyObjFileDetail.ServerName = item.ElementAt(i).ServerName;
+                            objofClassifyObjFileDetail.FilePath = item.ElementAt(i).FilePath;
+                            objofClassifyObjFileDetail.FolderPath = item.ElementAt(i).FolderPath;
+                            objofClassifyObjFileDetail.FileName = item.ElementAt(i).FileName;
+                            objofClassifyObjFileDetail.ObjectType = item.ElementAt(i).ObjectType;
+                            NewlistOfClassifyObjectDetail.Add(objofClassifyObjFileDetail);
+                        }
+
+                        try
+                        {
+                            var buid3 = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
+                            var buid2 = new XMLManager.Profile();
+
+                            buid2 = buid3.FirstOrDefault();
+                            // The matched profile is stored in a field because
+                            // GetCentralDbConnString reads its connection settings from there.
+                            // This must happen before any database call in this group.
+                            m_ObjProfile = buid2;
+
+                            if (buid2 != null)
+                            {
+                                var sharefolders = buid2.Dataset.Sharefolders;
+                                var aa = sharefolders.Where(x => x.Server.Equals(ServerName));
+                                if (aa.Count() != 0)
+                                {
+                                    isProfileFound = true;
+                                    WriteErrorLog("DropBox-Declassification", "Profile found with File selected in it","",false,false);
+                                }
+                            }
+
+                            // The fallback search across all profiles matches a share folder whose
+                            // FolderPath equals this group's FilePath exactly. The first profile
+                            // found wins.
+                            if (!isProfileFound)
+                            {
+                                var temp = pProfileList.Value.AsEnumerable().Select(profile => profile);
+                                WriteErrorLog("DropBox-Declassification", "Profile with above ID and Folder selected not found. Fetching in other profiles","",false,false);
+                                foreach (var profile in temp)
+                                {
+                                    // The outer break is needed because the inner break only
+                                    // leaves the folder loop.
+                                    if (isProfileFound)
+                                        break;
+                                    foreach (var folder in profile.Dataset.Sharefolders)
+                                    {
+                                        if (folder.FolderPath == FilePath)
+                                        {
+                                            //based on folder path
+                                            buid2 = profile;
+                                            isProfileFound = true;
+                                            WriteErrorLog("DropBox-Declassification", "Folder selected in another profile with ID: " + profile.ProfileID,"",false,false);
+                                            break;
+                                        }
+                                    }
+                                }
+
+                            }
+
+                            if (isProfileFound)
+                            {
+
+                                WriteErrorLog("DropBox-Declassification", "Profile matched","",false,false);
+                                var UserName = buid2.Dataset.Username;
+                                var Password = string.Empty;
+                                try
+                                {
+                                    Password = buid2.Dataset.TemplateId;
+                                    if (!Password.Contains("ptid:"))
+                                    {
+                                        Password = buid2.Dataset.TemplateId;
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Password = buid2.Dataset.TemplateId;
+                                }
+                                WriteErrorLog("DropBox-Declassification", "Password: " + Password,"",false,false);
+                                DDCDropBoxMain objDropBoxMain = new DDCDropBoxMain();
+                                DropBoxFileDetail dropBoxFileDetail = new DropBoxFileDetail();
+
+                                Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(UserName);
+                                if (rest != null)
+                                {
+                                    WriteErrorLog("DropBox-Declassification", "Connection created Successfully","",false,false);
+                                    var GroupbyFilePath1 = NewlistOfClassifyObjectDetail.ToList().GroupBy(x => x.FilePath);
+
+                                    foreach (var item2 in GroupbyFilePath1)
+                                    {
+                                        // A fresh detail object is used for every file, so that
+                                        // nothing is carried over from the previous file.
+                                        dropBoxFileDetail = new DropBoxFileDetail();
+                                        string strFilePath = item2.ElementAt(0).FilePath;
+                                        string strFileName = item2.ElementAt(0).FileName;
+                                        WriteErrorLog("Dropbox-Declassification", "Declassifying: " + strFileName,"",false,false);
+                                        dropBoxFileDetail.strFileID = item2.ElementAt(0).FileId;
+                                        dropBoxFileDetail.strFileName = item2.ElementAt(0).FileName;
+                                        dropBoxFileDetail.strFilePath = item2.ElementAt(0).FilePath;
+                                        dropBoxFileDetail.strFolderName = item2.ElementAt(0).FolderName;                                        
+                                        dropBoxFileDetail.strServerName = item2.ElementAt(0).ServerName;
+                                        dropBoxFileDetail.strTemplateID = Password;
+                                        List<string> temp = new List<string>();
+                                        List<string> mergefolderlist = new List<string>();
+                                        List<string> pTemplate = new List<string>();
+                                        Dictionary<string, string> dict = new Dictionary<string, string>();
+
+                                        // Collect the content types selected for this file.
+                                        // Patterns with these names are the ones removed from its
+                                        // tag.
+                                        for (int counti = 0; counti < item2.Count(); counti++)
+                                        {
+                                            var contentType = item2.ElementAt(counti).ContentType;
+                                            temp.Add(contentType);
+                                        }
+                                        using (Tagging objTagfunc = new Tagging())
+                                        {
+                                            string existingTag = "";
+
+                                            // An empty modify time means the metadata call failed
+                                            // or the file is absent. The error is recorded, the
+                                            // stored row is removed, and the file is skipped.
+                                            string strModifyTime = GetFileLastModifyTime(rest, dropBoxFileDetail.strFilePath, UserName);
+                                            if (string.IsNullOrEmpty(strModifyTime))
+                                            {
+                                                WriteErrorLog("DropBox-Declassification", "File not found","",false,false);
+                                                var strEscapedFilePath = FilePath.Replace("'", "''");
+                                                ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strEscapedFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not declassify: file could not be found.", "Low");
+                                                string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
+                                                                WHERE FilePath = @FilePath";
+
+                                                ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
+                                                continue;
+                                            }
+
+                                            // If reading the file's tag or the stored row fails,
+                                            // the stored row is removed and the file is skipped
+                                            // rather than left half-processed.
+                                            try
+                                            {
+                                                dict = objTagfunc.GetTagFromFile(rest, dropBoxFileDetail, UserName);
+                                                var sqlCommandOfSensitiveData = @"select ReservedStr2 from tblDropBoxSensitiveData 
+		                                                           where  (FolderName = @FolderName 
+		                                                           and ServerName = @ServerName and FileNameId = @FileNameId 
+		                                                           and FilePath = @FilePath
+		                                                           and FileName = @FileName )";
+
+                                                DropBoxFileData dataList = new DropBoxFileData();
+                                                dataList = ExecuteCommand_GetData(sqlCommandOfSensitiveData,
+                                                    new SqlParameter("@FolderName", dropBoxFileDetail.strFolderName),
+                                                    new SqlParameter("@ServerName", dropBoxFileDetail.strServerName),
+                                                    new SqlParameter("@FileNameId", dropBoxFileDetail.strFileID),
+                                                    new SqlParameter("@FilePath", dropBoxFileDetail.strFilePath),
+                                                    new SqlParameter("@FileName", dropBoxFileDetail.strFileName));
+                                                existingTag = dataList.existingTag;
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                var sqlstr = "delete from [tblDropBoxSensitiveData] where FilePath = @FilePath";
+                                                ExecuteCommand(sqlstr, new SqlParameter("@FilePath", strFilePath));
+                                                continue;
+
+                                            }
+
+                                            long lTempOldNoLevel = 0;
+
+                                            string pTempField3 = string.Empty;
+                                            // The indexer throws KeyNotFoundException if the file
+                                            // has no SysazoTag3 entry. The outer try then skips
+                                            // the whole remaining group.
+                                            if (!string.IsNullOrEmpty(dict["SysazoTag3"].ToString()))
+                                            {
+                                                pTempField3 = dict["SysazoTag3"].ToString();
+                                                try
+                                                {
+                                                    lTempOldNoLevel = long.Parse(pTempField3);
+                                                }
+                                                catch (Exception ex)
+                                                {
+                                                    lTempOldNoLevel = 0;
+                                                }
+                                            }
+                                            else
+                                            {
+                                                pTempField3 = string.Empty;
+                                            }
+
+                                            WriteErrorLog("Dropbox-Declassification", "Existing Tag retrieved","",false,false);
+                                            // The stored tag may carry text before the pattern
+                                            // set. Only the part from "*ps" onward is kept, so
+                                            // that GetDBxTag receives the pattern block.
+                                            existingTag = existingTag.Substring(existingTag.IndexOf("*ps"));
+
+                                            string tag = objTagfunc.GetDBxTag(existingTag);
+                                            string strTaggingcompliacne = "";
+                                            string strTagging = null;
+
+                                            PatternDRxDDCSet pts = null;
+                                            Dictionary<string, PatternElement> tempPatterns = new Dictionary<string, PatternElement>();
+
+                                            XmlRootAttribute xRoot = new XmlRootAttribute();
+                                            tag = tag.Replace("\n", "");
+                                            tag = tag.Replace("\r", "");
+
+                                            xRoot.ElementName = "ps";
+                                            xRoot.IsNullable = true;
+                                            List<PatternDRxDDC> allPatterns = new List<PatternDRxDDC>();
+
+                                            XmlSerializer serializer = new XmlSerializer(typeof(PatternDRxDDCSet), xRoot);
+                                            using (StringReader reader = new StringReader(tag))
+                                            {
+                                                pts = (PatternDRxDDCSet)serializer.Deserialize(reader);
+                                                allPatterns = pts.PatternsSP.ToList();
+                                                // Iterate over a copy of the pattern list so that
+                                                // removing from allPatterns inside the loop does not
+                                                // disturb the enumeration. A pattern whose name is
+                                                // among the selected content types is dropped. Every
+                                                // other pattern's name is recorded in pTemplate and
+                                                // later joined into ClassificationType.
+                                                foreach (var item3 in pts.PatternsSP.ToList())
+                                                {
+                                                    if (temp.Contains(item3.Name))
+                                                    {
+                                                        allPatterns.Remove(item3);
+                                                    }
+                                                    else
+                                                    {
+                                                        pTemplate.Add(item3.Name);
+                                                    }
+                                                }
+                                            }
+                                            long TotalRiskLevel = 0;
+                                            long TotalMonetoryValue = 0;
+                                            long TotalCount = 0;
+                                            // A single PatternElement instance is reused for every
+                                            // pattern. Each dictionary entry therefore refers to
+                                            // the same object, whose fields end up holding the
+                                            // last pattern's values. The totals are accumulated
+                                            // from the current values before the next pattern
+                                            // overwrites them.
+                                            PatternElement patternElement = new PatternElement();
+
+                                            foreach (var item3 in allPatterns)
+                                            {
+                                                if (!string.IsNullOrEmpty(item3.Name))
+                                                {
+                                                    patternElement.RiskLevel = item3.RiskLevel;
+                                                    patternElement.Confidence = item3.Confidence;
+                                                    patternElement.count = item3.Count;
+                                                    patternElement.Monetary = item3.Monetary;
+
+                                                    // Only the first pattern with a given name is
+                                                    // counted. For example, patterns with risk 3 and
+                                                    // count 4 and with risk 2 and count 5 give
+                                                    // TotalRiskLevel = 3*4 + 2*5 = 22 and TotalCount =
+                                                    // 9.
+                                                    if (!tempPatterns.ContainsKey(item3.Name))
+                                                    {
+                                                        tempPatterns.Add(item3.Name, patternElement);
+                                                        TotalRiskLevel = TotalRiskLevel + (patternElement.RiskLevel * patternElement.count);
+                                                        TotalMonetoryValue = TotalMonetoryValue + (patternElement.Monetary * patternElement.count);
+                                                        TotalCount += patternElement.count;
+                                                    }
+                                                }
+                                            }
+
+                                            // If no patterns remain after removing the selected
+                                            // ones, the file no longer has sensitive content. Its
+                                            // database row is deleted, the file is re-tagged with
+                                            // an empty tag, and the loop moves to the next file.
+                                            if (tempPatterns.Count != 0)
+                                            {
+                                                strTagging = objTagfunc.GetSerializeString(tempPatterns, false);
+                                            }
+                                            else
+                                            {
+                                                var sqlstr = "DELETE FROM [tblDropBoxSensitiveData]\r\n                                                                WHERE FilePath = @FilePath";
+                                                ExecuteCommand(sqlstr, new SqlParameter("@FilePath", FilePath));
+
+                                                using (Tagging objTagfunc1 = new Tagging())
+                                                {
+                                                    var OldChecksum = buid2.ProfileChecksum;
+                                                    if (objTagfunc1.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum.ToString(), "", "", UserName))
+                                                        WriteErrorLog("DropBox-Declassification", "Delete Tag","",false,false);
+                                                }
+                                                WriteErrorLog("DropBox-Declassification", "Delete File","",false,false);
+
+                                                continue;
+
+                                            }
+
+                                            string pSensitiveData1 = "";
+                                            string pFolderName = "";
+                                            string checksum = buid2.ProfileChecksum.ToString();
+                                            foreach (var template in buid2.Templates.TemplateList)
+                                            {
+                                                foreach (var tag2 in template.Tags.TagList)
+                                                {
+                                                    foreach (var pattern in tag2.Patterns.PatternList)
+                                                    {
+                                                        // Each template is added once to the joined list.
+                                                        // The break stops scanning the rest of that tag's
+                                                        // patterns after the first match, but other tags in
+                                                        // the same template are still checked.
+                                                        if (tempPatterns.ContainsKey(pattern.Name))
+                                                        {
+                                                            var templateName =
+                                                                "<t>" + template.Name + "</t>";
+                                                            if (!pSensitiveData1.Contains(templateName))
+                                                            {
+                                                                pSensitiveData1 += templateName;
+                                                                mergefolderlist.Add(template.Name);
+
+                                                            }
+                                                            break;
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                            // Template names are joined with ";". For example,
+                                            // templates A and B give "A;B", which is written to
+                                            // ReservedStr1.
+                                            pFolderName = String.Join(";", mergefolderlist);
+                                            strTaggingcompliacne = String.Join(";", pTemplate);
+
+                                            #region Tagging
+
+                                            // The counter read from SysazoTag3 is advanced twice.
+                                            // For example, a stored 5 becomes 7, and that value is
+                                            // passed to TagIntoFile as the new checksum.
+                                            lTempOldNoLevel++;
+                                            pTempField3 = lTempOldNoLevel.ToString();
+                                            WriteErrorLog("DropBox-Declassification", "OldChecksum:" + pTempField3, "", false, false);
+                                            lTempOldNoLevel++;
+                                            pTempField3 = lTempOldNoLevel.ToString();
+                                            WriteErrorLog("DropBox-Declassification", "NewChecksum:" + pTempField3, "", false, false);
+                                            WriteErrorLog("DropBox-Declassification", "Modified tag prepared","",false,false);
+                                            using (Tagging objTagfunc2 = new Tagging())
+                                            {
+                                                if (objTagfunc2.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), checksum, pTempField3, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", UserName))
+                                                {
+                                                    // The update is wrapped in TRY/CATCH so that a SQL
+                                                    // error is absorbed on the server and ExecuteCommand
+                                                    // sees no exception.
+                                                    var sqlCommand1 = @" 
+                                                                    begin try
+			                                                                    update tblDropBoxSensitiveData set  
+					                                                                    ClassificationType = @ClassificationType, 
+					                                                                    PropertyValue = @PropertyValue, 
+					                                                                    ReservedInt1 = @ReservedInt1,
+                                                                                        ReservedInt2 = @ReservedInt2, 
+                                                                                        ReservedStr1 = @ReservedStr1,
+                                                                                        ReservedStr2 = @ReservedStr2
+					                                                                    where  (FilePath = @FilePath)
+		                                                                    end try
+	                                                                    begin catch
+	                                                                    end catch";
+                                                    ExecuteCommand(sqlCommand1,
+                                                        new SqlParameter("@ClassificationType", strTaggingcompliacne),
+                                                        new SqlParameter("@PropertyValue", TotalRiskLevel.ToString()),
+                                                        new SqlParameter("@ReservedInt1", TotalCount),
+                                                        new SqlParameter("@ReservedInt2", TotalMonetoryValue),
+                                                        new SqlParameter("@ReservedStr1", pFolderName),
+                                                        new SqlParameter("@ReservedStr2", objTagfunc.GetDBxTag2(strTagging)),
+                                                        new SqlParameter("@FilePath", strFilePath));
+                                                    WriteErrorLog("DropBox-Declassification", "Compleated","",false,false);
+                                                }
+                                            }
+                                            #endregion Tagging
+                                        }
+                                    }
+                                }
+                            }
+
+                        }
+                        catch (Exception ex)
+                        {
+                        }
+                    }
+                }
+            }
+
+            catch (Exception ex)
+            {
+
+            }
+        }
+        #endregion
+    }
+}
