@@ -38,7 +38,7 @@ namespace DDCDropBox
         /// fixed value and narrowed back to a byte, which becomes one character. An odd length
         /// leaves a single final digit that is parsed on its own.
         /// </summary>
-        private static string DecryptString(string input)
+        internal static string DecryptString(string input)
         {
             input = new string(input.Reverse().ToArray());
             string text = "";
