@@ -1293,8 +1293,8 @@ namespace DDCDropBox
                 Parallel.ForEach(ListFolderCollection, new ParallelOptions { MaxDegreeOfParallelism = 10 }, (objFolderCollection, state) =>
                 {
                     // Once StopDropBoxClassification clears bContinueLooping, each remaining
-                    // iteration calls Break. After more than 10 of them, Stop is called so that no
-                    // further folders start.
+                    // iteration calls Break and returns. After more than 10 of them, Stop is
+                    // called so that no further folders start.
                     if (!bContinueLooping)
                     {
                         iLoopCount++;
@@ -1315,6 +1315,7 @@ namespace DDCDropBox
                                 strErrorString = ex.Message;
                             }
                         }
+                        return;
                     }
                     lock (Locker_Box)
                     {
@@ -1690,8 +1691,8 @@ namespace DDCDropBox
                             i = i + 1;
                         }
                         // After every entry on this page is handled, a true has_more sends the
-                        // cursor to the /continue endpoint. That endpoint takes only the cursor,
-                        // so the folder path passed with it is not used.
+                        // cursor to the /continue endpoint. That endpoint takes only the cursor;
+                        // the folder being listed goes with it for the next page's reports.
                         if (i == count_i)
                         {
                             has_more = json2.BoolOf("has_more");
@@ -1700,7 +1701,7 @@ namespace DDCDropBox
                             {
                                 string strLocalError = string.Empty;
                                 cursor = json2.StringOf("cursor");
-                                EnumerateAllfilesAndSubFolders(rest, objProfile, dbx, strFullPath, lAuthenticationString, objDataDiscovery, false, lAuthenticationString, strServerName, TempFolderName, false, ref strLocalError, strUserTeamMemberID, has_more, cursor, "/2/files/list_folder/continue");
+                                EnumerateAllfilesAndSubFolders(rest, objProfile, dbx, strFolderPath, lAuthenticationString, objDataDiscovery, false, lAuthenticationString, strServerName, TempFolderName, false, ref strLocalError, strUserTeamMemberID, has_more, cursor, "/2/files/list_folder/continue");
                             }
                         }
                     }
@@ -2087,14 +2088,14 @@ namespace DDCDropBox
             catch (Exception ex)
             {
                 log.LogFile("Error in Processing Selected File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
-                objDropBoxFileDetail.bIsSuccess = true;
+                objDropBoxFileDetail.bIsSuccess = false;
                 objDropBoxFileDetail.strErrorMessage = ex.Message;
             }
             finally
             {
                 // bIsSuccess == false marks a failed file here. It is flipped to true before
-                // ProcessFailedFiles_Main so the same file is not reported twice. In the catch
-                // above, true is set together with an error message.
+                // ProcessFailedFiles_Main so the same file is not reported twice. The catch
+                // above sets false together with an error message.
                 if (bContinueLooping)
                 {
                     if (objDropBoxFileDetail.bIsSuccess == false)
@@ -2118,14 +2119,14 @@ namespace DDCDropBox
         /// <returns></returns>
         async public Task<Tuple<string, DropBoxFileDetail>> ProcessDropBoxFile(DropboxClient dbx, string strFilePath, string strAccessToken)
         {
-            DropBoxFileDetail objDropBoxFileDetail = null;
+            DropBoxFileDetail objDropBoxFileDetail = new DropBoxFileDetail();
             string strContent = string.Empty;
             string strFileExtension = string.Empty;
             try
             {
                 DropboxClient Userdbx = new DropboxClient(strAccessToken);
                 var output = new MemoryStream();
-                System.IO.Stream ObjStream = null;
+                System.IO.Stream ObjStream = new MemoryStream();
 
                 if (strFilePath.LastIndexOf('.') > 0)
                 {
@@ -2146,6 +2147,7 @@ namespace DDCDropBox
                     {
                         var urlResponse = await response.GetContentAsStreamAsync();
                         urlResponse.CopyTo(ObjStream);
+                        ObjStream.Position = 0;
                         using (GetObjectData objGetObjectData = new GetObjectData())
                         {
                             objGetObjectData.GetItemContentDB(strFileExtension, ObjStream, ref objDropBoxFileDetail, ref strContent, strFilePath, output, m_bOCREnable);
@@ -2164,6 +2166,7 @@ namespace DDCDropBox
                     {
                         var urlResponse = await response.GetContentAsStreamAsync();
                         urlResponse.CopyTo(ObjStream);
+                        ObjStream.Position = 0;
                         using (GetObjectData objGetObjectData = new GetObjectData())
                         {
                             objGetObjectData.GetItemContentDB(strFileExtension, ObjStream, ref objDropBoxFileDetail, ref strContent, strFilePath, output, m_bOCREnable);
@@ -2173,7 +2176,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                objDropBoxFileDetail.bIsSuccess = true;
+                objDropBoxFileDetail.bIsSuccess = false;
                 objDropBoxFileDetail.strErrorMessage = ex.Message.ToString();
             }
 

@@ -780,12 +780,11 @@ namespace DDCDropBox
                             }
                             //delete empty profile directories
                             TimeSpan difference = DateTime.Now - di.LastWriteTime;
-                            // TimeSpan.Minutes is only the minutes part, from 0 to 59, not the
-                            // total. A folder idle for 1 hour 3 minutes gives 3 and is not
-                            // deleted.
-                            if (difference.Minutes > 5)
+                            // A folder idle for more than 5 minutes is deleted only when no file
+                            // is left anywhere under it, Success and Failed included.
+                            if (difference.TotalMinutes > 5)
                             {
-                                string[] RemainedFiles = Directory.GetFiles(di.FullName);
+                                string[] RemainedFiles = Directory.GetFiles(di.FullName, "*", SearchOption.AllDirectories);
                                 if (RemainedFiles.Count() == 0)
                                 {
                                     Directory.Delete(di.FullName, true);
@@ -967,9 +966,9 @@ namespace DDCDropBox
                             //delete empty profile directories
 
                             TimeSpan difference = DateTime.Now - di.LastWriteTime;
-                            if (difference.Minutes > 5)
+                            if (difference.TotalMinutes > 5)
                             {
-                                string[] RemainedFiles = Directory.GetFiles(di.FullName);
+                                string[] RemainedFiles = Directory.GetFiles(di.FullName, "*", SearchOption.AllDirectories);
                                 if (RemainedFiles.Count() == 0)
                                 {
                                     Directory.Delete(di.FullName, true);
@@ -997,10 +996,9 @@ namespace DDCDropBox
                         {
                         }
 
-                        // In Engine mode this reads m_ODFailedDataTable's own folder on every
-                        // directory iteration, not the folder of the profile directory being
-                        // iterated.
-                        files = Directory.EnumerateFiles(m_ODFailedFilePath);
+                        // In Engine mode each profile directory's own Failed folder is read.
+                        string strODFailedFilePath = strAllDirectories[i] + "\\Failed";
+                        files = Directory.Exists(strODFailedFilePath) ? Directory.EnumerateFiles(strODFailedFilePath) : new string[0];
                         objErrorLogDropBox.LogFile("ReadFailedDumpDBxData","DropboxDB");
 
                         lock (Locker_Failed)
