@@ -176,7 +176,7 @@ namespace DDCDropBox.Tests
         }
 
         [Fact]
-        public void OneFileIsReadByEachDownloadPath()
+        public async System.Threading.Tasks.Task OneFileIsReadByEachDownloadPath()
         {
             dropbox.Write("/one/card.txt", "Card 4111-1111-1111-1111");
             DDCDropBoxMain main = new DDCDropBoxMain();
@@ -185,7 +185,7 @@ namespace DDCDropBox.Tests
                 Assert.Equal("Card 4111-1111-1111-1111", new StreamReader(stream).ReadToEnd());
             Assert.Null(main.GetFileStream(main.GetConnection(Token), Token, "/one/missing.txt", DropboxStandIn.Admin));
 
-            Tuple<string, DropBoxFileDetail> result = main.ProcessDropBoxFile(new DropboxClient(Token), "/one/card.txt", Token).Result;
+            Tuple<string, DropBoxFileDetail> result = await main.ProcessDropBoxFile(new DropboxClient(Token), "/one/card.txt", Token);
             Assert.Equal("Card 4111-1111-1111-1111", result.Item1.Trim());
             Assert.True(result.Item2.bIsSuccess);
 
