@@ -12,7 +12,7 @@ namespace DDCDropBox.Tests
     /// The Dropbox jobs, begun behind the licence check with a Rest from GetConnection, as
     /// StartDropBoxClassification runs them once Chilkat is unlocked.
     /// </summary>
-    [Collection("dropbox")]
+    [Collection("servers")]
     public class ClassificationTests
     {
         const string Token = DropboxStandIn.Token;

@@ -52,8 +52,9 @@ namespace DDCDropBox.Tests
         }
     }
 
-    [CollectionDefinition("dropbox")]
-    public class DropboxCollection : ICollectionFixture<DropboxStandIn>
+    /// <summary>The tests that talk to the stand-in servers share one of each.</summary>
+    [CollectionDefinition("servers")]
+    public class ServersCollection : ICollectionFixture<DropboxStandIn>, ICollectionFixture<SqlStandIn>
     {
     }
 }

@@ -25,6 +25,8 @@ namespace DDCDropBox.Tests
         /// </summary>
         public static void Start()
         {
+            // The connector's report loaders each keep a pool thread for their whole life.
+            ThreadPool.SetMinThreads(32, 32);
             if (Assembly.GetEntryAssembly() == null)
                 AppDomain.CurrentDomain.ExecuteAssembly(typeof(Host).Assembly.Location);
         }
@@ -117,8 +119,9 @@ namespace DDCDropBox.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             });
+            string log = Path.Combine(Path.GetTempPath(), "ddcdropbox-tests", script + ".log");
             process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { lock (process) File.AppendAllText(log, e.Data + Environment.NewLine); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             for (int i = 0; i < 100; i++)

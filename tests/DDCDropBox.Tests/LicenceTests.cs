@@ -7,7 +7,7 @@ namespace DDCDropBox.Tests
     /// Chilkat's unlock is a licence check that the stand-in always refuses: every entry point
     /// behind it stops there, with the Dropbox stand-in up and reachable.
     /// </summary>
-    [Collection("dropbox")]
+    [Collection("servers")]
     public class LicenceTests
     {
         const string Token = DropboxStandIn.Token;
