@@ -67,8 +67,8 @@ namespace DDEngine
             string strWorkDir = Path.Combine(Path.GetTempPath(), "ddcread_" + Guid.NewGuid().ToString("N"));
             try
             {
-                string strSource = FindFile(filePath);
-                if (strSource == null)
+                string strSource = filePath;
+                if (!File.Exists(strSource))
                 {
                     strError = "File not found: " + filePath;
                     return string.Empty;
@@ -204,38 +204,6 @@ namespace DDEngine
                 {
                 }
                 return Regex.Replace(encoding.GetString(body), "<meta[^>]*charset[^>]*>", "", RegexOptions.IgnoreCase);
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// The callers build temp paths with Windows separators ("dir\DDCModule\DRXTempFile\x.ppt"),
-        /// while the file may have been written with '/' in some of those places. This returns the
-        /// first spelling that exists, or null.
-        /// </summary>
-        private static string FindFile(string filePath)
-        {
-            if (string.IsNullOrEmpty(filePath))
-            {
-                return null;
-            }
-            if (File.Exists(filePath))
-            {
-                return filePath;
-            }
-            int iLast = filePath.LastIndexOf('\\');
-            if (iLast >= 0)
-            {
-                string strLastSlash = filePath.Substring(0, iLast) + "/" + filePath.Substring(iLast + 1);
-                if (File.Exists(strLastSlash))
-                {
-                    return strLastSlash;
-                }
-                string strAllSlash = filePath.Replace('\\', '/');
-                if (File.Exists(strAllSlash))
-                {
-                    return strAllSlash;
-                }
             }
             return null;
         }

@@ -71,15 +71,7 @@ namespace DistributionServer
         {
             try
             {
-                string strPath = imageFilePath;
-                if (!File.Exists(strPath) && strPath.LastIndexOf('\\') >= 0)
-                {
-                    // Without MONO_IOMAP the file sits in a folder whose name holds the
-                    // backslashes, under the name after the last one.
-                    int iLast = strPath.LastIndexOf('\\');
-                    strPath = strPath.Substring(0, iLast) + "/" + strPath.Substring(iLast + 1);
-                }
-                using (FileStream file = File.OpenRead(strPath))
+                using (FileStream file = File.OpenRead(imageFilePath))
                 {
                     return OCRTesseract(file, ref err);
                 }
