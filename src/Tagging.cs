@@ -342,7 +342,7 @@ namespace DDCDropBox
                     {
                         foreach (string templateId in templateIds)
                         {
-                            if (isSysazoTemplate(rest, templateId))
+                            if (isSysazoTemplate(rest, templateId, "team"))
                             {
                                 strTemplateId = templateId;
                                 break;
@@ -403,15 +403,15 @@ namespace DDCDropBox
         }
 
         /// <summary>
-        /// Matches on the name text anywhere in the response, so another template mentioning "LAS
-        /// Tag" also matches.
+        /// Reads the template on the route of its scope ("user" or "team"). Matches on the name
+        /// text anywhere in the response, so another template mentioning "LAS Tag" also matches.
         /// </summary>
-        public bool isSysazoTemplate(Chilkat.Rest rest, string strTempID)
+        public bool isSysazoTemplate(Chilkat.Rest rest, string strTempID, string strScope = "user")
         {
             Chilkat.JsonObject jsonRequest = new Chilkat.JsonObject();
             jsonRequest.UpdateString("template_id", strTempID);
             rest.AddHeader("Content-Type", "application/json");
-            string strResponse = rest.FullRequestString("POST", "/2/file_properties/templates/get", jsonRequest.Emit());
+            string strResponse = rest.FullRequestString("POST", "/2/file_properties/templates/get_for_" + strScope, jsonRequest.Emit());
             return strResponse.Contains("LAS Tag");
         }
 

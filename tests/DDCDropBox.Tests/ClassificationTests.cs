@@ -160,6 +160,23 @@ namespace DDCDropBox.Tests
         }
 
         [Fact]
+        public void TaggingFindsItsTemplateAmongTheUsersAndTheTeams()
+        {
+            DDCDropBoxMain main = new DDCDropBoxMain();
+            using (Tagging tagging = new Tagging())
+            {
+                Chilkat.Rest rest = main.GetConnection(Token);
+                rest.AddHeader("Dropbox-API-Select-User", DropboxStandIn.Admin);
+                string id = tagging.CreateNewTemplate(rest, Token);
+                Assert.StartsWith("ptid:", id);
+                rest = main.GetConnection(Token);
+                rest.AddHeader("Dropbox-API-Select-User", DropboxStandIn.Admin);
+                Assert.Equal(id, tagging.GetTemplateIDFromDropbox(rest, Token));
+                Assert.Equal(DropboxStandIn.TagTemplateId, tagging.GetTemplateIDFromDropbox(Token));
+            }
+        }
+
+        [Fact]
         public void TagsWrittenToAFileAreReadBack()
         {
             dropbox.Write("/tagged/a.txt", "x");

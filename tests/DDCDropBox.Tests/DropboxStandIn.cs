@@ -6,12 +6,14 @@ namespace DDCDropBox.Tests
 {
     /// <summary>
     /// The Dropbox stand-in on a small team folder, two entries a listing page, with the
-    /// connector's "LAS_Tags" template already there (creating it goes through the licence check).
+    /// connector's "LAS_Tags" template already there (creating it goes through the licence check)
+    /// and Tagging's "LAS Tag" as a team template.
     /// </summary>
     public sealed class DropboxStandIn : IDisposable
     {
         public const string Token = "test-token";
         public const string TemplateId = "ptid:lastags";
+        public const string TagTemplateId = "ptid:lastag";
         public const string Admin = "dbmid:admin";
         public readonly string Root;
         readonly StandIn server;
@@ -30,7 +32,8 @@ namespace DDCDropBox.Tests
             string fields = "";
             for (int i = 1; i <= 4; i++)
                 fields += (i > 1 ? ", " : "") + "{\"name\": \"SysazoTag" + i + "\", \"description\": \"\", \"type\": \"string\"}";
-            File.WriteAllText(Root + ".state.json", "{\"templates\": {\"" + TemplateId + "\": {\"name\": \"LAS_Tags\", \"description\": \"\", \"fields\": [" + fields + "]}}, " +
+            File.WriteAllText(Root + ".state.json", "{\"templates\": {\"" + TemplateId + "\": {\"name\": \"LAS_Tags\", \"description\": \"\", \"fields\": [" + fields + "]}, " +
+                "\"" + TagTemplateId + "\": {\"name\": \"LAS Tag\", \"description\": \"\", \"fields\": [{\"name\": \"Sysazo Policy\", \"description\": \"\", \"type\": \"string\"}]}}, " +
                 "\"properties\": {}, \"members\": [" +
                 "{\"team_member_id\": \"" + Admin + "\", \"email\": \"admin@example.com\", \"role\": \"team_admin\", \"status\": \"active\"}, " +
                 "{\"team_member_id\": \"dbmid:ann\", \"email\": \"ann@example.com\", \"status\": \"active\"}, " +

@@ -32,7 +32,7 @@ namespace DDCDropBox.Tests
             Chilkat.Rest rest = main.GetConnection(Token);
             Assert.Equal("", main.CreateNewTemplate(rest, Token));
             string templates = rest.FullRequestString("POST", "/2/file_properties/templates/list_for_team", "{}");
-            Assert.Equal("{\"template_ids\": [\"" + DropboxStandIn.TemplateId + "\"]}", templates);
+            Assert.Equal("{\"template_ids\": [\"" + DropboxStandIn.TemplateId + "\", \"" + DropboxStandIn.TagTemplateId + "\"]}", templates);
         }
     }
 }
