@@ -2206,12 +2206,12 @@ namespace DDCDropBox
             try
             {
                 // ".paper" documents are read through the Paper path and not through the download.
-                // No content stream is set here, so they end in the null-stream branch below.
+                // Their exported text is the content stream; a failed export leaves it null.
                 if (objDropBoxFileDetail.strFileExtention == ".paper")
                 {
                     string strPapperId = "id:I8gQOhKRnLAAAAAAAAACTg";
                     string strMainfile = GetStringFromDropBoxPapper(objDropBoxFileDetail.strFilePath, strAccessToken, strPapperId);
-
+                    ObjStream = string.IsNullOrEmpty(strMainfile) ? null : new MemoryStream(Encoding.Default.GetBytes(strMainfile));
 
                 }
                 else
@@ -2469,9 +2469,9 @@ namespace DDCDropBox
             fName = fName + @"\" + tempFile + ".txt";
             // Send the HTTP request to download...
             success = rest.FullRequestNoBodySb("POST", "/2/files/export", sbResponse);
-            if (success == true)
+            if (success == true && rest.ResponseStatusCode <= 299)
             {
-                sbResponse.GetAsString();
+                strContents = sbResponse.GetAsString();
             }
 
             int statusCode = rest.ReadResponseHeader();

@@ -177,6 +177,18 @@ namespace DDCDropBox.Tests
         }
 
         [Fact]
+        public void APaperDocumentIsClassifiedByItsExportedText()
+        {
+            dropbox.Write("/paper/plan.paper", "Plan: pay with card 4111-1111-1111-1111.");
+            string success, failed;
+            Classify(NewProfile("Paper"), "/paper", out success, out failed);
+
+            Assert.Contains("<pnl>'Card;</pnl>", Record(success, "/paper/plan.paper"));
+            Assert.Equal("<TV></TV>", failed);
+            Assert.NotEmpty(Tags("/paper/plan.paper"));
+        }
+
+        [Fact]
         public void TagsWrittenToAFileAreReadBack()
         {
             dropbox.Write("/tagged/a.txt", "x");
