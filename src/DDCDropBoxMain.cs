@@ -2981,7 +2981,7 @@ namespace DDCDropBox
 
             if (iStartIndex >= 0 && iEndIndex >= 0)
             {
-                subSet = strTagStringA.Substring(iStartIndex + 5, iEndIndex - 5);
+                subSet = strTagStringA.Substring(iStartIndex + 5, iEndIndex - iStartIndex - 5);
             }
 
             int iStartIndexTemp = subSet.IndexOf("<cps>");
@@ -2989,7 +2989,7 @@ namespace DDCDropBox
 
             if (iStartIndexTemp >= 0 && iEndIndexTemp >= 0)
             {
-                strCount1 = subSet.Substring(iStartIndexTemp + 5, iEndIndexTemp - 5);
+                strCount1 = subSet.Substring(iStartIndexTemp + 5, iEndIndexTemp - iStartIndexTemp - 5);
             }
 
             // Each template name loses its opening "<t>" and gets a ";" for its closing tag. For

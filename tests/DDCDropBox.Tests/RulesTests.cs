@@ -34,6 +34,8 @@ namespace DDCDropBox.Tests
             string templates = "", count = "", mvt = "", rlt = "";
             new DDCDropBoxMain().GetCountTempList("<crm><cps><t>PCI</t><t>Words</t></cps><mvt>230</mvt><rlt>16</rlt><count>5</count></crm>", ref templates, ref count, ref mvt, ref rlt);
             Assert.Equal(new[] { "PCI;Words;", "5", "230", "16" }, new[] { templates, count, mvt, rlt });
+            new DDCDropBoxMain().GetCountTempList("<ps/><crm><x/><cps><t>PCI</t></cps><mvt>2</mvt><rlt>3</rlt><count>1</count></crm>", ref templates, ref count, ref mvt, ref rlt);
+            Assert.Equal(new[] { "PCI;", "1", "2", "3" }, new[] { templates, count, mvt, rlt });
         }
 
         [Fact]
