@@ -422,6 +422,7 @@ namespace DDCDropBox
                 // All headers are cleared before the team-wide template listing, so headers left
                 // on the shared Rest object are not sent with it.
                 rest.ClearAllHeaders();
+                rest.AddHeader("Content-Type", "application/json");
                 rest.AddHeader("Authorization", "Bearer " + strAccessToken);
 
                 // Create JSON like this:

@@ -325,6 +325,7 @@ namespace DDCDropBox
                     return string.Empty;
                 }
 
+                rest.AddHeader("Content-Type", "application/json");
                 rest.AddHeader("Authorization", "Bearer " + strAccessToken);
                 Chilkat.JsonObject jsonRequest = new Chilkat.JsonObject();
                 string strResponse = rest.FullRequestString("POST", "/2/file_properties/templates/list_for_team", jsonRequest.Emit());

@@ -456,8 +456,14 @@ class Handler(BaseHTTPRequestHandler):
 
     def arguments(self, route, kind, url, body):
         """Content routes: Dropbox-API-Arg header (or ?arg=). RPC routes: JSON body; an empty body
-        falls back to Dropbox-API-Arg, then to {} (no-argument routes send no body)."""
+        falls back to Dropbox-API-Arg, then to {} (no-argument routes send no body). An RPC body
+        must be declared JSON, as Dropbox requires."""
         text = body.decode("utf-8", "replace").strip()
+        ctype = self.headers.get("Content-Type", "")
+        if kind != "content" and text and ctype.split(";")[0].strip().lower() != "application/json" \
+                and ctype.replace(" ", "").lower() != "text/plain;charset=dropbox-cors-hack":
+            raise bad_input(route, 'Bad HTTP "Content-Type" header: "%s".  Expecting one of "application/json", '
+                                   '"application/json; charset=utf-8", "text/plain; charset=dropbox-cors-hack".' % ctype)
         if kind == "content" or not text:
             text = self.header("Dropbox-API-Arg") or (parse_qs(url.query).get("arg") or [""])[0]
         if not text or text == "null":
