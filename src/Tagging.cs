@@ -245,22 +245,21 @@ namespace DDCDropBox
         }
 
         /// <summary>
-        /// Builds the pattern XML by string concatenation without escaping, so keys and values
-        /// containing markup characters change the structure. The template element is added only
-        /// for the database form.
+        /// Builds the pattern XML by string concatenation, escaping the pattern and template names.
+        /// The template element is added only for the database form.
         /// </summary>
         public string GetSerializeString(Dictionary<string, PatternElement> mapPatternCollection, bool bForDB = false)
         {
             string strPatterns = string.Empty;
             foreach (KeyValuePair<string, PatternElement> pattern in mapPatternCollection)
             {
-                strPatterns += "<p><n>" + pattern.Key
+                strPatterns += "<p><n>" + SecurityElement.Escape(pattern.Key)
                     + "</n><rl>" + pattern.Value.RiskLevel
                     + "</rl><c>" + pattern.Value.count
                     + "</c><cn>" + pattern.Value.Confidence
                     + "</cn><mv>" + pattern.Value.Monetary + "</mv>";
                 if (bForDB)
-                    strPatterns += "<t>" + pattern.Value.TemplateNames + "</t>";
+                    strPatterns += "<t>" + SecurityElement.Escape(pattern.Value.TemplateNames) + "</t>";
                 strPatterns += "</p>";
             }
             return "<ps>" + strPatterns + "</ps>";
@@ -312,7 +311,7 @@ namespace DDCDropBox
         public string GetTemplateIDFromDropbox(string strAccessToken)
         {
             string strTemplateId = string.Empty;
-            Chilkat.Rest rest = new Chilkat.Rest();
+            using Chilkat.Rest rest = new Chilkat.Rest();
             try
             {
                 bool bTls = true;
@@ -352,8 +351,9 @@ namespace DDCDropBox
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                log.LogFile("Error : " + ex.Message.ToString(), "");
             }
             return strTemplateId;
         }
