@@ -842,7 +842,7 @@ namespace DDCDropBox
                 if (bContinueLooping)
                 {
                     //Content-Type header must not be set.
-                    Rest rest = new Rest();
+                    using Rest rest = new Rest();
                     bool success = rest.Connect("content.dropboxapi.com", 443, true, true);
                     if (success != true)
                     {
@@ -2202,7 +2202,7 @@ namespace DDCDropBox
             var output = new MemoryStream();
             string strLogPath = m_DllFolderPath + "\\DDCModule\\DropBoxCache\\" + m_ProfileName;
             DDEngine.ErrorDetail objError = new DDEngine.ErrorDetail();
-            Tagging objTagging = new Tagging();
+            using Tagging objTagging = new Tagging();
             string strPath = string.Empty;
             try
             {
@@ -2240,7 +2240,7 @@ namespace DDCDropBox
                                     ObjStream.Position = 0;
                                 }
                             }
-
+                            response.Result.Dispose();
                         }
                     }
                 }
@@ -2558,7 +2558,7 @@ namespace DDCDropBox
             var output = new MemoryStream();
             string strLogPath = m_DllFolderPath + "\\DDCModule\\DropBoxCache\\" + m_ProfileName;
             DDEngine.ErrorDetail objError = new DDEngine.ErrorDetail();
-            Tagging objTagging = new Tagging();
+            using Tagging objTagging = new Tagging();
             string strPath = string.Empty;
 
             try
@@ -2580,7 +2580,7 @@ namespace DDCDropBox
                                 ObjStream.Position = 0;
                             }
                         }
-
+                        response.Result.Dispose();
                     }
                 }
             }
