@@ -1310,10 +1310,6 @@ namespace DDCDropBox
                             var buid2 = new XMLManager.Profile();
 
                             buid2 = buid3.FirstOrDefault();
-                            // The matched profile is stored in a field because
-                            // GetCentralDbConnString reads its connection settings from there.
-                            // This must happen before any database call in this group.
-                            m_ObjProfile = buid2;
 
                             if (buid2 != null)
                             {
@@ -1353,6 +1349,11 @@ namespace DDCDropBox
                                 }
 
                             }
+                            // The matched profile, or the one the fallback search found, is
+                            // stored in a field because GetCentralDbConnString reads its
+                            // connection settings from there. This must happen before any
+                            // database call in this group.
+                            m_ObjProfile = buid2;
 
                             if (isProfileFound)
                             {
@@ -1396,6 +1397,7 @@ namespace DDCDropBox
                                         dropBoxFileDetail.strFolderName = item2.ElementAt(0).FolderName;                                        
                                         dropBoxFileDetail.strServerName = item2.ElementAt(0).ServerName;
                                         dropBoxFileDetail.strTemplateID = Password;
+                                        dropBoxFileDetail.strProfileID = buid2.ProfileID;
                                         List<string> temp = new List<string>();
                                         List<string> mergefolderlist = new List<string>();
                                         List<string> pTemplate = new List<string>();
@@ -1528,12 +1530,9 @@ namespace DDCDropBox
                                             long TotalRiskLevel = 0;
                                             long TotalMonetoryValue = 0;
                                             long TotalCount = 0;
-                                            // A single PatternElement instance is reused for every
-                                            // pattern. Each dictionary entry therefore refers to
-                                            // the same object, whose fields end up holding the
-                                            // last pattern's values. The totals are accumulated
-                                            // from the current values before the next pattern
-                                            // overwrites them.
+                                            // One PatternElement variable is reused for every
+                                            // pattern. It is a struct, so each dictionary entry
+                                            // holds its own copy of that pattern's values.
                                             PatternElement patternElement = new PatternElement();
 
                                             foreach (var item3 in allPatterns)
@@ -1618,6 +1617,9 @@ namespace DDCDropBox
                                             // ReservedStr1.
                                             pFolderName = String.Join(";", mergefolderlist);
                                             strTaggingcompliacne = String.Join(";", pTemplate);
+                                            dropBoxFileDetail.COUNT = TotalCount.ToString();
+                                            dropBoxFileDetail.MVT = TotalMonetoryValue.ToString();
+                                            dropBoxFileDetail.RLT = TotalRiskLevel.ToString();
 
                                             #region Tagging
 
