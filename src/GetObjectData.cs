@@ -40,9 +40,8 @@ namespace DDCDropBox
         }
 
         /// <summary>
-        /// Entry point for one item. It picks a parser by comparing the extension exactly and with
-        /// case, so ".DOCX" or ".Pdf" matches none of the named branches and falls through to the
-        /// plain-text reader at the end. Results come back only through the ref parameters.
+        /// Entry point for one item. It picks a parser by the extension in lower case, so ".DOCX"
+        /// is read as ".docx". Results come back only through the ref parameters.
         /// Failures are reported by setting bIsSuccess to false and filling strErrorMessage on
         /// ObjDropBoxFileDetail, never by throwing. MemoryStreamPart is a second copy of the item
         /// that is used only for pulling out embedded images, and several branches close it.
@@ -52,9 +51,10 @@ namespace DDCDropBox
             try
             {
                 // The flag is stored on the instance because the Parse* helpers read m_bOCREnable
-                // instead of taking it as a parameter. A recursive call from ParseNoteFile resets
-                // it to false, because that call does not pass bOCREnable.
+                // instead of taking it as a parameter. A recursive call from ParseNoteFile passes
+                // it on.
                 m_bOCREnable = bOCREnable;
+                strItemExtention = strItemExtention.ToLower();
                 // Zip-based and XML formats go through the in-memory parsers. Every other
                 // extension goes through a temp file, a PDF reader, OCR, or a plain stream read.
                 if (strItemExtention == ".docx" || strItemExtention == ".xlsx" || strItemExtention == ".pptx" || strItemExtention == ".odt" || strItemExtention == ".ods" || strItemExtention == ".odp" || strItemExtention == ".pptm" || strItemExtention == ".docm" || strItemExtention == ".xlsm" || strItemExtention == ".xml" || strItemExtention == ".one")
@@ -122,8 +122,7 @@ namespace DDCDropBox
                             string PPTImages = string.Empty;
                             if (m_bOCREnable)
                             {
-                                // OCRFileExtention is compared without regard to case, unlike the
-                                // exact comparison of strItemExtention above.
+                                // OCRFileExtention is compared without regard to case.
                                 if (OCRFileExtention.Contains(strItemExtention, StringComparer.OrdinalIgnoreCase))
                                 {
                                     DistributionServer.ErrorDetail ObjErrorDetails = new DistributionServer.ErrorDetail();
@@ -433,6 +432,7 @@ namespace DDCDropBox
             var notestream = new MemoryStream();
             // The input is buffered into memory before Aspose.Note loads it from that copy.
             stream.CopyTo(notestream);
+            notestream.Position = 0;
             Aspose.Note.Document document = new Aspose.Note.Document(notestream);
             strItemData = document.GetText();
             var AttachmentText = document.GetChildNodes<AttachedFile>();
@@ -447,11 +447,12 @@ namespace DDCDropBox
                     {
                         // The recursive call shares ObjErrorDetails, so a failed attachment marks
                         // the whole note as failed. It also passes Ms along, and the handlers it
-                        // reaches may close it.
-                        GetItemContentDB(AttachmentExt, AttachmentStream, ref ObjErrorDetails, ref AttachmentDataOCR, ItemData, Ms);
-                        // AttachmentDataOCR is reused across attachments. Each call overwrites it,
-                        // and it is then appended after two newlines. For example, attachments "A"
-                        // and "B" produce "\n\nA\n\nB".
+                        // reaches may close it. The OCR flag is passed on unchanged.
+                        AttachmentDataOCR = string.Empty;
+                        GetItemContentDB(AttachmentExt, AttachmentStream, ref ObjErrorDetails, ref AttachmentDataOCR, ItemData, Ms, m_bOCREnable);
+                        // AttachmentDataOCR is emptied before each attachment, and its text is
+                        // then appended after two newlines. For example, attachments "A" and "B"
+                        // produce "\n\nA\n\nB".
                         AttachmentData = AttachmentData + "\n\n" + AttachmentDataOCR;
                     }
                 }
@@ -499,7 +500,7 @@ namespace DDCDropBox
         }
 
         /// <summary>
-        /// Reads an .xlsx or .xlsm. Numeric values come from the first worksheet entry found. Text
+        /// Reads an .xlsx or .xlsm. Numeric values come from every worksheet entry. Text
         /// cells come from the shared-strings part named by loc, and OCR text of embedded images
         /// follows. Disposing the ZipArchive also closes the input stream, because leaveOpen is not
         /// set.
@@ -538,18 +539,14 @@ namespace DDCDropBox
                             var entries = doc.Descendants(ns + "v").Where(x => x.Parent.Attribute("t") == null).Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
                             // Each value already starts with a newline and the values are also
                             // joined with newlines, so they end up separated by blank lines. For
-                            // example, values 1 and 2 give "\r\n1\r\n\r\n2".
-                            strReturnValue = string.Join(Environment.NewLine, entries.ToArray());
+                            // example, values 1 and 2 give "\r\n1\r\n\r\n2". Each worksheet's
+                            // values are added after the previous worksheet's.
+                            strReturnValue += string.Join(Environment.NewLine, entries.ToArray());
                             if (stream != null)
                             {
                                 stream.Dispose();
                                 stream = null;
                             }
-
-                            // The loop stops after the first matching entry, so only that one
-                            // worksheet contributes numeric values. Which sheet that is depends on
-                            // the order of entries in the zip.
-                            break;
                         }
 
                     }

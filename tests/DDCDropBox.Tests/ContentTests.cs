@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using Xunit;
 
@@ -42,6 +43,27 @@ namespace DDCDropBox.Tests
         public void EachDocumentFormatGivesItsText(string file)
         {
             Assert.Contains(Phrase, Extract(file));
+        }
+
+        [Fact]
+        public void AnUpperCaseExtensionIsReadByItsFormat()
+        {
+            DropBoxFileDetail detail;
+            Assert.Contains(Phrase, Extract(".DOCX", File.ReadAllBytes(Path.Combine(Host.OutDir, "testdata", "sample.docx")), false, out detail));
+        }
+
+        [Fact]
+        public void EveryWorksheetGivesItsNumbers()
+        {
+            MemoryStream book = new MemoryStream();
+            using (ZipArchive zip = new ZipArchive(book, ZipArchiveMode.Create, true))
+                foreach (string sheet in new[] { "1", "2" })
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet" + sheet + ".xml").Open()))
+                        writer.Write("<worksheet><sheetData><row><c><v>4111" + sheet + "</v></c></row></sheetData></worksheet>");
+            DropBoxFileDetail detail;
+            string text = Extract(".xlsx", book.ToArray(), false, out detail);
+            Assert.Contains("41111", text);
+            Assert.Contains("41112", text);
         }
 
         [Fact]
