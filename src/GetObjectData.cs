@@ -289,10 +289,7 @@ namespace DDCDropBox
                             }
                             catch (Exception Exp)
                             {
-                                // The catch copies whatever status ObjErrorDetails holds, so if
-                                // the exception was thrown before OCR set a failure, the item may
-                                // still read as successful.
-                                ObjDropBoxFileDetail.bIsSuccess = ObjErrorDetails.bIsSuccess;
+                                ObjDropBoxFileDetail.bIsSuccess = false;
                                 ObjDropBoxFileDetail.strErrorMessage = "File can not be Processed.";
                             }
                         }
