@@ -828,9 +828,8 @@ namespace DDCDropBox
         }
 
         /// <summary>
-        /// Same flow as ClassifySelectedDropbox, but it calls ProcessValidFile_Main, does not set
-        /// m_ObjProfile, and passes the raw modify-time string as the new checksum instead of its
-        /// ticks.
+        /// Same flow as ClassifySelectedDropbox, but it calls ProcessValidFile_Main and passes the
+        /// raw modify-time string as the new checksum instead of its ticks.
         /// </summary>
         public void ClassifySelectedDropbox_test(List<DropBoxDeclassification> pDropBoxReclassificationDetail, Lazy<List<Profile>> pProfileList)
         {
@@ -893,6 +892,7 @@ namespace DDCDropBox
                             var buid2 = new XMLManager.Profile();
 
                             buid2 = buid3.FirstOrDefault();
+                            m_ObjProfile = buid2;
 
                             if (buid2 != null)
                             {
