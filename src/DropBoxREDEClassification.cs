@@ -686,10 +686,7 @@ namespace DDCDropBox
                                                     {
                                                         dropBoxFileDetail.bIsSuccess = true;
                                                         WriteErrorLog("DropBox-Reclassification", dropBoxFileDetail.strErrorMessage.ToString() + dropBoxFileDetail.strFilePath,"",false,false);
-                                                        // This doubled-quote form goes only into the
-                                                        // parameterised error row. The DELETE uses the raw
-                                                        // path.
-                                                        var strFilePath = FilePath.Replace("'", "''");
+                                                        var strFilePath = FilePath;
                                                         ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: " + dropBoxFileDetail.strErrorMessage, "Low");
 
                                                         string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
@@ -712,7 +709,7 @@ namespace DDCDropBox
                                                         // removed.
                                                         if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
                                                         {
-                                                            var strFilePath = FilePath.Replace("'", "''");
+                                                            var strFilePath = FilePath;
                                                             string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
                                                             ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
@@ -730,7 +727,7 @@ namespace DDCDropBox
                                                                 if (string.IsNullOrEmpty(strModifyTime))
                                                                 {
                                                                     WriteErrorLog("DropBox-Reclassification", "File not found","",false,false);
-                                                                    var strFilePath = FilePath.Replace("'", "''");
+                                                                    var strFilePath = FilePath;
                                                                     ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
 
                                                                     continue;
@@ -1072,7 +1069,7 @@ namespace DDCDropBox
                                                     if (!dropBoxFileDetail.bIsSuccess)
                                                     {
                                                         dropBoxFileDetail.bIsSuccess = true;
-                                                        var strFilePath = FilePath.Replace("'", "''");
+                                                        var strFilePath = FilePath;
                                                         ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
 
                                                     }
@@ -1083,7 +1080,7 @@ namespace DDCDropBox
                                                         string strCreationTime = GetFileLastModifyTime(rest, FilePath, UserName);
                                                         if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
                                                         {
-                                                            var strFilePath = FilePath.Replace("'", "''");
+                                                            var strFilePath = FilePath;
                                                             string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
                                                             ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
@@ -1422,7 +1419,7 @@ namespace DDCDropBox
                                             if (string.IsNullOrEmpty(strModifyTime))
                                             {
                                                 WriteErrorLog("DropBox-Declassification", "File not found","",false,false);
-                                                var strEscapedFilePath = FilePath.Replace("'", "''");
+                                                var strEscapedFilePath = FilePath;
                                                 ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strEscapedFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not declassify: file could not be found.", "Low");
                                                 string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
