@@ -772,15 +772,15 @@ namespace DDCDropBox
                                             }
                                             catch (Exception ex)
                                             {
-
+                                                WriteErrorLog("DropBox-Reclassification", "Error " + ex.Message + " " + FilePath, "", false, false);
                                             }
 
 
                                             finally
                                             {
                                                 // The Dropbox client is disposed even when
-                                                // processing throws. The exception itself is
-                                                // swallowed.
+                                                // processing throws. The exception itself is only
+                                                // logged.
                                                 logs.Dispose();
                                             }
 
@@ -1483,7 +1483,10 @@ namespace DDCDropBox
                                             WriteErrorLog("Dropbox-Declassification", "Existing Tag retrieved","",false,false);
                                             // The stored tag may carry text before the pattern
                                             // set. Only the part from "*ps" onward is kept, so
-                                            // that GetDBxTag receives the pattern block.
+                                            // that GetDBxTag receives the pattern block. A file
+                                            // with no stored row or no pattern set is skipped.
+                                            if (string.IsNullOrEmpty(existingTag) || existingTag.IndexOf("*ps") < 0)
+                                                continue;
                                             existingTag = existingTag.Substring(existingTag.IndexOf("*ps"));
 
                                             string tag = objTagfunc.GetDBxTag(existingTag);
