@@ -49,9 +49,8 @@ namespace DDCDropBox
 
         /// <summary>
         /// Used for Engine mode. It serves every profile folder under DropBoxCache\TempFileServer,
-        /// reading the connection from dbinfo.dat. The worker starts before m_Extension, the queue
-        /// and the error table are set, so its first pass can run against those uninitialized
-        /// fields.
+        /// reading the connection from dbinfo.dat. The worker starts once every field it uses is
+        /// set.
         /// </summary>
         public DropBoxSQLInsertion()
         {
@@ -98,7 +97,6 @@ namespace DDCDropBox
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
                 _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(bgWorkerSqlHelper_DoWork);
                 _bgWorkerInsertToSql.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_bgWorkerInsertToSql_RunWorkerCompleted);
-                _bgWorkerInsertToSql.RunWorkerAsync();
 
                 m_Extension = "*.DBxtmp";
 
@@ -125,6 +123,7 @@ namespace DDCDropBox
 
 
                 m_CallFromExt = true;
+                _bgWorkerInsertToSql.RunWorkerAsync();
                 objErrorLogDropBox.LogFile("DropBox Component Intialize : " , "DropboxDB");
             }
             catch (Exception ex)
@@ -183,7 +182,6 @@ namespace DDCDropBox
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
                 _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(bgWorkerSqlHelper_DoWork);
                 _bgWorkerInsertToSql.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_bgWorkerInsertToSql_RunWorkerCompleted);
-                _bgWorkerInsertToSql.RunWorkerAsync();
 
                 m_Extension = "*.DBxtmp";
 
@@ -211,6 +209,7 @@ namespace DDCDropBox
 
                 m_CallFromDll = true;
                 m_ObjProfile = ObjProfile;
+                _bgWorkerInsertToSql.RunWorkerAsync();
 
                 objErrorLogDropBox.LogFile("DropBox Component Intialize : ", "DropboxDB");
             }
