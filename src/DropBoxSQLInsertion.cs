@@ -89,6 +89,7 @@ namespace DDCDropBox
                 DatabaseInfo objDatabaseInfo = new DatabaseInfo();
                 ReadDBInfo();
                 m_OldDBName = m_DBInfo.DatabaseName;
+                m_FileLastUpdateTime = new FileInfo(m_DllFolderPath + "\\dbinfo.dat").LastWriteTime;
                 m_bIsCentralSQLRunning = MakeSQLConnection(ref m_ObjSqlConnection);
                 objErrorLogDropBox.LogFile("Central SQL Running : " + m_bIsCentralSQLRunning.ToString(), "DropboxDB");
 
@@ -174,6 +175,7 @@ namespace DDCDropBox
 
                 ReadDBInfo(ObjProfile);
                 m_OldDBName = m_DBInfo.DatabaseName;
+                m_FileLastUpdateTime = new FileInfo(m_DllFolderPath + "\\dbinfo.dat").LastWriteTime;
                 m_bIsCentralSQLRunning = MakeSQLConnection(ref m_ObjSqlConnection);
                 objErrorLogDropBox.LogFile("Central SQL Running : " + m_bIsCentralSQLRunning.ToString(), "DropboxDB");
 
@@ -613,8 +615,8 @@ namespace DDCDropBox
                                 // dequeued is always processed before the worker exits.
                                 if (!m_bIsThreadRunning) break;
                                 // Every 21 files the loop checks whether dbinfo.dat has changed
-                                // and stops the drain if so. m_FileLastUpdateTime is never
-                                // assigned, so any existing file will compare as changed.
+                                // since the loader started or last saw it change, and stops the
+                                // drain if so.
                                 if (iInsertToSql > 20)
                                 {
                                     iInsertToSql = 0;
@@ -1514,6 +1516,7 @@ namespace DDCDropBox
 
                 if (m_FileLastUpdateTime != fi.LastWriteTime)
                 {
+                    m_FileLastUpdateTime = fi.LastWriteTime;
                     blnCheckDBUpdate = true;
                 }
 

@@ -47,9 +47,9 @@ namespace DDCDropBox.Tests
         }
 
         /// <summary>Waits, as the platform does, for the background loader's next passes.</summary>
-        public object WaitFor(string database, string sql)
+        public object WaitFor(string database, string sql, int tries = 60)
         {
-            for (int i = 0; i < 60; i++)
+            for (int i = 0; i < tries; i++)
             {
                 object value = Scalar(database, sql);
                 if (value != null && !(value is DBNull))

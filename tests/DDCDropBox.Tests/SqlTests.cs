@@ -93,6 +93,27 @@ namespace DDCDropBox.Tests
         }
 
         [Fact]
+        public void DllModeLoadsMoreThanTwentyReportsInItsFirstPass()
+        {
+            Profile profile = NewProfile("DllMany", "DllManyDb");
+            sql.CreateDatabase("DllManyDb");
+            Start(profile);
+            for (int i = 0; i < 25; i++)
+                WriteReports(profile.Name, "/many" + i);
+
+            DropBoxSQLInsertion loader = new DropBoxSQLInsertion(profile);
+            try
+            {
+                // The passes are 10 s apart, so these few seconds see only the first one.
+                Assert.NotNull(sql.WaitFor("DllManyDb", "SELECT 1 WHERE (SELECT COUNT(*) FROM tblDropBoxSensitiveData) = 25", 12));
+            }
+            finally
+            {
+                loader.StopSQLInsertion();
+            }
+        }
+
+        [Fact]
         public void EngineModeLoadsTempFileServerReportsAndKeepsAnIdleFolderWithPendingOnes()
         {
             Profile profile = NewProfile("EngineLoad", "EngineDb");
