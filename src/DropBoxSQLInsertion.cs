@@ -656,6 +656,7 @@ namespace DDCDropBox
                                 catch (Exception exp)
                                 {                                    
                                     objErrorLogDropBox.LogFile("ExecuteNonQuery 1 Catch : Error : " + exp.Message, "DropboxDB");
+                                    blnRunQueries = false;
                                 }
 
                                 cmd.Parameters.Clear();
@@ -677,11 +678,8 @@ namespace DDCDropBox
                                 catch (Exception exp)
                                 {                                    
                                     objErrorLogDropBox.LogFile("ExecuteNonQuery 2 Catch : Error : " + exp.Message, "DropboxDB");
-                                    // Only a failure of this server-name insert keeps the cache
-                                    // file on disk. A failure of the data batch above is logged
-                                    // and the file is still deleted. blnRunQueries is never reset
-                                    // to true after a failure, so every later file in this pass is
-                                    // also kept.
+                                    // A failure of this server-name insert, or of the data batch
+                                    // above, keeps the cache file on disk for the next pass.
                                     blnRunQueries = false;
                                 }
 
@@ -693,9 +691,9 @@ namespace DDCDropBox
                                     {
                                         File.Delete(FS);
                                         objErrorLogDropBox.LogFile("Processed File Name : " + FS, "DropboxDB");
-                                        blnRunQueries = true;
                                     }
                                 }
+                                blnRunQueries = true;
 
                                 System.GC.Collect();
                             }
