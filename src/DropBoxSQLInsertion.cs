@@ -644,9 +644,9 @@ namespace DDCDropBox
                                 string objStr = string.Empty;
 
                                 // GetQuery may already have run full batches of 100 on this
-                                // command. What it returns here is only the remainder, and objStr
-                                // holds the record's ServerName, or stays empty when nothing was
-                                // read.
+                                // command. What it returns here is only the remainder, or null
+                                // when one of those batches failed, and objStr holds the record's
+                                // ServerName, or stays empty when nothing was read.
                                 cmd.CommandText = GetQuery(FS, cmd, ref objStr);
                                 try
                                 {
@@ -1272,9 +1272,9 @@ namespace DDCDropBox
 
         /// <summary>
         /// Reads one cached .DBxtmp file and turns each record into parameterised SQL. It returns
-        /// null when the file is missing, an empty string when the file is empty, and otherwise the
-        /// batch left over after the full batches have run. It also reports the last record's
-        /// ServerName through strSharePointServer.
+        /// null when the file is missing or a full batch fails to run, an empty string when the
+        /// file is empty, and otherwise the batch left over after the full batches have run. It
+        /// also reports the last record's ServerName through strSharePointServer.
         /// </summary>
         private string GetQuery(string cacheFilePath,SqlCommand sqlComm,ref string strSharePointServer)
         {
@@ -1321,8 +1321,8 @@ namespace DDCDropBox
                             // After every 100 records the batch runs on the caller's connection
                             // and the parameters are cleared. This keeps the number of parameters
                             // in one command bounded, at 18 per record. If that execution throws,
-                            // the query text and counter are not reset, so the batch keeps
-                            // growing.
+                            // the file's reading stops and null is returned, so that the caller's
+                            // execution fails too and the file is kept for the next pass.
                             if (_runQueryCount > 100)
                             {
                                 sqlComm.CommandText = strQuery;
@@ -1337,7 +1337,8 @@ namespace DDCDropBox
                                 }
                                 catch
                                 {
-
+                                    strQuery = null;
+                                    throw;
                                 }
                             }
                         }
