@@ -1082,10 +1082,9 @@ namespace DDCDropBox
 
         /// <summary>
         /// Writes in-memory error rows back to the Failed folder as &lt;pfs&gt; XML fragments, so a
-        /// later ReadFailedDumpDBxData pass can reload them. It reads columns such as
-        /// CentralAdminURL, AbsolutePath and ListItemName, which CreateColumnInDBxFailedDataTable
-        /// does not create. The resulting exception is caught and logged, and the method then
-        /// returns false.
+        /// later ReadFailedDumpDBxData pass can reload them. Dll mode writes all rows to one file in
+        /// its Failed folder; Engine mode writes each profile's rows to one file in that profile's
+        /// own Failed folder, which is where they were read from.
         /// </summary>
         private bool DumpFailedData()
         {
@@ -1105,36 +1104,25 @@ namespace DDCDropBox
                             foreach (DataRow dr in m_ODFailedDataTable.Rows)
                             {
                                 iValue = iValue + 1;
-                                // The direct cast to int requires ProfileId to hold a boxed Int32.
-                                // Rows loaded from files hold what the deserializer produced, so
-                                // the cast can throw InvalidCastException.
-                                int i_ProfileId = (int)dr["ProfileId"];
-                                string s_ServerName = dr["CentralAdminURL"].ToString();
+                                string s_ProfileId = dr["ProfileId"].ToString();
+                                string s_ServerName = dr["ServerName"].ToString();
                                 string s_ClassifierType = dr["ClassifierType"].ToString();
                                 string s_AgentServer = dr["AgentServer"].ToString();
-                                string s_FilePath = dr["AbsolutePath"].ToString();
-                                string s_FolderPath = dr["ListItemName"].ToString();
-                                string s_FileNameId = dr["ListItemId"].ToString();
+                                string s_FilePath = dr["FilePath"].ToString();
+                                string s_FolderPath = dr["FolderPath"].ToString();
+                                string s_FileNameId = dr["FileNameId"].ToString();
                                 string s_SiteCollectionURL = dr["SiteCollectionURL"].ToString();
                                 string s_WebURL = dr["WebURL"].ToString();
                                 string s_ListName = dr["ListName"].ToString();
                                 string s_ObjectType = dr["ObjectType"].ToString();
-                                string s_ObjectName = dr["ObjectName"].ToString();
+                                string s_FileName = dr["FileName"].ToString();
                                 string s_ErrorMessage = dr["ErrorMessage"].ToString();
                                 string s_ErrorTime = dr["ErrorTime"].ToString();
                                 string s_Criticality = dr["Criticality"].ToString();
 
-                                str = string.Format("<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><ap>{3}</ap><lin>{4}</lin><lii>{5}</lii><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><obn>{10}</obn><em>{11}</em><et>{12}</et><cri>{13}</cri><srv>{14}</srv></pfs>", i_ProfileId, s_ClassifierType, s_AgentServer, s_FilePath, s_FolderPath, s_FileNameId, s_SiteCollectionURL, s_WebURL, s_ListName, s_ObjectType, s_ObjectName, s_ErrorMessage, s_ErrorTime, s_Criticality, s_ServerName);
-
-                                str = str + str;
-                                // Nothing is written until more than 100 rows have been seen. Each
-                                // later row is appended to a new file named by DateTime.Now.Ticks.
-                                if (iValue > 100)
-                                {
-                                    File.AppendAllText(m_ODFailedFilePath + "\\" + DateTime.Now.Ticks.ToString() + ".txt", str);
-
-                                }
+                                str = str + string.Format("<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><fp>{3}</fp><fop>{4}</fop><fni>{5}</fni><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><fn>{10}</fn><em>{11}</em><et>{12}</et><cri>{13}</cri><sn>{14}</sn></pfs>", s_ProfileId, s_ClassifierType, s_AgentServer, s_FilePath, s_FolderPath, s_FileNameId, s_SiteCollectionURL, s_WebURL, s_ListName, s_ObjectType, s_FileName, s_ErrorMessage, s_ErrorTime, s_Criticality, s_ServerName);
                             }
+                            File.AppendAllText(m_ODFailedFilePath + "\\" + DateTime.Now.Ticks.ToString() + ".txt", str);
 
                             m_ODFailedDataTable.Clear();
                         }
@@ -1161,32 +1149,35 @@ namespace DDCDropBox
                                     }
                                     if (objProfile != null)
                                     {
+                                        str = "";
                                         foreach (DataRow dr in m_ODFailedDataTable.Rows)
                                         {
+                                            if (dr["ProfileId"].ToString() != objProfile.ProfileID.ToString())
+                                            {
+                                                continue;
+                                            }
                                             iValue = iValue + 1;
-                                            int i_ProfileId = (int)dr["ProfileId"];
-                                            string s_ServerName = dr["CentralAdminURL"].ToString();
+                                            string s_ProfileId = dr["ProfileId"].ToString();
+                                            string s_ServerName = dr["ServerName"].ToString();
                                             string s_ClassifierType = dr["ClassifierType"].ToString();
                                             string s_AgentServer = dr["AgentServer"].ToString();
-                                            string s_FilePath = dr["AbsolutePath"].ToString();
-                                            string s_FolderPath = dr["ListItemName"].ToString();
-                                            string s_FileNameId = dr["ListItemId"].ToString();
+                                            string s_FilePath = dr["FilePath"].ToString();
+                                            string s_FolderPath = dr["FolderPath"].ToString();
+                                            string s_FileNameId = dr["FileNameId"].ToString();
                                             string s_SiteCollectionURL = dr["SiteCollectionURL"].ToString();
                                             string s_WebURL = dr["WebURL"].ToString();
                                             string s_ListName = dr["ListName"].ToString();
                                             string s_ObjectType = dr["ObjectType"].ToString();
-                                            string s_ObjectName = dr["ObjectName"].ToString();
+                                            string s_FileName = dr["FileName"].ToString();
                                             string s_ErrorMessage = dr["ErrorMessage"].ToString();
                                             string s_ErrorTime = dr["ErrorTime"].ToString();
                                             string s_Criticality = dr["Criticality"].ToString();
 
-                                            str = string.Format("<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><ap>{3}</ap><lin>{4}</lin><lii>{5}</lii><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><obn>{10}</obn><em>{11}</em><et>{12}</et><cri>{13}</cri><srv>{14}</srv></pfs>", i_ProfileId, s_ClassifierType, s_AgentServer, s_FilePath, s_FolderPath, s_FileNameId, s_SiteCollectionURL, s_WebURL, s_ListName, s_ObjectType, s_ObjectName, s_ErrorMessage, s_ErrorTime, s_Criticality, s_ServerName);
-
-                                            if (iValue > 100)
-                                            {
-                                                File.AppendAllText(m_ODFailedFilePath + "\\" + DateTime.Now.Ticks.ToString() + ".txt", str);
-
-                                            }
+                                            str = str + string.Format("<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><fp>{3}</fp><fop>{4}</fop><fni>{5}</fni><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><fn>{10}</fn><em>{11}</em><et>{12}</et><cri>{13}</cri><sn>{14}</sn></pfs>", s_ProfileId, s_ClassifierType, s_AgentServer, s_FilePath, s_FolderPath, s_FileNameId, s_SiteCollectionURL, s_WebURL, s_ListName, s_ObjectType, s_FileName, s_ErrorMessage, s_ErrorTime, s_Criticality, s_ServerName);
+                                        }
+                                        if (str != "")
+                                        {
+                                            File.AppendAllText(strAllDirectories[i] + "\\Failed\\" + DateTime.Now.Ticks.ToString() + ".txt", str);
                                         }
                                     }
                                 }
