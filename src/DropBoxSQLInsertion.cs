@@ -886,6 +886,7 @@ namespace DDCDropBox
                                 XmlRootAttribute root = new XmlRootAttribute();
                                 SPFailedData = SPFailedData.Replace("\n", "");
                                 SPFailedData = SPFailedData.Replace("\r", "");
+                                SPFailedData = SPFailedData.Replace("&", "&amp;");
                                 root.ElementName = "TV";
                                 root.IsNullable = true;
 
@@ -1020,6 +1021,7 @@ namespace DDCDropBox
                                     XmlRootAttribute root = new XmlRootAttribute();
                                     SPFailedData = SPFailedData.Replace("\n", "");
                                     SPFailedData = SPFailedData.Replace("\r", "");
+                                    SPFailedData = SPFailedData.Replace("&", "&amp;");
                                     root.ElementName = "TV";
                                     root.IsNullable = true;
 
@@ -1292,8 +1294,7 @@ namespace DDCDropBox
                 DBxData = DBxData.Replace("\n", "");
                 DBxData = DBxData.Replace("\r", "");
                 // Bare ampersands would break the XmlSerializer, so they are escaped before
-                // parsing. The same escaping is not applied to error files in
-                // ReadFailedDumpDBxData.
+                // parsing. ReadFailedDumpDBxData escapes error files the same way.
                 DBxData = DBxData.Replace("&", "&amp;");
                 root.ElementName = "TV";
                 root.IsNullable = true;

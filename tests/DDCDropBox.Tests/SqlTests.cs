@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Xml.Serialization;
 using Xunit;
 using XMLManager;
@@ -44,6 +45,14 @@ namespace DDCDropBox.Tests
                 ObjectType = "File", ErrorMessage = "File type is not supported.", ErrorTime = "2026-01-02 03:04:05", Criticality = "NA", ServerName = "team.example"
             }, ref main.strFailedfileStack);
             DropBoxDbManager.LoadDropBoxFailedDataIntoFile(main.strFailedfileStack, profileName);
+        }
+
+        /// <summary>Removes what an earlier run left in the profile's report cache.</summary>
+        static void Fresh(string profileName)
+        {
+            foreach (string dir in new[] { Path.Combine(Host.CacheRoot, profileName), Path.Combine(Host.CacheRoot, "TempFileServer", profileName) })
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
         }
 
         /// <summary>
@@ -96,6 +105,7 @@ namespace DDCDropBox.Tests
         public void DllModeLoadsMoreThanTwentyReportsInItsFirstPass()
         {
             Profile profile = NewProfile("DllMany", "DllManyDb");
+            Fresh(profile.Name);
             sql.CreateDatabase("DllManyDb");
             Start(profile);
             for (int i = 0; i < 25; i++)
@@ -140,6 +150,34 @@ namespace DDCDropBox.Tests
             {
                 Assert.Equal("/engine/a.txt", sql.WaitFor("EngineDb", "SELECT FilePath FROM tblDropBoxSensitiveData WHERE FilePath = '/engine/a.txt'"));
                 Assert.Equal("File type is not supported.", sql.WaitFor("EngineDb", "SELECT ErrorMessage FROM tblDropBoxErrorInfo WHERE FilePath = '/engine/tool.exe'"));
+            }
+            finally
+            {
+                loader.StopSQLInsertion();
+            }
+        }
+
+        [Fact]
+        public void DllModeKeepsReportsWhileItsTablesAreMissingAndLoadsThemOnceCreated()
+        {
+            Profile profile = NewProfile("DllKeep", "DllKeepDb");
+            Fresh(profile.Name);
+            sql.CreateDatabase("DllKeepDb");
+            Start(profile);
+            DropBoxSQLInsertion loader = new DropBoxSQLInsertion(profile);
+            try
+            {
+                sql.Scalar("DllKeepDb", "DROP TABLE tblDropBoxSensitiveData; DROP TABLE tblDropboxErrorInfo");
+                WriteReports(profile.Name, "/R&D");
+                // The error rows, written back after the failed bulk copy, end the pass.
+                for (int i = 0; i < 60 && Directory.GetFiles(Path.Combine(Host.CacheRoot, profile.Name, "Failed"), "*.txt").Length == 0; i++)
+                    Thread.Sleep(500);
+                Assert.Single(Directory.GetFiles(Path.Combine(Host.CacheRoot, profile.Name, "Success")));
+
+                Start(profile);
+                Assert.NotNull(sql.WaitFor("DllKeepDb", "SELECT FilePath FROM tblDropBoxSensitiveData WHERE FilePath = '/R&D/a.txt'"));
+                Assert.NotNull(sql.WaitFor("DllKeepDb", "SELECT ErrorMessage FROM tblDropBoxErrorInfo WHERE FilePath = '/R&D/tool.exe'"));
+                Assert.Equal(1L, Convert.ToInt64(sql.Scalar("DllKeepDb", "SELECT COUNT(*) FROM tblDropBoxErrorInfo")));
             }
             finally
             {
