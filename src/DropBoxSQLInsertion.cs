@@ -713,6 +713,8 @@ namespace DDCDropBox
         /// Queues every .DBxtmp file from the Success folders, oldest first. Files are sorted by
         /// day of year and then time of day, which ignores the year, so files from different years
         /// interleave. Files still on disk are queued again on each pass until they are deleted.
+        /// In Engine mode each profile folder's files are inserted as soon as they are queued,
+        /// while m_DBInfo holds that profile's database.
         /// </summary>
         private void ReadSuccessDumpDBxData()
         {
@@ -771,8 +773,7 @@ namespace DDCDropBox
 
 
                             // If no profile XML exists, objProfile stays null and this throws. The
-                            // empty catch then swallows it and execution falls through to queue
-                            // that folder's files anyway.
+                            // catch then skips the folder, whose files have no database to go to.
                             if (objProfile.Dataset.Component != "Dropbox")
                             {
                                 continue;
@@ -794,8 +795,8 @@ namespace DDCDropBox
                             ReadDBInfo(objProfile);
                             // This is a probe connection for each profile, used only to check that
                             // the target table exists, and it is closed straight away. ReadDBInfo
-                            // also overwrites m_DBInfo, so the later insert uses the last profile
-                            // read.
+                            // also sets m_DBInfo to this profile's database, which the insert
+                            // below uses for this folder's files.
                             SqlConnection objSqlConnection = new SqlConnection();
                             bool _bIsCentralSQLRunning = MakeSQLConnection(ref objSqlConnection);
                             if (_bIsCentralSQLRunning)
@@ -814,6 +815,7 @@ namespace DDCDropBox
                         }
                         catch (Exception ex1)
                         {
+                            continue;
                         }
 
                         // This is reached after the try block unless a continue skipped it.
@@ -831,6 +833,7 @@ namespace DDCDropBox
                                     _insertQueryWaitingList.Value.Enqueue(file.FullName);
                                 }
                             }
+                            InsertSuccessDBxDataToSQL();
                             int iL = listSuccess.Count();                           
                             if (iEnumerateResidueDumpsCount > 30)
                             {
@@ -975,7 +978,10 @@ namespace DDCDropBox
                                 }
                             }
                             //check db connenction, if exists
-                            ReadDBInfo(objProfile);
+                            if (!ReadDBInfo(objProfile))
+                            {
+                                continue;
+                            }
                             SqlConnection objSqlConnection = new SqlConnection();
                             bool _bIsCentralSQLRunning = MakeSQLConnection(ref objSqlConnection);
                             if (_bIsCentralSQLRunning)
@@ -994,6 +1000,7 @@ namespace DDCDropBox
                         }
                         catch (Exception ex1)
                         {
+                            continue;
                         }
 
                         // In Engine mode each profile directory's own Failed folder is read.
@@ -1247,7 +1254,6 @@ namespace DDCDropBox
                     else
                     {
                         ReadSuccessDumpDBxData();
-                        InsertSuccessDBxDataToSQL();
                         ReadFailedDumpDBxData();
                         if (m_ODFailedDataTable.Rows.Count > 0)
                         {

@@ -129,27 +129,76 @@ namespace DDCDropBox.Tests
             Profile profile = NewProfile("EngineLoad", "EngineDb");
             sql.CreateDatabase("EngineDb");
             Start(profile);
-            Directory.CreateDirectory(Path.Combine(Host.OutDir, "Profiles"));
-            using (StreamWriter writer = new StreamWriter(Path.Combine(Host.OutDir, "Profiles", profile.Name + ".xml")))
-                new XmlSerializer(typeof(Profile)).Serialize(writer, profile);
-            File.WriteAllText(Path.Combine(Host.OutDir, "dbinfo.dat"), string.Join("\r\n", "test", sql.Server, "0", "sa", SqlStandIn.EncryptedPassword, "EngineDb"), Encoding.Unicode);
-
-            // StartDropBoxClassification's last step: the run's reports move to TempFileServer.
+            ForEngine("EngineDb", profile);
             WriteReports(profile.Name, "/engine");
-            string pending = Path.Combine(Host.CacheRoot, "TempFileServer", profile.Name);
-            foreach (string kind in new[] { "Success", "Failed" })
-            {
-                Directory.CreateDirectory(Path.Combine(pending, kind));
-                foreach (string file in Directory.GetFiles(Path.Combine(Host.CacheRoot, profile.Name, kind)))
-                    File.Move(file, Path.Combine(pending, kind, Path.GetFileName(file)));
-            }
-            Directory.SetLastWriteTime(pending, DateTime.Now.AddMinutes(-70));
+            Directory.SetLastWriteTime(Pend(profile.Name), DateTime.Now.AddMinutes(-70));
 
             DropBoxSQLInsertion loader = new DropBoxSQLInsertion();
             try
             {
                 Assert.Equal("/engine/a.txt", sql.WaitFor("EngineDb", "SELECT FilePath FROM tblDropBoxSensitiveData WHERE FilePath = '/engine/a.txt'"));
                 Assert.Equal("File type is not supported.", sql.WaitFor("EngineDb", "SELECT ErrorMessage FROM tblDropBoxErrorInfo WHERE FilePath = '/engine/tool.exe'"));
+            }
+            finally
+            {
+                loader.StopSQLInsertion();
+            }
+        }
+
+        /// <summary>
+        /// The engine's dbinfo.dat, naming the database, and the profiles' files in the Profiles
+        /// folder; no report is pending from an earlier run, whose databases are gone.
+        /// </summary>
+        void ForEngine(string database, params Profile[] profiles)
+        {
+            if (Directory.Exists(Path.Combine(Host.CacheRoot, "TempFileServer")))
+                Directory.Delete(Path.Combine(Host.CacheRoot, "TempFileServer"), true);
+            Directory.CreateDirectory(Path.Combine(Host.OutDir, "Profiles"));
+            foreach (Profile profile in profiles)
+                using (StreamWriter writer = new StreamWriter(Path.Combine(Host.OutDir, "Profiles", profile.Name + ".xml")))
+                    new XmlSerializer(typeof(Profile)).Serialize(writer, profile);
+            File.WriteAllText(Path.Combine(Host.OutDir, "dbinfo.dat"), string.Join("\r\n", "test", sql.Server, "0", "sa", SqlStandIn.EncryptedPassword, database), Encoding.Unicode);
+        }
+
+        /// <summary>StartDropBoxClassification's last step: the run's reports move to TempFileServer.</summary>
+        static string Pend(string profileName)
+        {
+            string pending = Path.Combine(Host.CacheRoot, "TempFileServer", profileName);
+            foreach (string kind in new[] { "Success", "Failed" })
+            {
+                Directory.CreateDirectory(Path.Combine(pending, kind));
+                foreach (string file in Directory.GetFiles(Path.Combine(Host.CacheRoot, profileName, kind)))
+                    File.Move(file, Path.Combine(pending, kind, Path.GetFileName(file)));
+            }
+            return pending;
+        }
+
+        [Fact]
+        public void EngineModeLoadsEachProfilesReportsIntoItsDatabaseAndLeavesAFolderWithoutProfile()
+        {
+            Profile a = NewProfile("EngineA", "EngineADb"), b = NewProfile("EngineB", "EngineBDb");
+            ForEngine("EngineADb", a, b);
+            foreach (Profile profile in new[] { a, b })
+            {
+                Fresh(profile.Name);
+                sql.CreateDatabase(profile.Name + "Db");
+                Start(profile);
+                WriteReports(profile.Name, "/" + profile.Name);
+                Pend(profile.Name);
+            }
+            Fresh("EngineOrphan");
+            WriteReports("EngineOrphan", "/orphan");
+            string orphan = Pend("EngineOrphan");
+
+            DropBoxSQLInsertion loader = new DropBoxSQLInsertion();
+            try
+            {
+                // A pass loads the error rows after all the folders' reports.
+                Assert.NotNull(sql.WaitFor("EngineADb", "SELECT ErrorMessage FROM tblDropBoxErrorInfo WHERE FilePath = '/EngineA/tool.exe'"));
+                Assert.NotNull(sql.WaitFor("EngineBDb", "SELECT ErrorMessage FROM tblDropBoxErrorInfo WHERE FilePath = '/EngineB/tool.exe'"));
+                Assert.NotNull(sql.Scalar("EngineADb", "SELECT FilePath FROM tblDropBoxSensitiveData WHERE FilePath = '/EngineA/a.txt'"));
+                Assert.NotNull(sql.Scalar("EngineBDb", "SELECT FilePath FROM tblDropBoxSensitiveData WHERE FilePath = '/EngineB/a.txt'"));
+                Assert.Equal(2, Directory.GetFiles(orphan, "*", SearchOption.AllDirectories).Length);
             }
             finally
             {
