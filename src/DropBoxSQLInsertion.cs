@@ -120,6 +120,7 @@ namespace DDCDropBox
                 {
                     m_bIsODSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxSensitiveData");
                     m_bIsODFailedTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxErrorInfo");
+                    CloseSQLConnection(m_ObjSqlConnection);
                 }
 
 
@@ -206,6 +207,7 @@ namespace DDCDropBox
                 {
                     m_bIsODSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxSensitiveData");
                     m_bIsODFailedTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxErrorInfo");
+                    CloseSQLConnection(m_ObjSqlConnection);
                 }
 
 
