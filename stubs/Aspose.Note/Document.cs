@@ -12,7 +12,7 @@ namespace Aspose.Note
     {
         private readonly byte[] bytes;
 
-        // Reads the whole stream from its start (the caller hands it over positioned at the end).
+        // Reads the whole stream from its start.
         public Document(Stream stream)
         {
             if (stream.CanSeek) stream.Position = 0;
