@@ -96,7 +96,7 @@ namespace DDCDropBox
                 _bgWorkerInsertToSql = new BackgroundWorker();
                 _bgWorkerInsertToSql.WorkerReportsProgress = true;
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
-                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(bgWorkerSqlHelper_DoWork);
+                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(_bgWorkerInsertToSql_DoWork);
                 _bgWorkerInsertToSql.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_bgWorkerInsertToSql_RunWorkerCompleted);
 
                 m_Extension = "*.DBxtmp";
@@ -183,7 +183,7 @@ namespace DDCDropBox
                 _bgWorkerInsertToSql = new BackgroundWorker();
                 _bgWorkerInsertToSql.WorkerReportsProgress = true;
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
-                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(bgWorkerSqlHelper_DoWork);
+                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(_bgWorkerInsertToSql_DoWork);
                 _bgWorkerInsertToSql.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_bgWorkerInsertToSql_RunWorkerCompleted);
 
                 m_Extension = "*.DBxtmp";
@@ -482,22 +482,22 @@ namespace DDCDropBox
         /// </summary>
         private bool CheckTableExistance (SqlConnection ObjSqlConnection, string TableName)
         {
-            bool IsSuccessTableExist = false;
+            bool bIsTableExist = false;
             string SelectTableRows = "SELECT COUNT(*) FROM " + TableName;
             try
             {
                     using (SqlCommand cmdSelectTableRows = new SqlCommand(SelectTableRows, ObjSqlConnection))
                     {
                         cmdSelectTableRows.ExecuteScalar();
-                        IsSuccessTableExist = true;
+                        bIsTableExist = true;
                     }
                 }
                 catch
                 {
-                IsSuccessTableExist = false;
+                bIsTableExist = false;
                 objErrorLogDropBox.LogFile(TableName + "SQL Table ont exist." , "DropboxDB");
             }
-            return IsSuccessTableExist;
+            return bIsTableExist;
         }
         /// <summary>
         /// Bulk-copies m_ODFailedDataTable into tblDropBoxErrorInfo on a fresh connection, with
@@ -634,25 +634,25 @@ namespace DDCDropBox
                                     myConnection.Open();
                                 }
 
-                                string FS = string.Empty;
+                                string strCacheFilePath = string.Empty;
                                 // The queue is shared with the enqueuing code. Count is read
                                 // outside the lock, which assumes this worker is the only thing
                                 // that dequeues.
                                 lock (_insertQueryWaitingList.Value)
                                 {
-                                    FS = _insertQueryWaitingList.Value.Dequeue();
+                                    strCacheFilePath = _insertQueryWaitingList.Value.Dequeue();
                                 }
 
-                                string objStr = string.Empty;
+                                string strServerName = string.Empty;
 
                                 // GetQuery may already have run full batches of 100 on this
                                 // command. What it returns here is only the remainder, or null
-                                // when one of those batches failed, and objStr holds the record's
+                                // when one of those batches failed, and strServerName holds the record's
                                 // ServerName, or stays empty when nothing was read.
-                                cmd.CommandText = GetQuery(FS, cmd, ref objStr);
+                                cmd.CommandText = GetQuery(strCacheFilePath, cmd, ref strServerName);
                                 try
                                 {
-                                    if (!string.IsNullOrEmpty(objStr))
+                                    if (!string.IsNullOrEmpty(strServerName))
                                         cmd.ExecuteNonQuery();
                                 }
                                 catch (Exception exp)
@@ -669,12 +669,12 @@ namespace DDCDropBox
                                                                 begin
                                                                 insert into DropBoxServerDetails([DropBoxServer]) Values(@DropBoxServer)
                                                                 end";
-                                cmd.Parameters.AddWithValue("@DropBoxServer", objStr ?? string.Empty);
+                                cmd.Parameters.AddWithValue("@DropBoxServer", strServerName ?? string.Empty);
 
 
                                 try
                                 {
-                                    if (!string.IsNullOrEmpty(objStr))
+                                    if (!string.IsNullOrEmpty(strServerName))
                                         cmd.ExecuteNonQuery();
                                 }
                                 catch (Exception exp)
@@ -687,12 +687,12 @@ namespace DDCDropBox
 
                                 cmd.Dispose();
 
-                                if (File.Exists(FS))
+                                if (File.Exists(strCacheFilePath))
                                 {
                                     if (blnRunQueries)
                                     {
-                                        File.Delete(FS);
-                                        objErrorLogDropBox.LogFile("Processed File Name : " + FS, "DropboxDB");
+                                        File.Delete(strCacheFilePath);
+                                        objErrorLogDropBox.LogFile("Processed File Name : " + strCacheFilePath, "DropboxDB");
                                     }
                                 }
                                 blnRunQueries = true;
@@ -988,9 +988,9 @@ namespace DDCDropBox
                             bool _bIsCentralSQLRunning = MakeSQLConnection(ref objSqlConnection);
                             if (_bIsCentralSQLRunning)
                             {
-                                bool _bIsODSuccessTableExist = CheckTableExistance(objSqlConnection, "tblDropBoxErrorInfo");
+                                bool _bIsODFailedTableExist = CheckTableExistance(objSqlConnection, "tblDropBoxErrorInfo");
                                 CloseSQLConnection(objSqlConnection);
-                                if (!_bIsODSuccessTableExist)
+                                if (!_bIsODFailedTableExist)
                                 {
                                     continue;
                                 }
@@ -1219,7 +1219,7 @@ namespace DDCDropBox
         /// and those checks are never repeated in this loop. While the server is down, rows are
         /// only dumped to disk.
         /// </summary>
-        private void bgWorkerSqlHelper_DoWork(object sender, DoWorkEventArgs e)
+        private void _bgWorkerInsertToSql_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
@@ -1275,9 +1275,9 @@ namespace DDCDropBox
         /// Reads one cached .DBxtmp file and turns each record into parameterised SQL. It returns
         /// null when the file is missing or a full batch fails to run, an empty string when the
         /// file is empty, and otherwise the batch left over after the full batches have run. It
-        /// also reports the last record's ServerName through strSharePointServer.
+        /// also reports the last record's ServerName through strServerName.
         /// </summary>
-        private string GetQuery(string cacheFilePath,SqlCommand sqlComm,ref string strSharePointServer)
+        private string GetQuery(string cacheFilePath,SqlCommand sqlComm,ref string strServerName)
         {
             if (!File.Exists(cacheFilePath))
             {
@@ -1287,7 +1287,7 @@ namespace DDCDropBox
             string strQuery = string.Empty;
             // The counter starts at 1 and is also the queryIndex, so parameter names restart from
             // @q1_ after each flush.
-            int _runQueryCount = 1;
+            int iQueryIndex = 1;
 
             try
             {
@@ -1313,17 +1313,17 @@ namespace DDCDropBox
                     items = (PatternDRxTotalValue)serializer.Deserialize(TxtStreamReader);
                     foreach (PatternDRxCollection patterns in items.PatternCollection)
                     {
-                        strSharePointServer = patterns.ServerName;
-                        foreach (string itemQuery in GetQuery(patterns, sqlComm, _runQueryCount))
+                        strServerName = patterns.ServerName;
+                        foreach (string itemQuery in GetQuery(patterns, sqlComm, iQueryIndex))
                         {
                             strQuery += itemQuery + Environment.NewLine;
-                            _runQueryCount++;
+                            iQueryIndex++;
                             // After every 100 records the batch runs on the caller's connection
                             // and the parameters are cleared. This keeps the number of parameters
                             // in one command bounded, at 18 per record. If that execution throws,
                             // the file's reading stops and null is returned, so that the caller's
                             // execution fails too and the file is kept for the next pass.
-                            if (_runQueryCount > 100)
+                            if (iQueryIndex > 100)
                             {
                                 sqlComm.CommandText = strQuery;
                                 try
@@ -1333,7 +1333,7 @@ namespace DDCDropBox
                                     sqlComm.CommandText = string.Empty;
                                     sqlComm.Parameters.Clear();
                                     strQuery = string.Empty;
-                                    _runQueryCount = 1;
+                                    iQueryIndex = 1;
                                 }
                                 catch
                                 {
@@ -1357,10 +1357,10 @@ namespace DDCDropBox
         {
 
             string strQuery = "";
-            DateTime modification = DateTime.Now;
+            DateTime dtNow = DateTime.Now;
             // This timestamp is formatted as "yyyy-MM-dd HH:mm:ss" and fills InsertionTime ({5}).
             // For example 2:05:09 PM becomes "...14:05:09".
-            string strCurrentDate = string.Format("{0}-{1}-{2} {3}:{4}:{5}", modification.Year.ToString(), modification.Month.ToString("00"), modification.Day.ToString("00"), modification.Hour.ToString("00"), modification.Minute.ToString("00"), modification.Second.ToString("00"));
+            string strCurrentDate = string.Format("{0}-{1}-{2} {3}:{4}:{5}", dtNow.Year.ToString(), dtNow.Month.ToString("00"), dtNow.Day.ToString("00"), dtNow.Hour.ToString("00"), dtNow.Minute.ToString("00"), dtNow.Second.ToString("00"));
             try
             {
                 // The order here must match the placeholders in the SQL below. Index 6 is the
@@ -1543,15 +1543,15 @@ namespace DDCDropBox
                 {
                     #region Db_Creation
 
-                    SqlConnectionStringBuilder conString = new SqlConnectionStringBuilder();
-                    conString.DataSource = m_DBInfo.ServerName;
-                    conString.InitialCatalog = m_DBInfo.DatabaseName;
-                    conString.IntegratedSecurity = m_DBInfo.WindowsAuthentication;
-                    conString.UserID = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.UserName;
-                    conString.Password = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.Password;
+                    SqlConnectionStringBuilder objSCB = new SqlConnectionStringBuilder();
+                    objSCB.DataSource = m_DBInfo.ServerName;
+                    objSCB.InitialCatalog = m_DBInfo.DatabaseName;
+                    objSCB.IntegratedSecurity = m_DBInfo.WindowsAuthentication;
+                    objSCB.UserID = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.UserName;
+                    objSCB.Password = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.Password;
 
 
-                    string connectionString = conString.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
+                    string connectionString = objSCB.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
                     string connetionString1 = connectionString.TrimEnd(';') + ";Connection TimeOut=300";
                     using (SqlConnection objConnection = new SqlConnection(connetionString1))
                     {
