@@ -128,8 +128,8 @@ namespace DDCDropBox
                 // The trailing backslash makes GetParent return the file path itself, so Parent is
                 // the folder holding the entry assembly. Example: "C:\App\Bin\Run.exe" becomes
                 // "C:\App\Bin\Run.exe\", then "C:\App\Bin\Run.exe", then "C:\App\Bin".
-                var folderName = System.IO.Directory.GetParent(fileName.EndsWith("\\") ? fileName : fileName + "\\");
-                parentFolder = folderName.Parent.FullName;
+                var assemblyPathInfo = System.IO.Directory.GetParent(fileName.EndsWith("\\") ? fileName : fileName + "\\");
+                parentFolder = assemblyPathInfo.Parent.FullName;
                 return parentFolder;
             }
         }
