@@ -86,7 +86,6 @@ namespace DDCDropBox
                     Directory.CreateDirectory(m_ClassifiedDataPath);
                 }         
                 
-                DatabaseInfo objDatabaseInfo = new DatabaseInfo();
                 ReadDBInfo();
                 m_OldDBName = m_DBInfo.DatabaseName;
                 m_FileLastUpdateTime = new FileInfo(m_DllFolderPath + "\\dbinfo.dat").LastWriteTime;
@@ -212,7 +211,6 @@ namespace DDCDropBox
 
 
                 m_CallFromDll = true;
-                m_ObjProfile = ObjProfile;
                 _bgWorkerInsertToSql.RunWorkerAsync();
 
                 objErrorLogDropBox.LogFile("DropBox Component Intialize : ", "DropboxDB");
@@ -368,7 +366,7 @@ namespace DDCDropBox
             bool blnReadDBInfo = false;
             try
             {
-                string src = objProfile.DBConnectionString.ToString();
+                string src = objProfile.DBConnectionString;
                 string[] sstr = Regex.Split(src, "</");
 
                 string svr = Regex.Split(sstr[0], ">").LastOrDefault();
@@ -436,8 +434,7 @@ namespace DDCDropBox
 
         /// <summary>
         /// Opens a connection from m_DBInfo and returns it through the ref parameter. It returns
-        /// false, and logs, on any failure. The string with TimeOut=300 is built but not used; the
-        /// opened connection uses ConnectTimeout 120.
+        /// false, and logs, on any failure. The opened connection uses ConnectTimeout 120.
         /// </summary>
         private bool MakeSQLConnection(ref SqlConnection ObjSqlConnection)
         {
@@ -450,9 +447,6 @@ namespace DDCDropBox
                 objConnBuilder.IntegratedSecurity = m_DBInfo.WindowsAuthentication;
                 objConnBuilder.UserID = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.UserName;
                 objConnBuilder.Password = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.Password;
-                string objSCon = objConnBuilder.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").TrimEnd(';') + ";Connection TimeOut=300";
-
-                SqlConnection objSqlCon = new SqlConnection(objSCon);
                 objConnBuilder.ConnectTimeout = 120;
                 // The |= keeps any protocols already enabled and adds these for the whole process.
                 // This setting affects ServicePointManager traffic, not SqlClient.
@@ -521,7 +515,7 @@ namespace DDCDropBox
 
                 using (SqlConnection con = new SqlConnection(conString))
                 {
-                    if (con.State.ToString() == "Closed")
+                    if (con.State == ConnectionState.Closed)
                     {
                         con.Open();
                     }
@@ -574,12 +568,10 @@ namespace DDCDropBox
         /// </summary>
         private void InsertSuccessDBxDataToSQL()
         {
-            string tempStringOne = string.Empty;
             int iInsertToSql = 0;
             try
             {
                     objErrorLogDropBox.LogFile("InsertSuccessSPDataToSQL","DropboxDB");
-                    tempStringOne = string.Empty;
                     // When the configured database name differs from the one last used, the tables
                     // are created, or checked, before any insert runs against it.
                     if (m_OldDBName != m_DBInfo.DatabaseName)
@@ -589,7 +581,6 @@ namespace DDCDropBox
                         objErrorLogDropBox.LogFile("Central Database IP : " + m_DBInfo.ServerName, "DropboxDB");
                         objErrorLogDropBox.LogFile("Central Database Name  : " + m_DBInfo.DatabaseName, "DropboxDB");
                     }
-                    iInsertToSql = 0;
 
                     SqlConnectionStringBuilder objSCB = new SqlConnectionStringBuilder();
                     objSCB.DataSource = m_DBInfo.ServerName;
@@ -607,8 +598,7 @@ namespace DDCDropBox
                         while (_insertQueryWaitingList.Value.Count > 0)
                         {
                             iInsertToSql = iInsertToSql + 1;
-                            tempStringOne = iInsertToSql.ToString();
-                            objErrorLogDropBox.LogFile(tempStringOne, "DropboxDB");
+                            objErrorLogDropBox.LogFile(iInsertToSql.ToString(), "DropboxDB");
                             using (SqlCommand cmd = new SqlCommand())
                             {
                                 cmd.Connection = myConnection;
@@ -685,8 +675,6 @@ namespace DDCDropBox
                                     blnRunQueries = false;
                                 }
 
-                                cmd.Dispose();
-
                                 if (File.Exists(strCacheFilePath))
                                 {
                                     if (blnRunQueries)
@@ -741,7 +729,6 @@ namespace DDCDropBox
                                 }
                             }
 
-                            int iL = listSuccess.Count();
                             if (iEnumerateResidueDumpsCount > 30)
                             {
                                 iEnumerateResidueDumpsCount = 0;
@@ -815,7 +802,7 @@ namespace DDCDropBox
                                 continue;
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception)
                         {
                             continue;
                         }
@@ -836,7 +823,6 @@ namespace DDCDropBox
                                 }
                             }
                             InsertSuccessDBxDataToSQL();
-                            int iL = listSuccess.Count();                           
                             if (iEnumerateResidueDumpsCount > 30)
                             {
                                 iEnumerateResidueDumpsCount = 0;
@@ -1000,7 +986,7 @@ namespace DDCDropBox
                                 continue;
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception)
                         {
                             continue;
                         }
@@ -1100,21 +1086,17 @@ namespace DDCDropBox
         private bool DumpFailedData()
         {
             bool blnDumpFailedData = true;
-            int iValue = 0;
             try
             {
                 lock (Locker_Failed)
                 {
-                    iValue = 0;
                     string str = "";
                     if (m_ODFailedDataTable.Rows.Count > 0)
                     {
                         if (m_CallFromDll) //Console
                         {     
-                            str = "";
                             foreach (DataRow dr in m_ODFailedDataTable.Rows)
                             {
-                                iValue = iValue + 1;
                                 string s_ProfileId = dr["ProfileId"].ToString();
                                 string s_ServerName = dr["ServerName"].ToString();
                                 string s_ClassifierType = dr["ClassifierType"].ToString();
@@ -1167,7 +1149,6 @@ namespace DDCDropBox
                                             {
                                                 continue;
                                             }
-                                            iValue = iValue + 1;
                                             string s_ProfileId = dr["ProfileId"].ToString();
                                             string s_ServerName = dr["ServerName"].ToString();
                                             string s_ClassifierType = dr["ClassifierType"].ToString();
@@ -1194,7 +1175,7 @@ namespace DDCDropBox
                                 }
 
 
-                                catch (Exception ex0)
+                                catch (Exception)
                                 {
 
                                 }
@@ -1360,14 +1341,14 @@ namespace DDCDropBox
             DateTime dtNow = DateTime.Now;
             // This timestamp is formatted as "yyyy-MM-dd HH:mm:ss" and fills InsertionTime ({5}).
             // For example 2:05:09 PM becomes "...14:05:09".
-            string strCurrentDate = string.Format("{0}-{1}-{2} {3}:{4}:{5}", dtNow.Year.ToString(), dtNow.Month.ToString("00"), dtNow.Day.ToString("00"), dtNow.Hour.ToString("00"), dtNow.Minute.ToString("00"), dtNow.Second.ToString("00"));
+            string strCurrentDate = string.Format("{0}-{1}-{2} {3}:{4}:{5}", dtNow.Year, dtNow.Month.ToString("00"), dtNow.Day.ToString("00"), dtNow.Hour.ToString("00"), dtNow.Minute.ToString("00"), dtNow.Second.ToString("00"));
             try
             {
                 // The order here must match the placeholders in the SQL below. Index 6 is the
                 // empty string that fills Confidence, and index 13 is the constant "file" that
                 // fills ObjectType. Reordering this array silently moves values into the wrong
                 // columns.
-                object[] queryValues = new object[] { patterns.LastClassifyTime, patterns.ServerName, patterns.PatternNameList, patterns.RLT.ToString()
+                object[] queryValues = new object[] { patterns.LastClassifyTime, patterns.ServerName, patterns.PatternNameList, patterns.RLT
                                     , patterns.DataOwner.ToString(), strCurrentDate, "", patterns.ProfileId
                                     , patterns.LastModificationTime.ToString(), patterns.FilePath.ToString(), patterns.FileName.ToString()
                                     , patterns.FileNameId, patterns.FolderName, "file", patterns.COUNT, patterns.MVT
@@ -1552,8 +1533,7 @@ namespace DDCDropBox
 
 
                     string connectionString = objSCB.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
-                    string connetionString1 = connectionString.TrimEnd(';') + ";Connection TimeOut=300";
-                    using (SqlConnection objConnection = new SqlConnection(connetionString1))
+                    using (SqlConnection objConnection = new SqlConnection(connectionString.TrimEnd(';') + ";Connection TimeOut=300"))
                     {
                         using (SqlCommand cmd = new SqlCommand())
                         {
