@@ -104,12 +104,12 @@ namespace DDCDropBox
 
                 CreateColumnInDBxFailedDataTable();
 
-                m_ODSuccessFilePath = m_DllFolderPath.TrimEnd('\\') + "\\DDCModule\\DropBoxCache\\Success";
+                m_ODSuccessFilePath = m_DllFolderPath.TrimEnd('\\') + "\\" + Macro.DropBoxSUCCESSPATH;
                 if (!Directory.Exists(m_ODSuccessFilePath))
                 {
                     Directory.CreateDirectory(m_ODSuccessFilePath);
                 }
-                m_ODFailedFilePath = m_DllFolderPath.TrimEnd('\\') + "\\DDCModule\\DropBoxCache\\Failed";
+                m_ODFailedFilePath = m_DllFolderPath.TrimEnd('\\') + "\\" + Macro.DropBoxFAILEDPATH;
                 if (!Directory.Exists(m_ODFailedFilePath))
                 {
                     Directory.CreateDirectory(m_ODFailedFilePath);
@@ -117,8 +117,8 @@ namespace DDCDropBox
 
                 if (m_bIsCentralSQLRunning)
                 {
-                    m_bIsODSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxSensitiveData");
-                    m_bIsODFailedTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxErrorInfo");
+                    m_bIsODSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, Macro.DropBoxSUCCESSTABLENAME);
+                    m_bIsODFailedTableExist = CheckTableExistance(m_ObjSqlConnection, Macro.DropBoxFAILEDTABLENAME);
                     CloseSQLConnection(m_ObjSqlConnection);
                 }
 
@@ -204,8 +204,8 @@ namespace DDCDropBox
 
                 if (m_bIsCentralSQLRunning)
                 {
-                    m_bIsODSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxSensitiveData");
-                    m_bIsODFailedTableExist = CheckTableExistance(m_ObjSqlConnection, "tblDropBoxErrorInfo");
+                    m_bIsODSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, Macro.DropBoxSUCCESSTABLENAME);
+                    m_bIsODFailedTableExist = CheckTableExistance(m_ObjSqlConnection, Macro.DropBoxFAILEDTABLENAME);
                     CloseSQLConnection(m_ObjSqlConnection);
                 }
 
@@ -253,7 +253,7 @@ namespace DDCDropBox
             bool blnIsColumnCreated = true;
             try
             {
-                    m_ODFailedDataTable.TableName = "tblDropBoxErrorInfo";
+                    m_ODFailedDataTable.TableName = Macro.DropBoxFAILEDTABLENAME;
                     DataColumn column = new DataColumn("Id");
                     column.DataType = System.Type.GetType("System.Object");
                     m_ODFailedDataTable.Columns.Add(column);
@@ -790,7 +790,7 @@ namespace DDCDropBox
                             bool _bIsCentralSQLRunning = MakeSQLConnection(ref objSqlConnection);
                             if (_bIsCentralSQLRunning)
                             {
-                                bool _bIsODSuccessTableExist = CheckTableExistance(objSqlConnection, "tblDropBoxSensitiveData");
+                                bool _bIsODSuccessTableExist = CheckTableExistance(objSqlConnection, Macro.DropBoxSUCCESSTABLENAME);
                                 CloseSQLConnection(objSqlConnection);
                                 if (!_bIsODSuccessTableExist)
                                 {
@@ -897,7 +897,7 @@ namespace DDCDropBox
                                         // original error happened.
                                         string CentralDBUpdateTime = dtCentralDBUpdate.ToString("yyyy") + "-" + dtCentralDBUpdate.ToString("MM") + "-" + dtCentralDBUpdate.ToString("dd") + " " + dtCentralDBUpdate.ToString("HH") + ":" + dtCentralDBUpdate.ToString("mm") + ":" + dtCentralDBUpdate.ToString("ss");
 
-                                        m_ODFailedDataTable.TableName = "tblDropBoxErrorInfo";
+                                        m_ODFailedDataTable.TableName = Macro.DropBoxFAILEDTABLENAME;
                                         dr["ProfileId"] = patterns.ProfileId;
                                         dr["ServerName"] = patterns.ServerName;
                                         dr["ClassifierType"] = "NA";
@@ -974,7 +974,7 @@ namespace DDCDropBox
                             bool _bIsCentralSQLRunning = MakeSQLConnection(ref objSqlConnection);
                             if (_bIsCentralSQLRunning)
                             {
-                                bool _bIsODFailedTableExist = CheckTableExistance(objSqlConnection, "tblDropBoxErrorInfo");
+                                bool _bIsODFailedTableExist = CheckTableExistance(objSqlConnection, Macro.DropBoxFAILEDTABLENAME);
                                 CloseSQLConnection(objSqlConnection);
                                 if (!_bIsODFailedTableExist)
                                 {
@@ -1033,7 +1033,7 @@ namespace DDCDropBox
                                             DateTime dtCentralDBUpdate = DateTime.Now;
                                             string CentralDBUpdateTime = dtCentralDBUpdate.ToString("yyyy") + "-" + dtCentralDBUpdate.ToString("MM") + "-" + dtCentralDBUpdate.ToString("dd") + " " + dtCentralDBUpdate.ToString("HH") + ":" + dtCentralDBUpdate.ToString("mm") + ":" + dtCentralDBUpdate.ToString("ss");
 
-                                            m_ODFailedDataTable.TableName = "tblDropBoxErrorInfo";
+                                            m_ODFailedDataTable.TableName = Macro.DropBoxFAILEDTABLENAME;
                                             dr["ProfileId"] = patterns.ProfileId;
                                             dr["ServerName"] = patterns.ServerName;
                                             dr["ClassifierType"] = "NA";
@@ -1640,8 +1640,8 @@ CREATE NONCLUSTERED INDEX IX_tblDropboxErrorInfo_FileName ON tblDropboxErrorInfo
                         }
                         // The flags are set from this connection, so the next worker pass in Dll
                         // mode uses the tables that were just created.
-                        m_bIsODSuccessTableExist = CheckTableExistance(objConnection, "tblDropBoxSensitiveData");
-                        m_bIsODFailedTableExist = CheckTableExistance(objConnection, "tblDropBoxErrorInfo");
+                        m_bIsODSuccessTableExist = CheckTableExistance(objConnection, Macro.DropBoxSUCCESSTABLENAME);
+                        m_bIsODFailedTableExist = CheckTableExistance(objConnection, Macro.DropBoxFAILEDTABLENAME);
 
                     }
 
