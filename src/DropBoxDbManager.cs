@@ -120,7 +120,6 @@ namespace DDCDropBox
         {
             get
             {
-                string parentFolder = "";
                 // GetEntryAssembly can return null when hosted from unmanaged code, which would
                 // throw here.
                 string sourceLocation = System.Reflection.Assembly.GetEntryAssembly().Location;
@@ -129,8 +128,7 @@ namespace DDCDropBox
                 // the folder holding the entry assembly. Example: "C:\App\Bin\Run.exe" becomes
                 // "C:\App\Bin\Run.exe\", then "C:\App\Bin\Run.exe", then "C:\App\Bin".
                 var assemblyPathInfo = System.IO.Directory.GetParent(fileName.EndsWith("\\") ? fileName : fileName + "\\");
-                parentFolder = assemblyPathInfo.Parent.FullName;
-                return parentFolder;
+                return assemblyPathInfo.Parent.FullName;
             }
         }
         #endregion // Public Method
