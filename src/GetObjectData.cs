@@ -418,24 +418,24 @@ namespace DDCDropBox
         /// <summary>
         /// Reads a OneNote section with Aspose.Note. Each attached file is run back through
         /// GetItemContentDB using its own extension, and its text is appended after the page text.
-        /// The source stream, notestream and Ms are all closed before the method returns.
+        /// The source stream, notestream and MemoryStreamPart are all closed before the method returns.
         /// </summary>
-        public void ParseNoteFile(Stream stream, ref string strItemData, ref DropBoxFileDetail ObjErrorDetails, string FileExtention, string ItemData, MemoryStream Ms)
+        public void ParseNoteFile(Stream stream, ref string strItemData, ref DropBoxFileDetail ObjErrorDetails, string FileExtention, string ItemPath, MemoryStream MemoryStreamPart)
         {
             string strReturnValue = string.Empty;
             string NoteImages = string.Empty;
             string AttachmentData = string.Empty;
-            string AttachmentDataOCR = string.Empty;
+            string AttachmentItemData = string.Empty;
             var notestream = new MemoryStream();
             // The input is buffered into memory before Aspose.Note loads it from that copy.
             stream.CopyTo(notestream);
             notestream.Position = 0;
             Aspose.Note.Document document = new Aspose.Note.Document(notestream);
             strItemData = document.GetText();
-            var AttachmentText = document.GetChildNodes<AttachedFile>();
-            if (AttachmentText.Count > 0)
+            var Attachments = document.GetChildNodes<AttachedFile>();
+            if (Attachments.Count > 0)
             {
-                foreach (var Attachment in AttachmentText)
+                foreach (var Attachment in Attachments)
                 {
                     var AttachmentExt = Attachment.Extension;
                     // Each attachment is wrapped in a MemoryStream over its bytes so it can go
@@ -443,14 +443,14 @@ namespace DDCDropBox
                     using (Stream AttachmentStream = new MemoryStream(Attachment.Bytes))
                     {
                         // The recursive call shares ObjErrorDetails, so a failed attachment marks
-                        // the whole note as failed. It also passes Ms along, and the handlers it
+                        // the whole note as failed. It also passes MemoryStreamPart along, and the handlers it
                         // reaches may close it. The OCR flag is passed on unchanged.
-                        AttachmentDataOCR = string.Empty;
-                        GetItemContentDB(AttachmentExt, AttachmentStream, ref ObjErrorDetails, ref AttachmentDataOCR, ItemData, Ms, m_bOCREnable);
-                        // AttachmentDataOCR is emptied before each attachment, and its text is
+                        AttachmentItemData = string.Empty;
+                        GetItemContentDB(AttachmentExt, AttachmentStream, ref ObjErrorDetails, ref AttachmentItemData, ItemPath, MemoryStreamPart, m_bOCREnable);
+                        // AttachmentItemData is emptied before each attachment, and its text is
                         // then appended after two newlines. For example, attachments "A" and "B"
                         // produce "\n\nA\n\nB".
-                        AttachmentData = AttachmentData + "\n\n" + AttachmentDataOCR;
+                        AttachmentData = AttachmentData + "\n\n" + AttachmentItemData;
                     }
                 }
                     // All attachment text is added after the note body, separated by two newlines.
@@ -462,8 +462,8 @@ namespace DDCDropBox
                 if (OCRFileExtention.Contains(FileExtention, StringComparer.OrdinalIgnoreCase))
                 {
                     var ImageList = new System.Collections.Generic.List<Stream>();
-                    // Images are taken from Ms, not from the Aspose document loaded above.
-                    ImageList = ObjOCR.GetImageFromNote(Ms);
+                    // Images are taken from MemoryStreamPart, not from the Aspose document loaded above.
+                    ImageList = ObjOCR.GetImageFromNote(MemoryStreamPart);
                     foreach (Stream ImageStream in ImageList)
                     {
                         NoteImages += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref ObjErrorDetails1);
@@ -482,10 +482,10 @@ namespace DDCDropBox
                     ObjErrorDetails.strErrorMessage = "One or more content failed, File is partially classified.";
                 }
             }
-            if (Ms != null)
+            if (MemoryStreamPart != null)
             {
-                Ms.Close();
-                Ms.Dispose();
+                MemoryStreamPart.Close();
+                MemoryStreamPart.Dispose();
             }
             strItemData = strItemData + Environment.NewLine + NoteImages;
             stream.Close();
