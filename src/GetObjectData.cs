@@ -664,21 +664,21 @@ namespace DDCDropBox
                 }
                 if (m_bOCREnable)
                 {
-                    DistributionServer.ErrorDetail objDropBoxFileDetail1 = new DistributionServer.ErrorDetail();
+                    DistributionServer.ErrorDetail ObjErrorDetails1 = new DistributionServer.ErrorDetail();
                     if (OCRFileExtention.Contains(FileExtention, StringComparer.OrdinalIgnoreCase))
                     {
                         var ImageList = new System.Collections.Generic.List<Stream>();
                         ImageList = ObjOCR.GetImageFromCells(stream);
                         foreach (Stream ImageStream in ImageList)
                         {
-                            xlImages += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref objDropBoxFileDetail1);
+                            xlImages += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref ObjErrorDetails1);
                         }
                         ImageList = null;
                         // The OCR status is copied over whether it succeeded or failed, so a
                         // successful OCR pass clears an earlier failure flag set on
                         // ObjErrorDetails.
-                        ObjErrorDetails.bIsSuccess = objDropBoxFileDetail1.bIsSuccess;
-                        ObjErrorDetails.strErrorMessage = objDropBoxFileDetail1.strErrorMessage;
+                        ObjErrorDetails.bIsSuccess = ObjErrorDetails1.bIsSuccess;
+                        ObjErrorDetails.strErrorMessage = ObjErrorDetails1.strErrorMessage;
                     }
                     if (ObjErrorDetails.bIsSuccess == false && strItemData != "")
                     {
@@ -932,7 +932,7 @@ namespace DDCDropBox
                 }
                 if (m_bOCREnable)
                 {
-                    DistributionServer.ErrorDetail objDropBoxFileDetail1 = new DistributionServer.ErrorDetail();
+                    DistributionServer.ErrorDetail ObjErrorDetails1 = new DistributionServer.ErrorDetail();
                     if (OCRFileExtention.Contains(FileExtention, StringComparer.OrdinalIgnoreCase))
                     {
                         var ImageList = new System.Collections.Generic.List<Stream>();
@@ -942,13 +942,13 @@ namespace DDCDropBox
                         ImageList = ObjOCR.GetImageFromWords(MemoryStreamPart);
                         foreach (Stream ImageStream in ImageList)
                         {
-                            DocxImages += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref objDropBoxFileDetail1);
+                            DocxImages += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref ObjErrorDetails1);
                         }
                         ImageList = null;
-                        if (objDropBoxFileDetail1.bIsSuccess == false)
+                        if (ObjErrorDetails1.bIsSuccess == false)
                         {
-                            ObjErrorDetails.bIsSuccess = objDropBoxFileDetail1.bIsSuccess;
-                            ObjErrorDetails.strErrorMessage = objDropBoxFileDetail1.strErrorMessage;
+                            ObjErrorDetails.bIsSuccess = ObjErrorDetails1.bIsSuccess;
+                            ObjErrorDetails.strErrorMessage = ObjErrorDetails1.strErrorMessage;
                         }
                         // In this overload, MemoryStreamPart is closed only when OCR ran for an
                         // extension on the OCR list.
@@ -1030,18 +1030,18 @@ namespace DDCDropBox
                 }
                 if (m_bOCREnable)
                 {
-                    DistributionServer.ErrorDetail objErrorDetails1 = new DistributionServer.ErrorDetail();
+                    DistributionServer.ErrorDetail ObjErrorDetails1 = new DistributionServer.ErrorDetail();
                     if (OCRFileExtention.Contains(FileExtention, StringComparer.OrdinalIgnoreCase))
                     {
                         var ImageList = new System.Collections.Generic.List<Stream>();                           
                         ImageList = ObjOCR.GetImageFromWords(stream);
                         foreach (Stream ImageStream in ImageList)
                         {
-                            DocxImages += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref objErrorDetails1);
+                            DocxImages += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref ObjErrorDetails1);
                         }
                         ImageList = null;
-                        ObjErrorDetails.bIsSuccess = objErrorDetails1.bIsSuccess;
-                        ObjErrorDetails.strErrorMessage = objErrorDetails1.strErrorMessage;
+                        ObjErrorDetails.bIsSuccess = ObjErrorDetails1.bIsSuccess;
+                        ObjErrorDetails.strErrorMessage = ObjErrorDetails1.strErrorMessage;
                     }
                     if (ObjErrorDetails.bIsSuccess == false && strItemData != "")
                     {
