@@ -189,14 +189,14 @@ namespace DDCDropBox
                         {
                             String strerror = "";
                             string ImagesOCR = "";
-                            MemoryStream MemoryStream = new MemoryStream();
+                            MemoryStream PDFMemoryStream = new MemoryStream();
                             try
                             {
                                 // The input is buffered once because GetTextFromPDF needs a byte
                                 // array, and the same buffer is then passed to GetImageFromPDF for
                                 // image OCR.
-                                stream.CopyTo(MemoryStream);                                                   
-                                ObjScanPDF.GetTextFromPDF(MemoryStream.ToArray(), ref strItemData, ref strerror, true);
+                                stream.CopyTo(PDFMemoryStream);                                                   
+                                ObjScanPDF.GetTextFromPDF(PDFMemoryStream.ToArray(), ref strItemData, ref strerror, true);
                                 if (!string.IsNullOrEmpty(strerror))
                                 {
                                     ObjDropBoxFileDetail.bIsSuccess = false;
@@ -210,7 +210,7 @@ namespace DDCDropBox
                                     {
                                         DistributionServer.ErrorDetail ObjErrorDetails = new DistributionServer.ErrorDetail();
                                         var ImageList = new System.Collections.Generic.List<Stream>();
-                                        ImageList = ObjOCR.GetImageFromPDF(MemoryStream);
+                                        ImageList = ObjOCR.GetImageFromPDF(PDFMemoryStream);
                                         foreach (Stream ImageStream in ImageList)
                                         {
                                             ImagesOCR += Environment.NewLine + ObjOCR.OCRTesseract(ImageStream, ref ObjErrorDetails);
@@ -233,8 +233,8 @@ namespace DDCDropBox
                             }
                             finally
                             {
-                                if (MemoryStream != null)
-                                    MemoryStream.Dispose();
+                                if (PDFMemoryStream != null)
+                                    PDFMemoryStream.Dispose();
                             }
                         }
                         catch (Exception Exp)
