@@ -885,13 +885,13 @@ namespace DDCDropBox
             string[] FilePart = loc.Split('.');
             // A package that has both word/document.xml and word/document2.xml matches twice, so
             // it goes to the fallback branch and reads document2.xml.
-            var file = archive.Entries.Where(b => b.FullName.StartsWith(FilePart.FirstOrDefault()) && b.FullName.EndsWith(FilePart.LastOrDefault()));
+            var files = archive.Entries.Where(b => b.FullName.StartsWith(FilePart.FirstOrDefault()) && b.FullName.EndsWith(FilePart.LastOrDefault()));
             string DocxImages = string.Empty;
             try
             {
-                if (file.Count() == 1)
+                if (files.Count() == 1)
                 {
-                    stream = file.First().Open();
+                    stream = files.First().Open();
                     XmlTextReader reader = new XmlTextReader(stream);
                     reader.XmlResolver = null;
                     reader.DtdProcessing = DtdProcessing.Ignore;
@@ -906,13 +906,13 @@ namespace DDCDropBox
                 }
                 else
                 {
-                    file = archive.Entries.Where(b => b.FullName == loc2);
+                    files = archive.Entries.Where(b => b.FullName == loc2);
                     // A failure in the fallback branch is recorded, but OCR still runs afterwards.
                     try
                     {
-                        if (file.Count() == 1)
+                        if (files.Count() == 1)
                         {
-                            stream = file.First().Open();
+                            stream = files.First().Open();
                             XmlTextReader reader = new XmlTextReader(stream);
                             reader.XmlResolver = null;
                             reader.DtdProcessing = DtdProcessing.Ignore;
@@ -985,14 +985,14 @@ namespace DDCDropBox
         {
             ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Read);
             string[] FilePart = loc.Split('.');
-            var file = archive.Entries.Where(b => b.FullName.StartsWith(FilePart.FirstOrDefault()) && b.FullName.EndsWith(FilePart.LastOrDefault()));
+            var files = archive.Entries.Where(b => b.FullName.StartsWith(FilePart.FirstOrDefault()) && b.FullName.EndsWith(FilePart.LastOrDefault()));
             string loc2 = "word/document2.xml";
             string DocxImages = string.Empty;
             try
             {
-                if (file.Count() == 1)
+                if (files.Count() == 1)
                 {
-                    stream = file.First().Open();
+                    stream = files.First().Open();
                     XmlTextReader reader = new XmlTextReader(stream);
                     reader.XmlResolver = null;
                     reader.DtdProcessing = DtdProcessing.Ignore;
@@ -1005,12 +1005,12 @@ namespace DDCDropBox
                 }
                 else
                 {
-                    file = archive.Entries.Where(b => b.FullName == loc2);
+                    files = archive.Entries.Where(b => b.FullName == loc2);
                     try
                     {
-                        if (file.Count() == 1)
+                        if (files.Count() == 1)
                         {
-                            stream = file.First().Open();
+                            stream = files.First().Open();
                             XmlTextReader reader = new XmlTextReader(stream);
                             reader.XmlResolver = null;
                             reader.DtdProcessing = DtdProcessing.Ignore;
