@@ -558,14 +558,14 @@ namespace DDCDropBox
                         {
                             sreader.XmlResolver = null;
                             sreader.DtdProcessing = DtdProcessing.Ignore;
-                            var _doc = XDocument.Load(sreader, LoadOptions.SetBaseUri);
-                            XNamespace _ns = _doc.Root.Name.Namespace;
+                            var sdoc = XDocument.Load(sreader, LoadOptions.SetBaseUri);
+                            XNamespace sns = sdoc.Root.Name.Namespace;
                             // Every <t> element in the shared-strings part is taken, including the
                             // separate runs of rich text.
-                            var _entries = _doc.Descendants(_ns + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                            var sentries = sdoc.Descendants(sns + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
                             // The shared strings are appended after the numeric values, separated
                             // by a single space.
-                            strReturnValue = strReturnValue + " " + String.Join(Environment.NewLine, _entries.ToArray());
+                            strReturnValue = strReturnValue + " " + String.Join(Environment.NewLine, sentries.ToArray());
                             if (sstream != null)
                             {
                                 sstream.Dispose();
@@ -1107,10 +1107,10 @@ namespace DDCDropBox
                     {
                         sreader.XmlResolver = null;
                         sreader.DtdProcessing = DtdProcessing.Ignore;
-                        var _doc = XDocument.Load(sreader, LoadOptions.SetBaseUri);
-                        XNamespace _ns = _doc.Root.Name.Namespace;
-                        var _entries = _doc.Descendants(_ns + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
-                        strfiledata = String.Join(Environment.NewLine, _entries.ToArray());
+                        var sdoc = XDocument.Load(sreader, LoadOptions.SetBaseUri);
+                        XNamespace sns = sdoc.Root.Name.Namespace;
+                        var sentries = sdoc.Descendants(sns + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                        strfiledata = String.Join(Environment.NewLine, sentries.ToArray());
                         if (sstream != null)
                         {
                             sstream.Dispose();
