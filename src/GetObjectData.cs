@@ -533,7 +533,7 @@ namespace DDCDropBox
                             // their <v> holds an index, not text. For example, <c
                             // t="s"><v>3</v></c> is skipped here, and its text is found in
                             // sharedStrings.xml.
-                            var entries = doc.Descendants(ns + "v").Where(x => x.Parent.Attribute("t") == null).Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                            var entries = doc.Descendants(ns + "v").Where(x => x.Parent.Attribute("t") == null).Select(s => Environment.NewLine + s.Value);
                             // Each value already starts with a newline and the values are also
                             // joined with newlines, so they end up separated by blank lines. For
                             // example, values 1 and 2 give "\r\n1\r\n\r\n2". Each worksheet's
@@ -562,7 +562,7 @@ namespace DDCDropBox
                             XNamespace sns = sdoc.Root.Name.Namespace;
                             // Every <t> element in the shared-strings part is taken, including the
                             // separate runs of rich text.
-                            var sentries = sdoc.Descendants(sns + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                            var sentries = sdoc.Descendants(sns + "t").Select(s => Environment.NewLine + s.Value);
                             // The shared strings are appended after the numeric values, separated
                             // by a single space.
                             strReturnValue = strReturnValue + " " + String.Join(Environment.NewLine, sentries.ToArray());
@@ -637,7 +637,7 @@ namespace DDCDropBox
                     reader1.DtdProcessing = DtdProcessing.Ignore;
                     var doc = XDocument.Load(reader1, LoadOptions.SetBaseUri);
                     XNamespace ns = doc.Root.Name.Namespace;
-                    var entries = doc.Descendants(ns + "v").Where(x => x.Parent.Attribute("t") == null).Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                    var entries = doc.Descendants(ns + "v").Where(x => x.Parent.Attribute("t") == null).Select(s => Environment.NewLine + s.Value);
                     strItemData = string.Join(Environment.NewLine, entries.ToArray());
                     file1.Dispose();
                     reader1.Dispose();
@@ -656,7 +656,7 @@ namespace DDCDropBox
                     reader2.DtdProcessing = DtdProcessing.Ignore;
                     var doc1 = XDocument.Load(reader2, LoadOptions.SetBaseUri);
                     XNamespace ns1 = doc1.Root.Name.Namespace;
-                    var entries = doc1.Descendants(ns1 + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                    var entries = doc1.Descendants(ns1 + "t").Select(s => Environment.NewLine + s.Value);
                     var result = string.Join(Environment.NewLine, entries.ToArray());
                     strItemData = strItemData + " " + result;
                     file2.Dispose();
@@ -726,7 +726,7 @@ namespace DDCDropBox
                     // taken from the root element, because the root of a slide part uses the
                     // PresentationML namespace.
                     XNamespace ns = "http://schemas.openxmlformats.org/drawingml/2006/main";
-                    var entries = doc.Descendants(ns + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                    var entries = doc.Descendants(ns + "t").Select(s => Environment.NewLine + s.Value);
                     // Slides are concatenated with no extra separator. Each run still begins with
                     // a newline.
                     strItemData = strItemData + string.Join(Environment.NewLine, entries.ToArray());
@@ -797,7 +797,7 @@ namespace DDCDropBox
                     // The ODF text namespace is fixed because the root of content.xml belongs to
                     // the office namespace, not the text namespace.
                     XNamespace ns = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
-                    var entries = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                    var entries = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value);
                     strItemData = string.Join(Environment.NewLine, entries.ToArray());
                     stream.Dispose();
                     reader1.Dispose();
@@ -899,7 +899,7 @@ namespace DDCDropBox
                     XNamespace ns = doc.Root.Name.Namespace;
                     // Every paragraph in the root namespace becomes one line of text, including
                     // paragraphs inside tables, because Descendants searches the whole tree.
-                    var res = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                    var res = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value);
                     strItemData = String.Join(Environment.NewLine, res.ToArray());
                     stream.Dispose();
                     reader.Dispose();
@@ -918,7 +918,7 @@ namespace DDCDropBox
                             reader.DtdProcessing = DtdProcessing.Ignore;
                             var doc = XDocument.Load(reader, LoadOptions.SetBaseUri);
                             XNamespace ns = doc.Root.Name.Namespace;
-                            var entries1 = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                            var entries1 = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value);
                             strItemData = string.Join(Environment.NewLine, entries1.ToArray());
                             stream.Dispose();
                             reader.Dispose();
@@ -998,7 +998,7 @@ namespace DDCDropBox
                     reader.DtdProcessing = DtdProcessing.Ignore;
                     var doc = XDocument.Load(reader, LoadOptions.SetBaseUri);
                     XNamespace ns = doc.Root.Name.Namespace;
-                    var res = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                    var res = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value);
                     strItemData = String.Join(Environment.NewLine, res.ToArray());
                     stream.Dispose();
                     reader.Dispose();
@@ -1016,7 +1016,7 @@ namespace DDCDropBox
                             reader.DtdProcessing = DtdProcessing.Ignore;
                             var doc = XDocument.Load(reader, LoadOptions.SetBaseUri);
                             XNamespace ns = doc.Root.Name.Namespace;
-                            var entries1 = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                            var entries1 = doc.Descendants(ns + "p").Select(s => Environment.NewLine + s.Value);
                             strItemData = string.Join(Environment.NewLine, entries1.ToArray());
                             stream.Dispose();
                             reader.Dispose();
@@ -1086,7 +1086,7 @@ namespace DDCDropBox
                         reader.DtdProcessing = DtdProcessing.Ignore;
                         var doc = XDocument.Load(reader, LoadOptions.SetBaseUri);
                         XNamespace ns = doc.Root.Name.Namespace;
-                        var entries = doc.Descendants(ns + "v").Where(x => x.Parent.Attribute("t") == null).Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                        var entries = doc.Descendants(ns + "v").Where(x => x.Parent.Attribute("t") == null).Select(s => Environment.NewLine + s.Value);
                         strfiledata = string.Join(Environment.NewLine, entries.ToArray());
                         if (stream != null)
                         {
@@ -1109,7 +1109,7 @@ namespace DDCDropBox
                         sreader.DtdProcessing = DtdProcessing.Ignore;
                         var sdoc = XDocument.Load(sreader, LoadOptions.SetBaseUri);
                         XNamespace sns = sdoc.Root.Name.Namespace;
-                        var sentries = sdoc.Descendants(sns + "t").Select(s => Environment.NewLine + s.Value).Select(p => p.ToString());
+                        var sentries = sdoc.Descendants(sns + "t").Select(s => Environment.NewLine + s.Value);
                         strfiledata = String.Join(Environment.NewLine, sentries.ToArray());
                         if (sstream != null)
                         {
