@@ -380,7 +380,7 @@ namespace DDCDropBox
                         catch (Exception Exp)
                         {
                             ObjDropBoxFileDetail.bIsSuccess = false;
-                            ObjDropBoxFileDetail.strErrorMessage = Exp.Message.ToString();
+                            ObjDropBoxFileDetail.strErrorMessage = Exp.Message;
                         }
                     }
                     else
@@ -400,7 +400,7 @@ namespace DDCDropBox
                         catch (Exception Exp)
                         {
                             ObjDropBoxFileDetail.bIsSuccess = false;
-                            ObjDropBoxFileDetail.strErrorMessage = Exp.Message.ToString();
+                            ObjDropBoxFileDetail.strErrorMessage = Exp.Message;
                         }
                     }
                 }
@@ -408,7 +408,7 @@ namespace DDCDropBox
             catch (Exception Exp)
             {
                 ObjDropBoxFileDetail.bIsSuccess = false;
-                ObjDropBoxFileDetail.strErrorMessage = Exp.Message.ToString();
+                ObjDropBoxFileDetail.strErrorMessage = Exp.Message;
             }
             // A full collection runs after every item to release the large buffers built by the
             // parsers.
@@ -657,8 +657,7 @@ namespace DDCDropBox
                     var doc1 = XDocument.Load(reader2, LoadOptions.SetBaseUri);
                     XNamespace ns1 = doc1.Root.Name.Namespace;
                     var entries = doc1.Descendants(ns1 + "t").Select(s => Environment.NewLine + s.Value);
-                    var result = string.Join(Environment.NewLine, entries.ToArray());
-                    strItemData = strItemData + " " + result;
+                    strItemData = strItemData + " " + string.Join(Environment.NewLine, entries.ToArray());
                     file2.Dispose();
                     reader2.Dispose();
                 }
@@ -1148,9 +1147,7 @@ namespace DDCDropBox
 
                 string TempName = path.TrimEnd(new char[] { '\\' });
                 DirectoryInfo curr = Directory.GetParent(TempName.EndsWith("\\") ? TempName : TempName + "\\");
-                var ExecPath = curr.Parent.FullName + @"";
-
-                return ExecPath;
+                return curr.Parent.FullName;
             }
         }
         /// <summary>
