@@ -264,7 +264,6 @@ namespace DDCDropBox
                                 }
                                 else
                                 {
-                                    string strerror = string.Empty;
                                     string strpath = ExecutionPath + @"\DDCModule\DRXTempFile";
                                     string strfilename = System.IO.Path.GetRandomFileName().Replace(".", "") + strItemExtention;
                                     SaveStreamAsFile(strpath, stream, strfilename);
@@ -422,7 +421,6 @@ namespace DDCDropBox
         /// </summary>
         public void ParseNoteFile(Stream stream, ref string strItemData, ref DropBoxFileDetail ObjErrorDetails, string FileExtention, string ItemPath, MemoryStream MemoryStreamPart)
         {
-            string strReturnValue = string.Empty;
             string NoteImages = string.Empty;
             string AttachmentData = string.Empty;
             string AttachmentItemData = string.Empty;
@@ -701,10 +699,7 @@ namespace DDCDropBox
         /// </summary>
         public void ParsePPT(Stream stream, ref string strItemData, ref DropBoxFileDetail ObjErrorDetails, string FileExtention, string ItemPath, MemoryStream MemoryStreamPart)
         {
-            var count = 0;
             string PPTImages = string.Empty;
-            MemoryStream MemoryStreamSlide = new MemoryStream();
-            StringBuilder sb = new StringBuilder();
             try
             {
                 ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Read);
@@ -714,13 +709,11 @@ namespace DDCDropBox
                 var files = archive.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (var file in files)
                 {
-                    count = count + 1;
                     var file1 = file.Open();
                     XmlTextReader reader1 = new XmlTextReader(file1);
                     reader1.XmlResolver = null;
                     reader1.DtdProcessing = DtdProcessing.Ignore;
                     var doc = XDocument.Load(reader1, LoadOptions.SetBaseUri);
-                    var contents = doc.Root.Value;
                     // Slide text sits in DrawingML <a:t> runs. This namespace is fixed rather than
                     // taken from the root element, because the root of a slide part uses the
                     // PresentationML namespace.
@@ -762,8 +755,6 @@ namespace DDCDropBox
                     MemoryStreamPart.Dispose();
                 }
                 strItemData = strItemData + Environment.NewLine + PPTImages;
-                MemoryStreamSlide.Dispose();
-                sb.Clear(); sb = null;
                 archive.Dispose();
             }
             catch (Exception Exp)
