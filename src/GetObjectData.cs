@@ -286,7 +286,7 @@ namespace DDCDropBox
 
                                 }
                             }
-                            catch (Exception Exp)
+                            catch (Exception)
                             {
                                 ObjDropBoxFileDetail.bIsSuccess = false;
                                 ObjDropBoxFileDetail.strErrorMessage = "File can not be Processed.";
@@ -320,7 +320,7 @@ namespace DDCDropBox
                             }
 
                         }
-                        catch (Exception Exp)
+                        catch (Exception)
                         {
                             ObjDropBoxFileDetail.bIsSuccess = false;
                             ObjDropBoxFileDetail.strErrorMessage = "File can not be Processed.";
@@ -1163,7 +1163,7 @@ namespace DDCDropBox
                     inputStream.CopyTo(outputFileStream);
                 }
             }
-            catch (Exception Exp)
+            catch (Exception)
             {
             }
             GC.Collect();
@@ -1244,7 +1244,7 @@ namespace DDCDropBox
                 ImageFileExtention.Add(".jpe");
                 ImageFileExtention.Add(".jif");
             }
-            catch (Exception ex1)
+            catch (Exception)
             {
             }
         }
@@ -1308,7 +1308,7 @@ namespace DDCDropBox
                 OCRFileExtention.Add(".wps");
                 OCRFileExtention.Add(".wpd");
             }
-            catch (Exception ex1)
+            catch (Exception)
             {
             }
         }
