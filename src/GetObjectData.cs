@@ -330,7 +330,7 @@ namespace DDCDropBox
                     {
                         try
                         {
-                            if (strItemExtention.Length < 105730000)
+                            if (strItemExtention.Length < Macro.ONETIMEPROCESSFILESIZEINKB)
                             {
                                 System.IO.StreamReader reader = new System.IO.StreamReader(stream);
                                 // A .doc is read as text in the reader's default encoding. The OCR
@@ -386,7 +386,7 @@ namespace DDCDropBox
                     {
                         try
                         {
-                            if (strItemExtention.Length < 105730000)
+                            if (strItemExtention.Length < Macro.ONETIMEPROCESSFILESIZEINKB)
                             {
                                 // The fallback for any other extension reads the whole stream as
                                 // text in the system ANSI code page (Encoding.Default), so UTF-8
@@ -843,7 +843,7 @@ namespace DDCDropBox
         {
             try
             {
-                if (strItemExtention.Length < 105730000)
+                if (strItemExtention.Length < Macro.ONETIMEPROCESSFILESIZEINKB)
                 {
                     var memoryStream = new MemoryStream();
                     stream.CopyTo(memoryStream);
