@@ -13,7 +13,6 @@ using Aspose.Note;
 using Aspose.Note.Saving;
 using System.Reflection;
 using static DAL.clsDAL;
-using ChilkatX = Chilkat;
 using DAL;
 
 namespace DDCDropBox
