@@ -353,7 +353,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error : " + ex.Message.ToString(), "");
+                log.LogFile("Error : " + ex.Message, "");
             }
             return strTemplateId;
         }
@@ -398,7 +398,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error : " + ex.Message.ToString(), "");
+                log.LogFile("Error : " + ex.Message, "");
             }
             return strTemplateId;
         }
