@@ -445,7 +445,7 @@ namespace DDCDropBox
         }
     }
 
-    #region XmlStructurForDropBoxOnly
+    #region XmlStructureForDropBoxOnly
     /// <summary>
     /// One failed-scan row, holding the same fields as the error part of PatternDRxCollection.
     /// </summary>
@@ -527,7 +527,7 @@ namespace DDCDropBox
             set;
         }
     }
-    #endregion XmlStructurForDropBoxOnly
+    #endregion XmlStructureForDropBoxOnly
 
     #region New xml structure to manage all profile at a single time
 
