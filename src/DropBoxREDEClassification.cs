@@ -488,31 +488,31 @@ namespace DDCDropBox
 
                                 if(pDropBoxReclassificationDetail.Count > 0)
                                 {
-                                    var UserName = buid2.Dataset.Username;
+                                    var strAccessToken = buid2.Dataset.Username;
                                     WriteErrorLog("DropBox-Reclassification", "Access Token retrieved","",false,false);
-                                    var Password = string.Empty;
+                                    var strTemplateID = string.Empty;
                                     try
                                     {
-                                        if (string.IsNullOrEmpty(Password))
+                                        if (string.IsNullOrEmpty(strTemplateID))
                                         {
-                                            Password = buid2.Dataset.TemplateId;
+                                            strTemplateID = buid2.Dataset.TemplateId;
                                         }
                                     }
                                     catch (Exception ex)
                                     {
-                                        Password = buid2.Dataset.TemplateId;
+                                        strTemplateID = buid2.Dataset.TemplateId;
                                     }
-                                    WriteErrorLog("DropBox-Reclassification", "Template ID:" + Password,"",false,false);
+                                    WriteErrorLog("DropBox-Reclassification", "Template ID:" + strTemplateID,"",false,false);
 
                                     try
                                     {
                                         DDCDropBoxMain objDropBoxMain = new DDCDropBoxMain();
                                         DropBoxFileDetail dropBoxFileDetail = new DropBoxFileDetail();
 
-                                        Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(UserName);
+                                        Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(strAccessToken);
                                         if (rest != null)
                                         {
-                                            var logs = new DropboxClient(UserName);
+                                            var dbx = new DropboxClient(strAccessToken);
                                             try
                                             {
                                                 WriteErrorLog("DropBox-Reclassification", "Connection Created Successfully","",false,false);
@@ -536,7 +536,7 @@ namespace DDCDropBox
                                                     dropBoxFileDetail.strFolderPath = strFolderName;
                                                     dropBoxFileDetail.strFilePath = FilePath;
                                                     dropBoxFileDetail.strFileName = strFileName;
-                                                    dropBoxFileDetail.strTemplateID = Password;
+                                                    dropBoxFileDetail.strTemplateID = strTemplateID;
                                                     dropBoxFileDetail.strServerName = ServerName;
                                                     dropBoxFileDetail.strProfileID = int.Parse(pProfileId);
                                                     // A file type entry that contains one of these
@@ -677,7 +677,7 @@ namespace DDCDropBox
                                                         isOCR = true;
                                                     }
 
-                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main_RE(rest, buid2, dataDiscovery, logs, dropBoxFileDetail, UserName, isOCR);
+                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main_RE(rest, buid2, dataDiscovery, dbx, dropBoxFileDetail, strAccessToken, isOCR);
 
                                                     // The flag is reset to true so that the detail
                                                     // object, which is reused across files, does not
@@ -702,7 +702,7 @@ namespace DDCDropBox
                                                         // the old checksum. The new checksum is the file's
                                                         // server-modified time in ticks.
                                                         string OldChecksum = buid2.ProfileChecksum.ToString();
-                                                        string strCreationTime = GetFileLastModifyTime(rest, FilePath, UserName);
+                                                        string strCreationTime = GetFileLastModifyTime(rest, FilePath, strAccessToken);
                                                         // An empty time means the get_metadata call failed
                                                         // or returned a non-200 status. The file is treated
                                                         // as missing and its stored sensitive data row is
@@ -723,7 +723,7 @@ namespace DDCDropBox
                                                             WriteErrorLog("DropBox-Reclassification", "classified file path:  " + dropBoxFileDetail.strFilePath,"",false,false);
                                                             using (Tagging objTagfunc = new Tagging())
                                                             {
-                                                                string strModifyTime = GetFileLastModifyTime(rest, dropBoxFileDetail.strFilePath, UserName);
+                                                                string strModifyTime = GetFileLastModifyTime(rest, dropBoxFileDetail.strFilePath, strAccessToken);
                                                                 if (string.IsNullOrEmpty(strModifyTime))
                                                                 {
                                                                     WriteErrorLog("DropBox-Reclassification", "File not found","",false,false);
@@ -746,7 +746,7 @@ namespace DDCDropBox
                                                                 // The third tag field has the form
                                                                 // "<COUNT><MVT><RLT>". For example, 4, 250 and 3
                                                                 // give "<4><250><3>".
-                                                                if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, NewChecksum, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", UserName))
+                                                                if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, NewChecksum, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", strAccessToken))
                                                                 {
                                                                     var currentTime1 = DateTime.Now;
                                                                     string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
@@ -781,7 +781,7 @@ namespace DDCDropBox
                                                 // The Dropbox client is disposed even when
                                                 // processing throws. The exception itself is only
                                                 // logged.
-                                                logs.Dispose();
+                                                dbx.Dispose();
                                             }
 
                                         }
@@ -910,15 +910,15 @@ namespace DDCDropBox
 
                                 if(pDropBoxReclassificationDetail.Count > 0)
                                 {
-                                    var UserName = buid2.Dataset.Username;
-                                    var Password = string.Empty;
+                                    var strAccessToken = buid2.Dataset.Username;
+                                    var strTemplateID = string.Empty;
                                     try
                                     {
-                                        Password = buid2.Dataset.TemplateId;
+                                        strTemplateID = buid2.Dataset.TemplateId;
                                     }
                                     catch (Exception ex)
                                     {
-                                        Password = buid2.Dataset.TemplateId;
+                                        strTemplateID = buid2.Dataset.TemplateId;
                                     }
 
                                     try
@@ -926,10 +926,10 @@ namespace DDCDropBox
                                         DDCDropBoxMain objDropBoxMain = new DDCDropBoxMain();
                                         DropBoxFileDetail dropBoxFileDetail = new DropBoxFileDetail();
 
-                                        Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(UserName);
+                                        Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(strAccessToken);
                                         if (rest != null)
                                         {
-                                            var logs = new DropboxClient(UserName);
+                                            var dbx = new DropboxClient(strAccessToken);
                                             try
                                             {
                                                 WriteErrorLog("DropBox-Reclassification", "Connection Created Successfully","",false,false);
@@ -949,7 +949,7 @@ namespace DDCDropBox
                                                     dropBoxFileDetail.strFolderPath = strFolderName;
                                                     dropBoxFileDetail.strFilePath = FilePath;
                                                     dropBoxFileDetail.strFileName = strFileName;
-                                                    dropBoxFileDetail.strTemplateID = Password;
+                                                    dropBoxFileDetail.strTemplateID = strTemplateID;
                                                     dropBoxFileDetail.strServerName = ServerName;
                                                     dropBoxFileDetail.strProfileID = int.Parse(pProfileId);
                                                     string WildCardString = "&?[]!-#*%";
@@ -1064,7 +1064,7 @@ namespace DDCDropBox
                                                     }
                                                     #endregion mask
 
-                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main(rest, buid2, dataDiscovery, logs, dropBoxFileDetail, UserName);
+                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main(rest, buid2, dataDiscovery, dbx, dropBoxFileDetail, strAccessToken);
 
                                                     if (!dropBoxFileDetail.bIsSuccess)
                                                     {
@@ -1077,7 +1077,7 @@ namespace DDCDropBox
                                                     {
 
                                                         string OldChecksum = buid2.ProfileChecksum.ToString();
-                                                        string strCreationTime = GetFileLastModifyTime(rest, FilePath, UserName);
+                                                        string strCreationTime = GetFileLastModifyTime(rest, FilePath, strAccessToken);
                                                         if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
                                                         {
                                                             var strFilePath = FilePath;
@@ -1096,7 +1096,7 @@ namespace DDCDropBox
 
                                                                 dropBoxFileDetail = objDropBoxMain.GetDropBoxTagsCompressionfuntionForDB(dropBoxFileDetail);
 
-                                                                if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, strCreationTime, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", UserName))
+                                                                if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, strCreationTime, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", strAccessToken))
                                                                 {
                                                                     var currentTime1 = DateTime.Now;
                                                                     string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
@@ -1124,7 +1124,7 @@ namespace DDCDropBox
                                             }
                                             finally
                                             {
-                                                logs.Dispose();
+                                                dbx.Dispose();
                                             }
 
                                         }
@@ -1356,25 +1356,25 @@ namespace DDCDropBox
                             {
 
                                 WriteErrorLog("DropBox-Declassification", "Profile matched","",false,false);
-                                var UserName = buid2.Dataset.Username;
-                                var Password = string.Empty;
+                                var strAccessToken = buid2.Dataset.Username;
+                                var strTemplateID = string.Empty;
                                 try
                                 {
-                                    Password = buid2.Dataset.TemplateId;
-                                    if (!Password.Contains("ptid:"))
+                                    strTemplateID = buid2.Dataset.TemplateId;
+                                    if (!strTemplateID.Contains("ptid:"))
                                     {
-                                        Password = buid2.Dataset.TemplateId;
+                                        strTemplateID = buid2.Dataset.TemplateId;
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    Password = buid2.Dataset.TemplateId;
+                                    strTemplateID = buid2.Dataset.TemplateId;
                                 }
-                                WriteErrorLog("DropBox-Declassification", "Password: " + Password,"",false,false);
+                                WriteErrorLog("DropBox-Declassification", "Password: " + strTemplateID,"",false,false);
                                 DDCDropBoxMain objDropBoxMain = new DDCDropBoxMain();
                                 DropBoxFileDetail dropBoxFileDetail = new DropBoxFileDetail();
 
-                                Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(UserName);
+                                Chilkat.Rest rest = objDropBoxMain.ConnectDropBoxApp(strAccessToken);
                                 if (rest != null)
                                 {
                                     WriteErrorLog("DropBox-Declassification", "Connection created Successfully","",false,false);
@@ -1393,7 +1393,7 @@ namespace DDCDropBox
                                         dropBoxFileDetail.strFilePath = item2.ElementAt(0).FilePath;
                                         dropBoxFileDetail.strFolderName = item2.ElementAt(0).FolderName;                                        
                                         dropBoxFileDetail.strServerName = item2.ElementAt(0).ServerName;
-                                        dropBoxFileDetail.strTemplateID = Password;
+                                        dropBoxFileDetail.strTemplateID = strTemplateID;
                                         dropBoxFileDetail.strProfileID = buid2.ProfileID;
                                         List<string> temp = new List<string>();
                                         List<string> mergefolderlist = new List<string>();
@@ -1415,7 +1415,7 @@ namespace DDCDropBox
                                             // An empty modify time means the metadata call failed
                                             // or the file is absent. The error is recorded, the
                                             // stored row is removed, and the file is skipped.
-                                            string strModifyTime = GetFileLastModifyTime(rest, dropBoxFileDetail.strFilePath, UserName);
+                                            string strModifyTime = GetFileLastModifyTime(rest, dropBoxFileDetail.strFilePath, strAccessToken);
                                             if (string.IsNullOrEmpty(strModifyTime))
                                             {
                                                 WriteErrorLog("DropBox-Declassification", "File not found","",false,false);
@@ -1433,7 +1433,7 @@ namespace DDCDropBox
                                             // rather than left half-processed.
                                             try
                                             {
-                                                dict = objTagfunc.GetTagFromFile(rest, dropBoxFileDetail, UserName);
+                                                dict = objTagfunc.GetTagFromFile(rest, dropBoxFileDetail, strAccessToken);
                                                 var sqlCommandOfSensitiveData = @"select ReservedStr2 from tblDropBoxSensitiveData 
 		                                                           where  (FolderName = @FolderName 
 		                                                           and ServerName = @ServerName and FileNameId = @FileNameId 
@@ -1575,7 +1575,7 @@ namespace DDCDropBox
                                                 using (Tagging objTagfunc1 = new Tagging())
                                                 {
                                                     var OldChecksum = buid2.ProfileChecksum;
-                                                    if (objTagfunc1.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum.ToString(), "", "", UserName))
+                                                    if (objTagfunc1.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum.ToString(), "", "", strAccessToken))
                                                         WriteErrorLog("DropBox-Declassification", "Delete Tag","",false,false);
                                                 }
                                                 WriteErrorLog("DropBox-Declassification", "Delete File","",false,false);
@@ -1635,7 +1635,7 @@ namespace DDCDropBox
                                             WriteErrorLog("DropBox-Declassification", "Modified tag prepared","",false,false);
                                             using (Tagging objTagfunc2 = new Tagging())
                                             {
-                                                if (objTagfunc2.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), checksum, pTempField3, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", UserName))
+                                                if (objTagfunc2.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), checksum, pTempField3, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", strAccessToken))
                                                 {
                                                     // The update is wrapped in TRY/CATCH so that a SQL
                                                     // error is absorbed on the server and ExecuteCommand
