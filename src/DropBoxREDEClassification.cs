@@ -457,24 +457,24 @@ namespace DDCDropBox
 
                         try
                         {
-                            var buid3 = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
-                            var buid2 = new XMLManager.Profile();
+                            var matchingProfiles = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
+                            var objProfile = new XMLManager.Profile();
 
-                            buid2 = buid3.FirstOrDefault();
+                            objProfile = matchingProfiles.FirstOrDefault();
                             // Must be set before ErrorReport or ExecuteCommand, because those
                             // build the connection string from this profile. While it is null, the
                             // connection string is empty.
-                            m_ObjProfile = buid2;
+                            m_ObjProfile = objProfile;
 
-                            if (buid2 != null)
+                            if (objProfile != null)
                             {
-                                DatasetName = buid2.Name;
-                                var sharefolders = buid2.Dataset.Sharefolders;
+                                DatasetName = objProfile.Name;
+                                var sharefolders = objProfile.Dataset.Sharefolders;
                                 // A profile qualifies only if one of its share folders uses the
                                 // same server name as the request. The comparison is an exact
                                 // string match.
-                                var aa = sharefolders.Where(x => x.Server.Equals(ServerName));
-                                if (aa.Count() != 0)
+                                var matchingFolders = sharefolders.Where(x => x.Server.Equals(ServerName));
+                                if (matchingFolders.Count() != 0)
                                 {
                                     isProfileFound = true;
                                 }
@@ -483,24 +483,24 @@ namespace DDCDropBox
                             if (isProfileFound)
                             {
                                 WriteErrorLog("DropBox-Reclassification", "Profile Found with Folder selected in it","",false,false);
-                                DataDiscovery dataDiscovery = new DataDiscovery(buid2);
+                                DataDiscovery dataDiscovery = new DataDiscovery(objProfile);
 
 
                                 if(pDropBoxReclassificationDetail.Count > 0)
                                 {
-                                    var strAccessToken = buid2.Dataset.Username;
+                                    var strAccessToken = objProfile.Dataset.Username;
                                     WriteErrorLog("DropBox-Reclassification", "Access Token retrieved","",false,false);
                                     var strTemplateID = string.Empty;
                                     try
                                     {
                                         if (string.IsNullOrEmpty(strTemplateID))
                                         {
-                                            strTemplateID = buid2.Dataset.TemplateId;
+                                            strTemplateID = objProfile.Dataset.TemplateId;
                                         }
                                     }
                                     catch (Exception ex)
                                     {
-                                        strTemplateID = buid2.Dataset.TemplateId;
+                                        strTemplateID = objProfile.Dataset.TemplateId;
                                     }
                                     WriteErrorLog("DropBox-Reclassification", "Template ID:" + strTemplateID,"",false,false);
 
@@ -547,11 +547,11 @@ namespace DDCDropBox
                                                     List<string> WildCardString1 = new List<string>();
                                                     List<string> WildCardString2 = new List<string>();
 
-                                                    if (buid2.FileMask.Mode == "Include Selected")
+                                                    if (objProfile.FileMask.Mode == "Include Selected")
                                                     {
-                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
-                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
                                                             // File types are normalised to a leading-dot
                                                             // extension. For example, "*.docx", ".docx" and
@@ -577,11 +577,11 @@ namespace DDCDropBox
                                                         WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
                                                         
                                                     }
-                                                    else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                    else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                     {
-                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
-                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
                                                             if (value.StartsWith("*."))
                                                             {
@@ -640,7 +640,7 @@ namespace DDCDropBox
                                                             // extension is in the list. In exclude mode, it is
                                                             // skipped when its extension is in the list. Any
                                                             // other mode value applies no mask.
-                                                            if (buid2.FileMask.Mode == "Include Selected")
+                                                            if (objProfile.FileMask.Mode == "Include Selected")
                                                             {
                                                                 if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
@@ -651,7 +651,7 @@ namespace DDCDropBox
                                                                     continue;
                                                                 }
                                                             }
-                                                            else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                            else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                             {
                                                                 if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
@@ -661,7 +661,7 @@ namespace DDCDropBox
                                                         }
                                                         // When OCR is off, image extensions are skipped
                                                         // because their content cannot be scanned.
-                                                        if (buid2.FileMask.OCREnabled == 0)
+                                                        if (objProfile.FileMask.OCREnabled == 0)
                                                         {
                                                             if (ImageFileExtention.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                             {
@@ -672,12 +672,12 @@ namespace DDCDropBox
                                                     #endregion mask
 
                                                     bool isOCR = false;
-                                                    if (buid2.FileMask.OCREnabled == 1)
+                                                    if (objProfile.FileMask.OCREnabled == 1)
                                                     {
                                                         isOCR = true;
                                                     }
 
-                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main_RE(rest, buid2, dataDiscovery, dbx, dropBoxFileDetail, strAccessToken, isOCR);
+                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main_RE(rest, objProfile, dataDiscovery, dbx, dropBoxFileDetail, strAccessToken, isOCR);
 
                                                     // The flag is reset to true so that the detail
                                                     // object, which is reused across files, does not
@@ -701,7 +701,7 @@ namespace DDCDropBox
                                                         // The profile checksum is passed to TagIntoFile as
                                                         // the old checksum. The new checksum is the file's
                                                         // server-modified time in ticks.
-                                                        string OldChecksum = buid2.ProfileChecksum.ToString();
+                                                        string OldChecksum = objProfile.ProfileChecksum.ToString();
                                                         string strCreationTime = GetFileLastModifyTime(rest, FilePath, strAccessToken);
                                                         // An empty time means the get_metadata call failed
                                                         // or returned a non-200 status. The file is treated
@@ -797,10 +797,10 @@ namespace DDCDropBox
                             {
                                 // When no profile matches, one error row is written per folder
                                 // name in this group, not per selected object.
-                                var OD_Data = item.ToList().GroupBy(x => x.FolderName);
+                                var folderGroups = item.ToList().GroupBy(x => x.FolderName);
 
                                 WriteErrorLog("DropBox-Reclassification", "No profile found with the same id or with the same Folder selected","",false,false);
-                                foreach (var itemName in OD_Data)
+                                foreach (var itemName in folderGroups)
                                 {
                                     string serverName = itemName.ElementAt(0).ServerName;
                                     string fileName = itemName.ElementAt(0).FileName;
@@ -885,18 +885,18 @@ namespace DDCDropBox
 
                         try
                         {
-                            var buid3 = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
-                            var buid2 = new XMLManager.Profile();
+                            var matchingProfiles = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
+                            var objProfile = new XMLManager.Profile();
 
-                            buid2 = buid3.FirstOrDefault();
-                            m_ObjProfile = buid2;
+                            objProfile = matchingProfiles.FirstOrDefault();
+                            m_ObjProfile = objProfile;
 
-                            if (buid2 != null)
+                            if (objProfile != null)
                             {
-                                DatasetName = buid2.Name;
-                                var sharefolders = buid2.Dataset.Sharefolders;
-                                var aa = sharefolders.Where(x => x.Server.Equals(ServerName));
-                                if (aa.Count() != 0)
+                                DatasetName = objProfile.Name;
+                                var sharefolders = objProfile.Dataset.Sharefolders;
+                                var matchingFolders = sharefolders.Where(x => x.Server.Equals(ServerName));
+                                if (matchingFolders.Count() != 0)
                                 {
                                     isProfileFound = true;
                                 }
@@ -905,20 +905,20 @@ namespace DDCDropBox
                             if (isProfileFound)
                             {
                                 WriteErrorLog("DropBox-Reclassification", "Profile Found with Folder selected in it","",false,false);
-                                DataDiscovery dataDiscovery = new DataDiscovery(buid2);
+                                DataDiscovery dataDiscovery = new DataDiscovery(objProfile);
 
 
                                 if(pDropBoxReclassificationDetail.Count > 0)
                                 {
-                                    var strAccessToken = buid2.Dataset.Username;
+                                    var strAccessToken = objProfile.Dataset.Username;
                                     var strTemplateID = string.Empty;
                                     try
                                     {
-                                        strTemplateID = buid2.Dataset.TemplateId;
+                                        strTemplateID = objProfile.Dataset.TemplateId;
                                     }
                                     catch (Exception ex)
                                     {
-                                        strTemplateID = buid2.Dataset.TemplateId;
+                                        strTemplateID = objProfile.Dataset.TemplateId;
                                     }
 
                                     try
@@ -956,11 +956,11 @@ namespace DDCDropBox
                                                     List<string> WildCardString1 = new List<string>();
                                                     List<string> WildCardString2 = new List<string>();
 
-                                                    if (buid2.FileMask.Mode == "Include Selected")
+                                                    if (objProfile.FileMask.Mode == "Include Selected")
                                                     {
-                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
-                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
                                                             if (value.StartsWith("*."))
                                                             {
@@ -979,11 +979,11 @@ namespace DDCDropBox
                                                         WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
                                                         
                                                     }
-                                                    else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                    else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                     {
-                                                        WildCardString1 = buid2.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
-                                                        foreach (string value in buid2.FileMask.Masks.FileTypes)
+                                                        foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
                                                             if (value.StartsWith("*."))
                                                             {
@@ -1035,7 +1035,7 @@ namespace DDCDropBox
                                                         bool isNumberExtension = Int32.TryParse(fileExtension, out refIntValue);
                                                         if (!isNumberExtension)
                                                         {
-                                                            if (buid2.FileMask.Mode == "Include Selected")
+                                                            if (objProfile.FileMask.Mode == "Include Selected")
                                                             {
                                                                 if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
@@ -1046,7 +1046,7 @@ namespace DDCDropBox
                                                                     continue;
                                                                 }
                                                             }
-                                                            else if (buid2.FileMask.Mode == "Exclude Selected")
+                                                            else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                             {
                                                                 if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
@@ -1054,7 +1054,7 @@ namespace DDCDropBox
                                                                 }
                                                             }
                                                         }
-                                                        if (buid2.FileMask.OCREnabled == 0)
+                                                        if (objProfile.FileMask.OCREnabled == 0)
                                                         {
                                                             if (ImageFileExtention.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                             {
@@ -1064,7 +1064,7 @@ namespace DDCDropBox
                                                     }
                                                     #endregion mask
 
-                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main(rest, buid2, dataDiscovery, dbx, dropBoxFileDetail, strAccessToken);
+                                                    dropBoxFileDetail = objDropBoxMain.ProcessValidFile_Main(rest, objProfile, dataDiscovery, dbx, dropBoxFileDetail, strAccessToken);
 
                                                     if (!dropBoxFileDetail.bIsSuccess)
                                                     {
@@ -1076,7 +1076,7 @@ namespace DDCDropBox
                                                     else
                                                     {
 
-                                                        string OldChecksum = buid2.ProfileChecksum.ToString();
+                                                        string OldChecksum = objProfile.ProfileChecksum.ToString();
                                                         string strCreationTime = GetFileLastModifyTime(rest, FilePath, strAccessToken);
                                                         if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
                                                         {
@@ -1138,11 +1138,11 @@ namespace DDCDropBox
                             }
                             else
                             {
-                                var OD_Data = item.ToList().GroupBy(x => x.FolderName);
+                                var folderGroups = item.ToList().GroupBy(x => x.FolderName);
 
                                 WriteErrorLog("DropBox-Reclassification", "No profile found with the same id or with the same Folder selected","",false,false);
 
-                                foreach (var itemName in OD_Data)
+                                foreach (var itemName in folderGroups)
                                 {
                                     string serverName = itemName.ElementAt(0).ServerName;
                                     string fileName = itemName.ElementAt(0).FileName;
@@ -1303,16 +1303,16 @@ namespace DDCDropBox
 
                         try
                         {
-                            var buid3 = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
-                            var buid2 = new XMLManager.Profile();
+                            var matchingProfiles = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
+                            var objProfile = new XMLManager.Profile();
 
-                            buid2 = buid3.FirstOrDefault();
+                            objProfile = matchingProfiles.FirstOrDefault();
 
-                            if (buid2 != null)
+                            if (objProfile != null)
                             {
-                                var sharefolders = buid2.Dataset.Sharefolders;
-                                var aa = sharefolders.Where(x => x.Server.Equals(ServerName));
-                                if (aa.Count() != 0)
+                                var sharefolders = objProfile.Dataset.Sharefolders;
+                                var matchingFolders = sharefolders.Where(x => x.Server.Equals(ServerName));
+                                if (matchingFolders.Count() != 0)
                                 {
                                     isProfileFound = true;
                                     WriteErrorLog("DropBox-Declassification", "Profile found with File selected in it","",false,false);
@@ -1337,7 +1337,7 @@ namespace DDCDropBox
                                         if (folder.FolderPath == FilePath)
                                         {
                                             //based on folder path
-                                            buid2 = profile;
+                                            objProfile = profile;
                                             isProfileFound = true;
                                             WriteErrorLog("DropBox-Declassification", "Folder selected in another profile with ID: " + profile.ProfileID,"",false,false);
                                             break;
@@ -1350,25 +1350,25 @@ namespace DDCDropBox
                             // stored in a field because GetCentralDbConnString reads its
                             // connection settings from there. This must happen before any
                             // database call in this group.
-                            m_ObjProfile = buid2;
+                            m_ObjProfile = objProfile;
 
                             if (isProfileFound)
                             {
 
                                 WriteErrorLog("DropBox-Declassification", "Profile matched","",false,false);
-                                var strAccessToken = buid2.Dataset.Username;
+                                var strAccessToken = objProfile.Dataset.Username;
                                 var strTemplateID = string.Empty;
                                 try
                                 {
-                                    strTemplateID = buid2.Dataset.TemplateId;
+                                    strTemplateID = objProfile.Dataset.TemplateId;
                                     if (!strTemplateID.Contains("ptid:"))
                                     {
-                                        strTemplateID = buid2.Dataset.TemplateId;
+                                        strTemplateID = objProfile.Dataset.TemplateId;
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    strTemplateID = buid2.Dataset.TemplateId;
+                                    strTemplateID = objProfile.Dataset.TemplateId;
                                 }
                                 WriteErrorLog("DropBox-Declassification", "Password: " + strTemplateID,"",false,false);
                                 DDCDropBoxMain objDropBoxMain = new DDCDropBoxMain();
@@ -1394,7 +1394,7 @@ namespace DDCDropBox
                                         dropBoxFileDetail.strFolderName = item2.ElementAt(0).FolderName;                                        
                                         dropBoxFileDetail.strServerName = item2.ElementAt(0).ServerName;
                                         dropBoxFileDetail.strTemplateID = strTemplateID;
-                                        dropBoxFileDetail.strProfileID = buid2.ProfileID;
+                                        dropBoxFileDetail.strProfileID = objProfile.ProfileID;
                                         List<string> temp = new List<string>();
                                         List<string> mergefolderlist = new List<string>();
                                         List<string> pTemplate = new List<string>();
@@ -1574,7 +1574,7 @@ namespace DDCDropBox
 
                                                 using (Tagging objTagfunc1 = new Tagging())
                                                 {
-                                                    var OldChecksum = buid2.ProfileChecksum;
+                                                    var OldChecksum = objProfile.ProfileChecksum;
                                                     if (objTagfunc1.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum.ToString(), "", "", strAccessToken))
                                                         WriteErrorLog("DropBox-Declassification", "Delete Tag","",false,false);
                                                 }
@@ -1586,8 +1586,8 @@ namespace DDCDropBox
 
                                             string pSensitiveData1 = "";
                                             string pFolderName = "";
-                                            string checksum = buid2.ProfileChecksum.ToString();
-                                            foreach (var template in buid2.Templates.TemplateList)
+                                            string checksum = objProfile.ProfileChecksum.ToString();
+                                            foreach (var template in objProfile.Templates.TemplateList)
                                             {
                                                 foreach (var tag2 in template.Tags.TagList)
                                                 {
