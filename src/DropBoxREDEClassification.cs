@@ -326,8 +326,8 @@ namespace DDCDropBox
                 }
 
 
-                dynamic c = Newtonsoft.Json.Linq.JObject.Parse(strRpCont);
-                string server_modified = c.server_modified;
+                dynamic metadata = Newtonsoft.Json.Linq.JObject.Parse(strRpCont);
+                string server_modified = metadata.server_modified;
                 var csd = Convert.ToDateTime(server_modified);
                 var serverTime = csd.ToLocalTime();
                 lFileModifyTime = serverTime.ToString("yyyy") + "-" + serverTime.ToString("MM") + "-" + serverTime.ToString("dd") + " " + serverTime.ToString("HH") + ":" + serverTime.ToString("mm") + ":" + serverTime.ToString("ss");
@@ -356,10 +356,10 @@ namespace DDCDropBox
 
                 rest.AddHeader("Authorization", "Bearer " + authenticationString);
                 bool success;
-                Chilkat.StringBuilder adb = new Chilkat.StringBuilder();
-                success = rest.FullRequestNoBodySb("POST", "/2/team/token/get_authenticated_admin", adb);
+                Chilkat.StringBuilder sbResponse = new Chilkat.StringBuilder();
+                success = rest.FullRequestNoBodySb("POST", "/2/team/token/get_authenticated_admin", sbResponse);
 
-                strTeamMemberID = adb.GetAfterBetween("{\"team_member_id\": \"", "", "\",");
+                strTeamMemberID = sbResponse.GetAfterBetween("{\"team_member_id\": \"", "", "\",");
 
             }
             catch (Exception ex)
@@ -398,7 +398,7 @@ namespace DDCDropBox
 
         /// <summary>
         /// Re-scans the selected files against their profile and writes a new tag for each one.
-        /// Successful records are collected into "common" and written to a ".DBxtmp" file once all
+        /// Successful records are collected into "strSuccessfileStack" and written to a ".DBxtmp" file once all
         /// files in a group are done. Failed or missing files get an error row, and their stored
         /// sensitive data row is deleted.
         /// </summary>
@@ -407,7 +407,7 @@ namespace DDCDropBox
             WriteErrorLog("DropBox-Reclassification","Reclassification function entered","",false,false);
             try
             {
-                var common = "";
+                var strSuccessfileStack = "";
                 if (pDropBoxReclassificationDetail.Count > 0)
                 {
                     string ServerName = string.Empty;
@@ -544,12 +544,12 @@ namespace DDCDropBox
                                                     // wildcard pattern. Such entries are excluded from
                                                     // the exact-extension list.
                                                     string WildCardString = "&?[]!-#*%";
-                                                    List<string> WildCardString1 = new List<string>();
-                                                    List<string> WildCardString2 = new List<string>();
+                                                    List<string> LWildCard = new List<string>();
+                                                    List<string> maskExtensions = new List<string>();
 
                                                     if (objProfile.FileMask.Mode == "Include Selected")
                                                     {
-                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
                                                         foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
@@ -558,15 +558,15 @@ namespace DDCDropBox
                                                             // "docx" all become ".docx".
                                                             if (value.StartsWith("*."))
                                                             {
-                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                                maskExtensions.Add(value.TrimStart('*'));
                                                             }
                                                             else if (value.StartsWith("."))
                                                             {
-                                                                WildCardString2.Add(value);
+                                                                maskExtensions.Add(value);
                                                             }
                                                             else
                                                             {
-                                                                WildCardString2.Add("." + value);
+                                                                maskExtensions.Add("." + value);
                                                             }
                                                         }
 
@@ -574,29 +574,29 @@ namespace DDCDropBox
                                                         // while the list holds normalised forms. A wildcard
                                                         // entry is removed only when its normalised form
                                                         // equals the raw entry.
-                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                        maskExtensions = maskExtensions.Except(LWildCard).ToList();
                                                         
                                                     }
                                                     else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                     {
-                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
                                                         foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
                                                             if (value.StartsWith("*."))
                                                             {
-                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                                maskExtensions.Add(value.TrimStart('*'));
                                                             }
                                                             else if (value.StartsWith("."))
                                                             {
-                                                                WildCardString2.Add(value);
+                                                                maskExtensions.Add(value);
                                                             }
                                                             else
                                                             {
-                                                                WildCardString2.Add("." + value);
+                                                                maskExtensions.Add("." + value);
                                                             }
                                                         }
-                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                        maskExtensions = maskExtensions.Except(LWildCard).ToList();
                                                     }
 
                                                     List<string> ImageFileExtention = new List<string>();
@@ -642,7 +642,7 @@ namespace DDCDropBox
                                                             // other mode value applies no mask.
                                                             if (objProfile.FileMask.Mode == "Include Selected")
                                                             {
-                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
 
                                                                 }
@@ -653,7 +653,7 @@ namespace DDCDropBox
                                                             }
                                                             else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                             {
-                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
                                                                     continue;
                                                                 }
@@ -752,7 +752,7 @@ namespace DDCDropBox
                                                                     string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
 
                                                                     dropBoxFileDetail.strLastClassifyTime = formattedString;
-                                                                    dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref common);
+                                                                    dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref strSuccessfileStack);
                                                                     WriteErrorLog("DropBox-Reclassification", "Reclassification data saved in local folder","",false,false);
 
                                                                 }
@@ -763,10 +763,10 @@ namespace DDCDropBox
                                                 // Accumulated success records are flushed after each
                                                 // path group, and the buffer is cleared so that the
                                                 // next group starts empty.
-                                                if (!string.IsNullOrEmpty(common))
+                                                if (!string.IsNullOrEmpty(strSuccessfileStack))
                                                 {
-                                                    DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(common, DatasetName, ".DBxtmp");
-                                                    common = string.Empty;
+                                                    DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(strSuccessfileStack, DatasetName, ".DBxtmp");
+                                                    strSuccessfileStack = string.Empty;
                                                     WriteErrorLog("DropBox-Reclassification", "Success records processed","",false,false);
                                                 }
                                             }
@@ -843,7 +843,7 @@ namespace DDCDropBox
 
                     int nProfileId = 0;
                     string DatasetName = "";
-                    var common = "";
+                    var strSuccessfileStack = "";
 
                     #region Get Blocks At a Time
 
@@ -953,52 +953,52 @@ namespace DDCDropBox
                                                     dropBoxFileDetail.strServerName = ServerName;
                                                     dropBoxFileDetail.strProfileID = int.Parse(pProfileId);
                                                     string WildCardString = "&?[]!-#*%";
-                                                    List<string> WildCardString1 = new List<string>();
-                                                    List<string> WildCardString2 = new List<string>();
+                                                    List<string> LWildCard = new List<string>();
+                                                    List<string> maskExtensions = new List<string>();
 
                                                     if (objProfile.FileMask.Mode == "Include Selected")
                                                     {
-                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
                                                         foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
                                                             if (value.StartsWith("*."))
                                                             {
-                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                                maskExtensions.Add(value.TrimStart('*'));
                                                             }
                                                             else if (value.StartsWith("."))
                                                             {
-                                                                WildCardString2.Add(value);
+                                                                maskExtensions.Add(value);
                                                             }
                                                             else
                                                             {
-                                                                WildCardString2.Add("." + value);
+                                                                maskExtensions.Add("." + value);
                                                             }
                                                         }
 
-                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                        maskExtensions = maskExtensions.Except(LWildCard).ToList();
                                                         
                                                     }
                                                     else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                     {
-                                                        WildCardString1 = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                                                        LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
                                                         foreach (string value in objProfile.FileMask.Masks.FileTypes)
                                                         {
                                                             if (value.StartsWith("*."))
                                                             {
-                                                                WildCardString2.Add(value.TrimStart('*'));
+                                                                maskExtensions.Add(value.TrimStart('*'));
                                                             }
                                                             else if (value.StartsWith("."))
                                                             {
-                                                                WildCardString2.Add(value);
+                                                                maskExtensions.Add(value);
                                                             }
                                                             else
                                                             {
-                                                                WildCardString2.Add("." + value);
+                                                                maskExtensions.Add("." + value);
                                                             }
                                                         }
-                                                        WildCardString2 = WildCardString2.Except(WildCardString1).ToList();
+                                                        maskExtensions = maskExtensions.Except(LWildCard).ToList();
                                                     }
 
                                                     List<string> ImageFileExtention = new List<string>();
@@ -1037,7 +1037,7 @@ namespace DDCDropBox
                                                         {
                                                             if (objProfile.FileMask.Mode == "Include Selected")
                                                             {
-                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
 
                                                                 }
@@ -1048,7 +1048,7 @@ namespace DDCDropBox
                                                             }
                                                             else if (objProfile.FileMask.Mode == "Exclude Selected")
                                                             {
-                                                                if (WildCardString2.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
                                                                     continue;
                                                                 }
@@ -1102,7 +1102,7 @@ namespace DDCDropBox
                                                                     string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
 
                                                                     dropBoxFileDetail.strLastClassifyTime = formattedString;
-                                                                    dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref common);
+                                                                    dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref strSuccessfileStack);
                                                                     WriteErrorLog("DropBox-Reclassification", "Reclassification data saved in local folder","",false,false);
 
                                                                 }
@@ -1110,10 +1110,10 @@ namespace DDCDropBox
                                                         }
                                                     }
                                                 }
-                                                if (!string.IsNullOrEmpty(common))
+                                                if (!string.IsNullOrEmpty(strSuccessfileStack))
                                                 {
-                                                    DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(common, DatasetName, ".DBxtmp");
-                                                    common = string.Empty;
+                                                    DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(strSuccessfileStack, DatasetName, ".DBxtmp");
+                                                    strSuccessfileStack = string.Empty;
                                                     WriteErrorLog("DropBox-Reclassification", "Success records processed","",false,false);
                                                 }
 
@@ -1212,7 +1212,7 @@ namespace DDCDropBox
             try
             {
                 System.DateTime dt = System.DateTime.Now;
-                string lToDate = dt.ToString("yyyy") + "-" + dt.ToString("MM") + "-" + dt.ToString("dd") + " " + dt.ToString("HH") + ":" + dt.ToString("mm") + ":" + dt.ToString("ss");
+                string strErrorTime = dt.ToString("yyyy") + "-" + dt.ToString("MM") + "-" + dt.ToString("dd") + " " + dt.ToString("HH") + ":" + dt.ToString("mm") + ":" + dt.ToString("ss");
 
                 string sqlstr2 = "INSERT INTO [tblDropBoxErrorInfo] (ProfileId,ServerName,ClassifierType,AgentServer,FileName,FolderName,FilePath,FileNameId,SiteCollectionURL,WebURL,ListName,ObjectType,ErrorMessage,ErrorTime,Criticality) Values (@ProfileId, @ServerName, N'', @AgentServer, @FileName, @FolderName, @FilePath, @FileNameId, N'', N'', N'', N'', @ErrorMessage, @ErrorTime, @Criticality)";
                 ExecuteCommand(sqlstr2,
@@ -1224,7 +1224,7 @@ namespace DDCDropBox
                     new SqlParameter("@FilePath", pFilePath),
                     new SqlParameter("@FileNameId", pId),
                     new SqlParameter("@ErrorMessage", ErrorMsg),
-                    new SqlParameter("@ErrorTime", lToDate),
+                    new SqlParameter("@ErrorTime", strErrorTime),
                     new SqlParameter("@Criticality", Criticality));
 
 
@@ -1324,9 +1324,9 @@ namespace DDCDropBox
                             // found wins.
                             if (!isProfileFound)
                             {
-                                var temp = pProfileList.Value.AsEnumerable().Select(profile => profile);
+                                var allProfiles = pProfileList.Value.AsEnumerable().Select(profile => profile);
                                 WriteErrorLog("DropBox-Declassification", "Profile with above ID and Folder selected not found. Fetching in other profiles","",false,false);
-                                foreach (var profile in temp)
+                                foreach (var profile in allProfiles)
                                 {
                                     // The outer break is needed because the inner break only
                                     // leaves the folder loop.
@@ -1395,10 +1395,10 @@ namespace DDCDropBox
                                         dropBoxFileDetail.strServerName = item2.ElementAt(0).ServerName;
                                         dropBoxFileDetail.strTemplateID = strTemplateID;
                                         dropBoxFileDetail.strProfileID = objProfile.ProfileID;
-                                        List<string> temp = new List<string>();
-                                        List<string> mergefolderlist = new List<string>();
-                                        List<string> pTemplate = new List<string>();
-                                        Dictionary<string, string> dict = new Dictionary<string, string>();
+                                        List<string> selectedContentTypes = new List<string>();
+                                        List<string> templateNames = new List<string>();
+                                        List<string> remainingPatternNames = new List<string>();
+                                        Dictionary<string, string> fileTags = new Dictionary<string, string>();
 
                                         // Collect the content types selected for this file.
                                         // Patterns with these names are the ones removed from its
@@ -1406,7 +1406,7 @@ namespace DDCDropBox
                                         for (int counti = 0; counti < item2.Count(); counti++)
                                         {
                                             var contentType = item2.ElementAt(counti).ContentType;
-                                            temp.Add(contentType);
+                                            selectedContentTypes.Add(contentType);
                                         }
                                         using (Tagging objTagfunc = new Tagging())
                                         {
@@ -1433,21 +1433,21 @@ namespace DDCDropBox
                                             // rather than left half-processed.
                                             try
                                             {
-                                                dict = objTagfunc.GetTagFromFile(rest, dropBoxFileDetail, strAccessToken);
+                                                fileTags = objTagfunc.GetTagFromFile(rest, dropBoxFileDetail, strAccessToken);
                                                 var sqlCommandOfSensitiveData = @"select ReservedStr2 from tblDropBoxSensitiveData 
 		                                                           where  (FolderName = @FolderName 
 		                                                           and ServerName = @ServerName and FileNameId = @FileNameId 
 		                                                           and FilePath = @FilePath
 		                                                           and FileName = @FileName )";
 
-                                                DropBoxFileData dataList = new DropBoxFileData();
-                                                dataList = ExecuteCommand_GetData(sqlCommandOfSensitiveData,
+                                                DropBoxFileData storedData = new DropBoxFileData();
+                                                storedData = ExecuteCommand_GetData(sqlCommandOfSensitiveData,
                                                     new SqlParameter("@FolderName", dropBoxFileDetail.strFolderName),
                                                     new SqlParameter("@ServerName", dropBoxFileDetail.strServerName),
                                                     new SqlParameter("@FileNameId", dropBoxFileDetail.strFileID),
                                                     new SqlParameter("@FilePath", dropBoxFileDetail.strFilePath),
                                                     new SqlParameter("@FileName", dropBoxFileDetail.strFileName));
-                                                existingTag = dataList.existingTag;
+                                                existingTag = storedData.existingTag;
                                             }
                                             catch (Exception ex)
                                             {
@@ -1463,9 +1463,9 @@ namespace DDCDropBox
                                             // The indexer throws KeyNotFoundException if the file
                                             // has no SysazoTag3 entry. The outer try then skips
                                             // the whole remaining group.
-                                            if (!string.IsNullOrEmpty(dict["SysazoTag3"].ToString()))
+                                            if (!string.IsNullOrEmpty(fileTags["SysazoTag3"].ToString()))
                                             {
-                                                pTempField3 = dict["SysazoTag3"].ToString();
+                                                pTempField3 = fileTags["SysazoTag3"].ToString();
                                                 try
                                                 {
                                                     lTempOldNoLevel = long.Parse(pTempField3);
@@ -1490,7 +1490,7 @@ namespace DDCDropBox
                                             existingTag = existingTag.Substring(existingTag.IndexOf("*ps"));
 
                                             string tag = objTagfunc.GetDBxTag(existingTag);
-                                            string strTaggingcompliacne = "";
+                                            string strTaggingCompliance = "";
                                             string strTagging = null;
 
                                             PatternDRxDDCSet pts = null;
@@ -1513,22 +1513,22 @@ namespace DDCDropBox
                                                 // removing from allPatterns inside the loop does not
                                                 // disturb the enumeration. A pattern whose name is
                                                 // among the selected content types is dropped. Every
-                                                // other pattern's name is recorded in pTemplate and
+                                                // other pattern's name is recorded in remainingPatternNames and
                                                 // later joined into ClassificationType.
                                                 foreach (var item3 in pts.PatternsSP.ToList())
                                                 {
-                                                    if (temp.Contains(item3.Name))
+                                                    if (selectedContentTypes.Contains(item3.Name))
                                                     {
                                                         allPatterns.Remove(item3);
                                                     }
                                                     else
                                                     {
-                                                        pTemplate.Add(item3.Name);
+                                                        remainingPatternNames.Add(item3.Name);
                                                     }
                                                 }
                                             }
                                             long TotalRiskLevel = 0;
-                                            long TotalMonetoryValue = 0;
+                                            long TotalMonetaryValue = 0;
                                             long TotalCount = 0;
                                             // One PatternElement variable is reused for every
                                             // pattern. It is a struct, so each dictionary entry
@@ -1553,7 +1553,7 @@ namespace DDCDropBox
                                                     {
                                                         tempPatterns.Add(item3.Name, patternElement);
                                                         TotalRiskLevel = TotalRiskLevel + (patternElement.RiskLevel * patternElement.count);
-                                                        TotalMonetoryValue = TotalMonetoryValue + (patternElement.Monetary * patternElement.count);
+                                                        TotalMonetaryValue = TotalMonetaryValue + (patternElement.Monetary * patternElement.count);
                                                         TotalCount += patternElement.count;
                                                     }
                                                 }
@@ -1584,8 +1584,8 @@ namespace DDCDropBox
 
                                             }
 
-                                            string pSensitiveData1 = "";
-                                            string pFolderName = "";
+                                            string strTemplateTags = "";
+                                            string strTemplateNames = "";
                                             string checksum = objProfile.ProfileChecksum.ToString();
                                             foreach (var template in objProfile.Templates.TemplateList)
                                             {
@@ -1601,10 +1601,10 @@ namespace DDCDropBox
                                                         {
                                                             var templateName =
                                                                 "<t>" + template.Name + "</t>";
-                                                            if (!pSensitiveData1.Contains(templateName))
+                                                            if (!strTemplateTags.Contains(templateName))
                                                             {
-                                                                pSensitiveData1 += templateName;
-                                                                mergefolderlist.Add(template.Name);
+                                                                strTemplateTags += templateName;
+                                                                templateNames.Add(template.Name);
 
                                                             }
                                                             break;
@@ -1615,10 +1615,10 @@ namespace DDCDropBox
                                             // Template names are joined with ";". For example,
                                             // templates A and B give "A;B", which is written to
                                             // ReservedStr1.
-                                            pFolderName = String.Join(";", mergefolderlist);
-                                            strTaggingcompliacne = String.Join(";", pTemplate);
+                                            strTemplateNames = String.Join(";", templateNames);
+                                            strTaggingCompliance = String.Join(";", remainingPatternNames);
                                             dropBoxFileDetail.COUNT = TotalCount.ToString();
-                                            dropBoxFileDetail.MVT = TotalMonetoryValue.ToString();
+                                            dropBoxFileDetail.MVT = TotalMonetaryValue.ToString();
                                             dropBoxFileDetail.RLT = TotalRiskLevel.ToString();
 
                                             #region Tagging
@@ -1654,11 +1654,11 @@ namespace DDCDropBox
 	                                                                    begin catch
 	                                                                    end catch";
                                                     ExecuteCommand(sqlCommand1,
-                                                        new SqlParameter("@ClassificationType", strTaggingcompliacne),
+                                                        new SqlParameter("@ClassificationType", strTaggingCompliance),
                                                         new SqlParameter("@PropertyValue", TotalRiskLevel.ToString()),
                                                         new SqlParameter("@ReservedInt1", TotalCount),
-                                                        new SqlParameter("@ReservedInt2", TotalMonetoryValue),
-                                                        new SqlParameter("@ReservedStr1", pFolderName),
+                                                        new SqlParameter("@ReservedInt2", TotalMonetaryValue),
+                                                        new SqlParameter("@ReservedStr1", strTemplateNames),
                                                         new SqlParameter("@ReservedStr2", objTagfunc.GetDBxTag2(strTagging)),
                                                         new SqlParameter("@FilePath", strFilePath));
                                                     WriteErrorLog("DropBox-Declassification", "Compleated","",false,false);
