@@ -209,7 +209,7 @@ namespace DDCDropBox
 
                 // "Integrated Security=True" is rewritten as SSPI, and the explicit False entry is
                 // removed, because False is the default when a user ID and password are given.
-                return centralDBConnString = objCentralDBConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
+                return objCentralDBConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
             }
 
             return centralDBConnString;
@@ -238,7 +238,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                WriteErrorLog("DropBoxSQL", "Error " + ex.Message.ToString(), "", false, false);
+                WriteErrorLog("DropBoxSQL", "Error " + ex.Message, "", false, false);
             }
         }
 
@@ -277,7 +277,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                WriteErrorLog("DropBoxSQL", "Error " + ex.Message.ToString(), "", false, false);
+                WriteErrorLog("DropBoxSQL", "Error " + ex.Message, "", false, false);
 
             }
             return dropBoxFileData;
@@ -328,8 +328,7 @@ namespace DDCDropBox
 
                 dynamic metadata = Newtonsoft.Json.Linq.JObject.Parse(strRpCont);
                 string server_modified = metadata.server_modified;
-                var csd = Convert.ToDateTime(server_modified);
-                var serverTime = csd.ToLocalTime();
+                var serverTime = Convert.ToDateTime(server_modified).ToLocalTime();
                 lFileModifyTime = serverTime.ToString("yyyy") + "-" + serverTime.ToString("MM") + "-" + serverTime.ToString("dd") + " " + serverTime.ToString("HH") + ":" + serverTime.ToString("mm") + ":" + serverTime.ToString("ss");
 
             }
@@ -355,9 +354,8 @@ namespace DDCDropBox
                 rest.ClearAllHeaders();
 
                 rest.AddHeader("Authorization", "Bearer " + authenticationString);
-                bool success;
                 Chilkat.StringBuilder sbResponse = new Chilkat.StringBuilder();
-                success = rest.FullRequestNoBodySb("POST", "/2/team/token/get_authenticated_admin", sbResponse);
+                rest.FullRequestNoBodySb("POST", "/2/team/token/get_authenticated_admin", sbResponse);
 
                 strTeamMemberID = sbResponse.GetAfterBetween("{\"team_member_id\": \"", "", "\",");
 
@@ -458,9 +456,8 @@ namespace DDCDropBox
                         try
                         {
                             var matchingProfiles = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
-                            var objProfile = new XMLManager.Profile();
+                            var objProfile = matchingProfiles.FirstOrDefault();
 
-                            objProfile = matchingProfiles.FirstOrDefault();
                             // Must be set before ErrorReport or ExecuteCommand, because those
                             // build the connection string from this profile. While it is null, the
                             // connection string is empty.
@@ -686,8 +683,7 @@ namespace DDCDropBox
                                                     {
                                                         dropBoxFileDetail.bIsSuccess = true;
                                                         WriteErrorLog("DropBox-Reclassification", dropBoxFileDetail.strErrorMessage.ToString() + dropBoxFileDetail.strFilePath,"",false,false);
-                                                        var strFilePath = FilePath;
-                                                        ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: " + dropBoxFileDetail.strErrorMessage, "Low");
+                                                        ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, FilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: " + dropBoxFileDetail.strErrorMessage, "Low");
 
                                                         string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
@@ -707,14 +703,13 @@ namespace DDCDropBox
                                                         // or returned a non-200 status. The file is treated
                                                         // as missing and its stored sensitive data row is
                                                         // removed.
-                                                        if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
+                                                        if(string.IsNullOrEmpty(strCreationTime))
                                                         {
-                                                            var strFilePath = FilePath;
                                                             string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
                                                             ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
                                                             WriteErrorLog("DropBox-Reclassification", "Could not reclassify: Object could not be found  " + dropBoxFileDetail.strFilePath,"",false,false);
-                                                            ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+                                                            ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, FilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
 
 
                                                         }
@@ -727,8 +722,7 @@ namespace DDCDropBox
                                                                 if (string.IsNullOrEmpty(strModifyTime))
                                                                 {
                                                                     WriteErrorLog("DropBox-Reclassification", "File not found","",false,false);
-                                                                    var strFilePath = FilePath;
-                                                                    ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+                                                                    ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, FilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
 
                                                                     continue;
                                                                 }
@@ -740,8 +734,7 @@ namespace DDCDropBox
                                                                 // lost, so the same modification always yields the
                                                                 // same value.
                                                                 DateTime dtobj = Convert.ToDateTime(strCreationTime);
-                                                                long date1 = dtobj.Ticks;
-                                                                string NewChecksum = date1.ToString();
+                                                                string NewChecksum = dtobj.Ticks.ToString();
 
                                                                 // The third tag field has the form
                                                                 // "<COUNT><MVT><RLT>". For example, 4, 250 and 3
@@ -749,9 +742,7 @@ namespace DDCDropBox
                                                                 if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, NewChecksum, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", strAccessToken))
                                                                 {
                                                                     var currentTime1 = DateTime.Now;
-                                                                    string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
-
-                                                                    dropBoxFileDetail.strLastClassifyTime = formattedString;
+                                                                    dropBoxFileDetail.strLastClassifyTime = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
                                                                     dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref strSuccessfileStack);
                                                                     WriteErrorLog("DropBox-Reclassification", "Reclassification data saved in local folder","",false,false);
 
@@ -886,9 +877,8 @@ namespace DDCDropBox
                         try
                         {
                             var matchingProfiles = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
-                            var objProfile = new XMLManager.Profile();
+                            var objProfile = matchingProfiles.FirstOrDefault();
 
-                            objProfile = matchingProfiles.FirstOrDefault();
                             m_ObjProfile = objProfile;
 
                             if (objProfile != null)
@@ -1069,8 +1059,7 @@ namespace DDCDropBox
                                                     if (!dropBoxFileDetail.bIsSuccess)
                                                     {
                                                         dropBoxFileDetail.bIsSuccess = true;
-                                                        var strFilePath = FilePath;
-                                                        ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+                                                        ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, FilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
 
                                                     }
                                                     else
@@ -1078,13 +1067,12 @@ namespace DDCDropBox
 
                                                         string OldChecksum = objProfile.ProfileChecksum.ToString();
                                                         string strCreationTime = GetFileLastModifyTime(rest, FilePath, strAccessToken);
-                                                        if(string.IsNullOrEmpty(strCreationTime) || strCreationTime =="")
+                                                        if(string.IsNullOrEmpty(strCreationTime))
                                                         {
-                                                            var strFilePath = FilePath;
                                                             string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
                                                             ExecuteCommand(sqlCommandOfDeletePreviousSensitiveData, new SqlParameter("@FilePath", FilePath));
-                                                            ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
+                                                            ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, FilePath, dropBoxFileDetail.strFileID.ToString(), "Could not reclassify: file could not be found.", "Low");
 
 
                                                         }
@@ -1099,9 +1087,7 @@ namespace DDCDropBox
                                                                 if (objTagfunc.TagIntoFile(rest, dropBoxFileDetail, dropBoxFileDetail.strProfileID.ToString(), OldChecksum, strCreationTime, "<" + dropBoxFileDetail.COUNT + "><" + dropBoxFileDetail.MVT + "><" + dropBoxFileDetail.RLT + ">", strAccessToken))
                                                                 {
                                                                     var currentTime1 = DateTime.Now;
-                                                                    string formattedString = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
-
-                                                                    dropBoxFileDetail.strLastClassifyTime = formattedString;
+                                                                    dropBoxFileDetail.strLastClassifyTime = currentTime1.ToString("yyyy") + "-" + currentTime1.ToString("MM") + "-" + currentTime1.ToString("dd") + " " + currentTime1.ToString("HH") + ":" + currentTime1.ToString("mm") + ":" + currentTime1.ToString("ss");
                                                                     dropBoxFileDetail = objDropBoxMain.SuccessReportTempfuntionForDBRE(dropBoxFileDetail, ref strSuccessfileStack);
                                                                     WriteErrorLog("DropBox-Reclassification", "Reclassification data saved in local folder","",false,false);
 
@@ -1231,7 +1217,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                WriteErrorLog("ODSQL", "Error " + ex.Message.ToString(),"",false,false);
+                WriteErrorLog("ODSQL", "Error " + ex.Message,"",false,false);
             }
         }
 
@@ -1304,9 +1290,7 @@ namespace DDCDropBox
                         try
                         {
                             var matchingProfiles = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
-                            var objProfile = new XMLManager.Profile();
-
-                            objProfile = matchingProfiles.FirstOrDefault();
+                            var objProfile = matchingProfiles.FirstOrDefault();
 
                             if (objProfile != null)
                             {
@@ -1324,7 +1308,7 @@ namespace DDCDropBox
                             // found wins.
                             if (!isProfileFound)
                             {
-                                var allProfiles = pProfileList.Value.AsEnumerable().Select(profile => profile);
+                                var allProfiles = pProfileList.Value.AsEnumerable();
                                 WriteErrorLog("DropBox-Declassification", "Profile with above ID and Folder selected not found. Fetching in other profiles","",false,false);
                                 foreach (var profile in allProfiles)
                                 {
@@ -1405,8 +1389,7 @@ namespace DDCDropBox
                                         // tag.
                                         for (int counti = 0; counti < item2.Count(); counti++)
                                         {
-                                            var contentType = item2.ElementAt(counti).ContentType;
-                                            selectedContentTypes.Add(contentType);
+                                            selectedContentTypes.Add(item2.ElementAt(counti).ContentType);
                                         }
                                         using (Tagging objTagfunc = new Tagging())
                                         {
@@ -1419,8 +1402,7 @@ namespace DDCDropBox
                                             if (string.IsNullOrEmpty(strModifyTime))
                                             {
                                                 WriteErrorLog("DropBox-Declassification", "File not found","",false,false);
-                                                var strEscapedFilePath = FilePath;
-                                                ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, strEscapedFilePath, dropBoxFileDetail.strFileID.ToString(), "Could not declassify: file could not be found.", "Low");
+                                                ErrorReport(nProfileId, dropBoxFileDetail.strServerName, dropBoxFileDetail.strFileName, dropBoxFileDetail.strFolderName, FilePath, dropBoxFileDetail.strFileID.ToString(), "Could not declassify: file could not be found.", "Low");
                                                 string sqlCommandOfDeletePreviousSensitiveData = @"DELETE FROM [tblDropBoxSensitiveData]
                                                                 WHERE FilePath = @FilePath";
 
@@ -1440,8 +1422,7 @@ namespace DDCDropBox
 		                                                           and FilePath = @FilePath
 		                                                           and FileName = @FileName )";
 
-                                                DropBoxFileData storedData = new DropBoxFileData();
-                                                storedData = ExecuteCommand_GetData(sqlCommandOfSensitiveData,
+                                                DropBoxFileData storedData = ExecuteCommand_GetData(sqlCommandOfSensitiveData,
                                                     new SqlParameter("@FolderName", dropBoxFileDetail.strFolderName),
                                                     new SqlParameter("@ServerName", dropBoxFileDetail.strServerName),
                                                     new SqlParameter("@FileNameId", dropBoxFileDetail.strFileID),
@@ -1465,7 +1446,7 @@ namespace DDCDropBox
                                             // the whole remaining group.
                                             if (!string.IsNullOrEmpty(fileTags["SysazoTag3"].ToString()))
                                             {
-                                                pTempField3 = fileTags["SysazoTag3"].ToString();
+                                                pTempField3 = fileTags["SysazoTag3"];
                                                 try
                                                 {
                                                     lTempOldNoLevel = long.Parse(pTempField3);
@@ -1502,7 +1483,7 @@ namespace DDCDropBox
 
                                             xRoot.ElementName = "ps";
                                             xRoot.IsNullable = true;
-                                            List<PatternDRxDDC> allPatterns = new List<PatternDRxDDC>();
+                                            List<PatternDRxDDC> allPatterns;
 
                                             XmlSerializer serializer = new XmlSerializer(typeof(PatternDRxDDCSet), xRoot);
                                             using (StringReader reader = new StringReader(tag))
