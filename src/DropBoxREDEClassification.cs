@@ -544,7 +544,7 @@ namespace DDCDropBox
                                                     List<string> LWildCard = new List<string>();
                                                     List<string> maskExtensions = new List<string>();
 
-                                                    if (objProfile.FileMask.Mode == "Include Selected")
+                                                    if (objProfile.FileMask.Mode == Macro.INCLUDE)
                                                     {
                                                         LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
@@ -574,7 +574,7 @@ namespace DDCDropBox
                                                         maskExtensions = maskExtensions.Except(LWildCard).ToList();
                                                         
                                                     }
-                                                    else if (objProfile.FileMask.Mode == "Exclude Selected")
+                                                    else if (objProfile.FileMask.Mode == Macro.EXCLUDE)
                                                     {
                                                         LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
@@ -637,7 +637,7 @@ namespace DDCDropBox
                                                             // extension is in the list. In exclude mode, it is
                                                             // skipped when its extension is in the list. Any
                                                             // other mode value applies no mask.
-                                                            if (objProfile.FileMask.Mode == "Include Selected")
+                                                            if (objProfile.FileMask.Mode == Macro.INCLUDE)
                                                             {
                                                                 if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
@@ -648,7 +648,7 @@ namespace DDCDropBox
                                                                     continue;
                                                                 }
                                                             }
-                                                            else if (objProfile.FileMask.Mode == "Exclude Selected")
+                                                            else if (objProfile.FileMask.Mode == Macro.EXCLUDE)
                                                             {
                                                                 if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
@@ -946,7 +946,7 @@ namespace DDCDropBox
                                                     List<string> LWildCard = new List<string>();
                                                     List<string> maskExtensions = new List<string>();
 
-                                                    if (objProfile.FileMask.Mode == "Include Selected")
+                                                    if (objProfile.FileMask.Mode == Macro.INCLUDE)
                                                     {
                                                         LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
@@ -969,7 +969,7 @@ namespace DDCDropBox
                                                         maskExtensions = maskExtensions.Except(LWildCard).ToList();
                                                         
                                                     }
-                                                    else if (objProfile.FileMask.Mode == "Exclude Selected")
+                                                    else if (objProfile.FileMask.Mode == Macro.EXCLUDE)
                                                     {
                                                         LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
@@ -1025,7 +1025,7 @@ namespace DDCDropBox
                                                         bool isNumberExtension = Int32.TryParse(fileExtension, out refIntValue);
                                                         if (!isNumberExtension)
                                                         {
-                                                            if (objProfile.FileMask.Mode == "Include Selected")
+                                                            if (objProfile.FileMask.Mode == Macro.INCLUDE)
                                                             {
                                                                 if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
@@ -1036,7 +1036,7 @@ namespace DDCDropBox
                                                                     continue;
                                                                 }
                                                             }
-                                                            else if (objProfile.FileMask.Mode == "Exclude Selected")
+                                                            else if (objProfile.FileMask.Mode == Macro.EXCLUDE)
                                                             {
                                                                 if (maskExtensions.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
