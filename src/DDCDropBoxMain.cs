@@ -1623,21 +1623,21 @@ namespace DDCDropBox
                                 strTag = "file";
                                 string strFilePath = json2.StringOf("entries[i].path_lower");
                                 string strFileName = json2.StringOf("entries[i].name");
-                                string LastModifieServerTime = string.Empty;
-                                string LastModifieClientTime = string.Empty;
-                                LastModifieServerTime = json2.StringOf("entries[i].server_modified");
-                                LastModifieClientTime = json2.StringOf("entries[i].client_modified");
+                                string strServerModified = string.Empty;
+                                string strClientModified = string.Empty;
+                                strServerModified = json2.StringOf("entries[i].server_modified");
+                                strClientModified = json2.StringOf("entries[i].client_modified");
                                 // server_modified and client_modified arrive as UTC timestamps.
                                 // They are converted to local time and formatted as "yyyy-MM-dd
                                 // HH:mm:ss", the shape later parsed back with Convert.ToDateTime.
-                                var utc1 = Convert.ToDateTime(LastModifieServerTime);
-                                var utc = utc1.ToLocalTime();
+                                var dtServerModified = Convert.ToDateTime(strServerModified);
+                                var dtServerLocal = dtServerModified.ToLocalTime();
 
-                                var utc2 = Convert.ToDateTime(LastModifieClientTime);
-                                var utc3 = utc2.ToLocalTime();
+                                var dtClientModified = Convert.ToDateTime(strClientModified);
+                                var dtClientLocal = dtClientModified.ToLocalTime();
 
-                                string strdateServertime = utc.ToString("yyyy") + "-" + utc.ToString("MM") + "-" + utc.ToString("dd") + " " + utc.ToString("HH") + ":" + utc.ToString("mm") + ":" + utc.ToString("ss");
-                                string strdateClientTime = utc3.ToString("yyyy") + "-" + utc3.ToString("MM") + "-" + utc3.ToString("dd") + " " + utc3.ToString("HH") + ":" + utc3.ToString("mm") + ":" + utc3.ToString("ss");
+                                string strdateServertime = dtServerLocal.ToString("yyyy") + "-" + dtServerLocal.ToString("MM") + "-" + dtServerLocal.ToString("dd") + " " + dtServerLocal.ToString("HH") + ":" + dtServerLocal.ToString("mm") + ":" + dtServerLocal.ToString("ss");
+                                string strdateClientTime = dtClientLocal.ToString("yyyy") + "-" + dtClientLocal.ToString("MM") + "-" + dtClientLocal.ToString("dd") + " " + dtClientLocal.ToString("HH") + ":" + dtClientLocal.ToString("mm") + ":" + dtClientLocal.ToString("ss");
 
                                 // Only names whose last dot comes after the first character get an
                                 // extension and are classified. A path such as "/a/readme" with no
@@ -1735,13 +1735,13 @@ namespace DDCDropBox
                 {
                     ProcessSelectedFileMain(rest, objProfile, objDataDiscovery, dbx, objDropBoxFileDetail, strAccessToken, bRoot);
                     String LCheckSum = objProfile.ProfileChecksum.ToString();
-                    var utc1 = Convert.ToDateTime(objDropBoxFileDetail.LastModifyServerTime);
+                    var dtServerModified = Convert.ToDateTime(objDropBoxFileDetail.LastModifyServerTime);
                     // The server-modified time, as ticks, is written back as a tag. On the next
                     // scan, checkNewOrModifiedMain compares the same value against SysazoTag3 to
                     // skip unchanged files.
-                    long strDate = utc1.Ticks;
+                    long lServerTicks = dtServerModified.Ticks;
 
-                    string Ticks = strDate.ToString();
+                    string strTicks = lServerTicks.ToString();
                     // All three tag strings from GetSensitiveInfo must be present. A file with
                     // nothing found is not tagged and not reported as a success.
                     if (!string.IsNullOrEmpty(objDropBoxFileDetail.strFilePath) &&
@@ -1749,7 +1749,7 @@ namespace DDCDropBox
                         !string.IsNullOrEmpty(objDropBoxFileDetail.strTagCompliance) &&
                         !string.IsNullOrEmpty(objDropBoxFileDetail.strDBTag) &&
                         !string.IsNullOrEmpty(LCheckSum) &&
-                        !string.IsNullOrEmpty(Ticks))
+                        !string.IsNullOrEmpty(strTicks))
                     {
 
 
@@ -1772,10 +1772,10 @@ namespace DDCDropBox
                             {
                                 // A success record is written only after the tags are stored on
                                 // the file, so the report lists only files whose tags landed.
-                                if (objTagging.TagIntoFile(rest, objDropBoxFileDetail, objDropBoxFileDetail.strProfileID.ToString(), LCheckSum, Ticks, "<" + objDropBoxFileDetail.COUNT + "><" + objDropBoxFileDetail.MVT + "><" + objDropBoxFileDetail.RLT + ">", strAccessToken))
+                                if (objTagging.TagIntoFile(rest, objDropBoxFileDetail, objDropBoxFileDetail.strProfileID.ToString(), LCheckSum, strTicks, "<" + objDropBoxFileDetail.COUNT + "><" + objDropBoxFileDetail.MVT + "><" + objDropBoxFileDetail.RLT + ">", strAccessToken))
                                 {
-                                    var utc2 = DateTime.Now;
-                                    string strLastClassifyTime = utc2.ToString("yyyy") + "-" + utc2.ToString("MM") + "-" + utc2.ToString("dd") + " " + utc2.ToString("HH") + ":" + utc2.ToString("mm") + ":" + utc2.ToString("ss");
+                                    var dtNow = DateTime.Now;
+                                    string strLastClassifyTime = dtNow.ToString("yyyy") + "-" + dtNow.ToString("MM") + "-" + dtNow.ToString("dd") + " " + dtNow.ToString("HH") + ":" + dtNow.ToString("mm") + ":" + dtNow.ToString("ss");
                                     objDropBoxFileDetail.strLastClassifyTime = strLastClassifyTime;
 
                                     objDropBoxFileDetail = SuccessReportTempfuntionForDB(objDropBoxFileDetail);
@@ -1810,16 +1810,16 @@ namespace DDCDropBox
             bool bIsNewOrModifiedFile = false;
             try
             {
-                var utc = Convert.ToDateTime(objDropBoxFileDetail.LastModifyServerTime);
-                long LastModifieTime = utc.Ticks;
+                var dtServerModified = Convert.ToDateTime(objDropBoxFileDetail.LastModifyServerTime);
+                long lServerModifiedTicks = dtServerModified.Ticks;
 
                 long SysazoCheckSum = objProfile.ProfileChecksum;
                 Dictionary<String, String> dicDropboxTags = new Dictionary<String, String>();
                 dicDropboxTags = GetTagFromFile(rest, objDropBoxFileDetail, lAuthenticationString);
 
-                long LpdChecksum = 0;
-                long lastmodify = 0;
-                string LpdChecksumString = string.Empty;
+                long lStoredChecksum = 0;
+                long lStoredModifiedTicks = 0;
+                string strStoredChecksum = string.Empty;
                 string LastModifyString = string.Empty;
                 
                 // The dictionary holds tags only when the file carries the property group. Reading
@@ -1827,21 +1827,21 @@ namespace DDCDropBox
                 // together.
                 if (dicDropboxTags.Count > 0)
                 {
-                    LpdChecksumString = dicDropboxTags["SysazoTag2"];
+                    strStoredChecksum = dicDropboxTags["SysazoTag2"];
                     LastModifyString = dicDropboxTags["SysazoTag3"];
                 }
 
-                if (!string.IsNullOrEmpty(LpdChecksumString))
+                if (!string.IsNullOrEmpty(strStoredChecksum))
                 {
-                    LpdChecksum = Convert.ToInt64(LpdChecksumString);
+                    lStoredChecksum = Convert.ToInt64(strStoredChecksum);
                 }
                 if (!string.IsNullOrEmpty(LastModifyString))
                 {
                     try
                     {
-                        // A stored value that is not a number leaves lastmodify at 0. That differs
+                        // A stored value that is not a number leaves lStoredModifiedTicks at 0. That differs
                         // from any real tick count, so the file is classified again.
-                        lastmodify = long.Parse(LastModifyString);
+                        lStoredModifiedTicks = long.Parse(LastModifyString);
                     }
                     catch (Exception ex)
                     {
@@ -1853,7 +1853,7 @@ namespace DDCDropBox
                 // server-modified ticks differ from the ticks stored in SysazoTag3. A file with
                 // no tags reads both values as 0, so it always qualifies unless its modified time
                 // is exactly 0 ticks.
-                if (SysazoCheckSum > LpdChecksum || LastModifieTime != lastmodify)
+                if (SysazoCheckSum > lStoredChecksum || lServerModifiedTicks != lStoredModifiedTicks)
                 {
                     bIsNewOrModifiedFile = true;
                 }
