@@ -969,7 +969,7 @@ namespace DDCDropBox
 
             log.LogFile("DropBox Dataset Start : ", m_ProfileName);
 
-            string lAuthenticationString = "";
+            string strServerName = "";
             string lAccessType = string.Empty;
 
             m_lProfileCheckSum = objProfile.ProfileChecksum;
@@ -983,20 +983,20 @@ namespace DDCDropBox
             strCompType = strCompType.ToLower();
 
             m_DllFolderPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            String strDropBoxCachTemplateFolderPath = m_DllFolderPath + "\\DDCModule\\DropBoxCache\\" + m_ProfileName;
+            String strDropBoxCacheFolderPath = m_DllFolderPath + "\\DDCModule\\DropBoxCache\\" + m_ProfileName;
 
             //If directory is not exist then create it.
-            if (!System.IO.Directory.Exists(strDropBoxCachTemplateFolderPath))
+            if (!System.IO.Directory.Exists(strDropBoxCacheFolderPath))
             {
-                System.IO.Directory.CreateDirectory(strDropBoxCachTemplateFolderPath + "\\");
+                System.IO.Directory.CreateDirectory(strDropBoxCacheFolderPath + "\\");
             }
             // The marker file records that the SQL insertion helper has been started for this
             // profile. It is deleted at the end of the run, so the next run starts the helper
             // again.
-            if (!System.IO.File.Exists(strDropBoxCachTemplateFolderPath + "\\SQLInstanceRunning.txt"))
+            if (!System.IO.File.Exists(strDropBoxCacheFolderPath + "\\SQLInstanceRunning.txt"))
             {
                 DropBoxSQLInsertion objDropBoxSQLInsertion = new DropBoxSQLInsertion(objProfile);
-                System.IO.File.AppendAllText(strDropBoxCachTemplateFolderPath + "\\SQLInstanceRunning.txt", "");
+                System.IO.File.AppendAllText(strDropBoxCacheFolderPath + "\\SQLInstanceRunning.txt", "");
             }
             bool bReadDBInfo = ReadDBInfo(objProfile);
             CreateDestinationDB(objProfile);
@@ -1007,7 +1007,7 @@ namespace DDCDropBox
                     // Sharefolders[0].Server serves as the server name in reports, and
                     // Dataset.Username serves as the access token. At least one share folder must
                     // be configured, or this indexing throws.
-                    lAuthenticationString = objProfile.Dataset.Sharefolders[0].Server;
+                    strServerName = objProfile.Dataset.Sharefolders[0].Server;
                     string strAccessToken = string.Empty;
                     strAccessToken = objProfile.Dataset.Username;
                     log.LogFile("Access Token: ********", m_ProfileName);
@@ -1039,11 +1039,11 @@ namespace DDCDropBox
                     log.LogFile("Name : " + objProfile.Name.ToString(), m_ProfileName);
                     log.LogFile("ProfileChecksum : " + objProfile.ProfileChecksum.ToString(), m_ProfileName);
                     log.LogFile("Total Templates : " + objProfile.Templates.TemplateList.Count.ToString(), m_ProfileName);
-                    bool bIsConnectionSucessfull = false;
+                    bool bIsConnectionSuccessful = false;
                     // A failed connect leaves the flag false and stops the run before any folder
                     // is scanned.
-                    rest_main = ValidateAndConnectDropBoxApp(strAccessToken, ref bIsConnectionSucessfull, ref strErrorMsg);
-                    if (bIsConnectionSucessfull == false)
+                    rest_main = ValidateAndConnectDropBoxApp(strAccessToken, ref bIsConnectionSuccessful, ref strErrorMsg);
+                    if (bIsConnectionSuccessful == false)
                     {
                         log.LogFile("Classification Stop! Reason: " + strErrorMsg, m_ProfileName);
                         strErrorString = strErrorMsg;
@@ -1064,7 +1064,7 @@ namespace DDCDropBox
                     log.LogFile("Template ID : " + strTemplateID, m_ProfileName);
 
                     DDEngine.DataDiscovery objDataDiscovery = new DDEngine.DataDiscovery(objProfile);
-                    ClassificationStartWithParallelTasking(rest_main, lAuthenticationString, bPolicy, objProfile, objDataDiscovery, ListFolderCollection, strAccessToken);
+                    ClassificationStartWithParallelTasking(rest_main, strServerName, bPolicy, objProfile, objDataDiscovery, ListFolderCollection, strAccessToken);
 
                     // Records still below the batch threshold are written out here, so no report
                     // entry is lost at the end of a run.
@@ -1291,7 +1291,7 @@ namespace DDCDropBox
                 // length, so folders are actually processed one at a time. This keeps the shared
                 // Rest object, m_FileEx and the report stacks from being used by two threads at
                 // once.
-                Parallel.ForEach(ListFolderCollection, new ParallelOptions { MaxDegreeOfParallelism = 10 }, (objFolderCollection, state) =>
+                Parallel.ForEach(ListFolderCollection, new ParallelOptions { MaxDegreeOfParallelism = 10 }, (strFolderPath, state) =>
                 {
                     // Once StopDropBoxClassification clears bContinueLooping, each remaining
                     // iteration calls Break and returns. After more than 10 of them, Stop is
@@ -1320,13 +1320,13 @@ namespace DDCDropBox
                     }
                     lock (Locker_Box)
                     {
-                        log.LogFile("Folder : " + objFolderCollection + " enter in Parallel Tasking  ", m_ProfileName);
+                        log.LogFile("Folder : " + strFolderPath + " enter in Parallel Tasking  ", m_ProfileName);
                         using (var dbx = new DropboxClient(strAccessToken))
                         {
                             // strErrorMsg is a field that the recursive enumeration resets.
                             // Whatever it holds after the call belongs to this folder's root
                             // listing.
-                            ProcessDropBoxFolders(rest, dbx, objProfile, objDataDiscovery, objFolderCollection, strAccessToken, strServerName, ref strErrorMsg);
+                            ProcessDropBoxFolders(rest, dbx, objProfile, objDataDiscovery, strFolderPath, strAccessToken, strServerName, ref strErrorMsg);
 
                             if (!string.IsNullOrEmpty(strErrorMsg))
                             {
@@ -1351,11 +1351,11 @@ namespace DDCDropBox
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="objFolderCollection"></param>
+        /// <param name="strFolderPath"></param>
         /// <param name="lAuthenticationString"></param>
         /// <param name="strServerName"></param>
         /// <param name="strError"></param>
-        public void ProcessDropBoxFolders(Rest rest, DropboxClient dbx, XMLManager.Profile objProfile, DDEngine.DataDiscovery objDataDiscovery, string objFolderCollection, string lAuthenticationString, string strServerName, ref string strError)
+        public void ProcessDropBoxFolders(Rest rest, DropboxClient dbx, XMLManager.Profile objProfile, DDEngine.DataDiscovery objDataDiscovery, string strFolderPath, string lAuthenticationString, string strServerName, ref string strError)
         {
             string TempFolderName = string.Empty;
             try
@@ -1421,13 +1421,13 @@ namespace DDCDropBox
 
                     // The folder label is "(/)" for the account root. Otherwise it is the first
                     // path segment, so "/Finance/2020" gives "Finance".
-                    if (objFolderCollection == "")
+                    if (strFolderPath == "")
                     {
                         TempFolderName = "(/)";
                     }
                     else
                     {
-                        TempFolderName = objFolderCollection.Substring(1);
+                        TempFolderName = strFolderPath.Substring(1);
                         if (TempFolderName.IndexOf("/") > 0)
                         {
                             TempFolderName = TempFolderName.Substring(0, TempFolderName.IndexOf("/"));
@@ -1435,7 +1435,7 @@ namespace DDCDropBox
                     }
                     string strUserTeamMemberID = string.Empty;
                     strUserTeamMemberID = GetUserTeamMemberID(rest, lAuthenticationString);
-                    EnumerateAllfilesAndSubFolders(rest, objProfile, dbx, objFolderCollection, lAuthenticationString, objDataDiscovery, true, lAuthenticationString, strServerName, TempFolderName, true, ref strError, strUserTeamMemberID, false, string.Empty, "/2/files/list_folder");
+                    EnumerateAllfilesAndSubFolders(rest, objProfile, dbx, strFolderPath, lAuthenticationString, objDataDiscovery, true, lAuthenticationString, strServerName, TempFolderName, true, ref strError, strUserTeamMemberID, false, string.Empty, "/2/files/list_folder");
 
                 }
             }
