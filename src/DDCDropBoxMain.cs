@@ -902,8 +902,8 @@ namespace DDCDropBox
                     json2.Load(hdrValue);
                     Console.WriteLine(json2.Emit());
 
-                    int x = json2.IntOf("size");
-                    Console.WriteLine("size = " + Convert.ToString(x));
+                    int iSize = json2.IntOf("size");
+                    Console.WriteLine("size = " + Convert.ToString(iSize));
                     string rev = json2.StringOf("rev");
                     Console.WriteLine("rev = " + rev);
                     string strClientLastModified = json2.StringOf("client_modified");
@@ -1896,9 +1896,9 @@ namespace DDCDropBox
                 {
                     if (path.IndexOf("/") >= 0)
                     {
-                        string strDrive = path.Substring((path.IndexOf("/") + 1));
+                        string strAfterFirstSlash = path.Substring((path.IndexOf("/") + 1));
 
-                        int iSlash = strDrive.IndexOf("/");
+                        int iSlash = strAfterFirstSlash.IndexOf("/");
                         if (iSlash > 0)
                         {
                             strRootFolderPath = path.Substring(path.IndexOf("/") + 1, iSlash);
@@ -2033,22 +2033,22 @@ namespace DDCDropBox
             string sensitiveData = string.Empty;
             string strUNCPath = string.Empty;
             string FileName = string.Empty;
-            string contentType = string.Empty;
+            string strFileExtension = string.Empty;
             try
             {
                 if (bContinueLooping)
                 {
 
-                    contentType = objDropBoxFileDetail.strFileExtention.ToLower();
+                    strFileExtension = objDropBoxFileDetail.strFileExtention.ToLower();
 
                     // "Include Selected" processes only the listed extensions, "Exclude Selected"
                     // processes all but those, and any other mode processes every extension. In
                     // each case, an extension on the unsupported list goes to the failed report.
                     if (objProfile.FileMask.Mode == "Include Selected")
                     {
-                        if (m_FileEx.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) != -1)
+                        if (m_FileEx.FindIndex(x => x.Equals(strFileExtension, StringComparison.OrdinalIgnoreCase)) != -1)
                         {
-                            if (!NotSupportedFileExtention.Contains(contentType))
+                            if (!NotSupportedFileExtention.Contains(strFileExtension))
                             {
                                 objDropBoxFileDetail = ProcessValidFile_Main(rest, objProfile, objDataDiscovery, dbx, objDropBoxFileDetail, strAccessToken);
                             }
@@ -2060,9 +2060,9 @@ namespace DDCDropBox
                     }
                     else if (objProfile.FileMask.Mode == "Exclude Selected")
                     {
-                        if (m_FileEx.FindIndex(x => x.Equals(contentType, StringComparison.OrdinalIgnoreCase)) == -1)
+                        if (m_FileEx.FindIndex(x => x.Equals(strFileExtension, StringComparison.OrdinalIgnoreCase)) == -1)
                         {
-                            if (!NotSupportedFileExtention.Contains(contentType))
+                            if (!NotSupportedFileExtention.Contains(strFileExtension))
                             {
                                 objDropBoxFileDetail = ProcessValidFile_Main(rest, objProfile, objDataDiscovery, dbx, objDropBoxFileDetail, strAccessToken);
                             }
@@ -2074,7 +2074,7 @@ namespace DDCDropBox
                     }
                     else
                     {
-                        if (!NotSupportedFileExtention.Contains(contentType))
+                        if (!NotSupportedFileExtention.Contains(strFileExtension))
                         {
                             objDropBoxFileDetail = ProcessValidFile_Main(rest, objProfile, objDataDiscovery, dbx, objDropBoxFileDetail, strAccessToken);
                         }
@@ -2210,8 +2210,8 @@ namespace DDCDropBox
                 // Their exported text is the content stream; a failed export leaves it null.
                 if (objDropBoxFileDetail.strFileExtention == ".paper")
                 {
-                    string strPapperId = "id:I8gQOhKRnLAAAAAAAAACTg";
-                    string strMainfile = GetStringFromDropBoxPapper(objDropBoxFileDetail.strFilePath, strAccessToken, strPapperId);
+                    string strPaperId = "id:I8gQOhKRnLAAAAAAAAACTg";
+                    string strMainfile = GetStringFromDropBoxPapper(objDropBoxFileDetail.strFilePath, strAccessToken, strPaperId);
                     ObjStream = string.IsNullOrEmpty(strMainfile) ? null : new MemoryStream(Encoding.Default.GetBytes(strMainfile));
 
                 }
@@ -2400,9 +2400,9 @@ namespace DDCDropBox
 
                 success = rest.ReadRespBodyStream(strm, false);
                 // The whole body is buffered into memory before it is wrapped in a MemoryStream.
-                byte[] jsonData = strm.ReadBytes();
+                byte[] fileBytes = strm.ReadBytes();
 
-                return new MemoryStream(jsonData);
+                return new MemoryStream(fileBytes);
 
             }
 
@@ -2525,8 +2525,8 @@ namespace DDCDropBox
             // Provide the access token in the authorization header:
             rest.AddHeader("Authorization", "Bearer " + AccessToken);
 
-            Chilkat.StringBuilder sbResponse = new Chilkat.StringBuilder();
-            json.EmitSb(sbResponse);
+            Chilkat.StringBuilder sbRequestBody = new Chilkat.StringBuilder();
+            json.EmitSb(sbRequestBody);
 
             // StringBuilders are a special kind of string used as
             // input/output params for better performance.
@@ -2535,7 +2535,7 @@ namespace DDCDropBox
             // The FullRequestSbSb method takes 2 StringBuilders as params.
             // The first StringBuilder contains the request body.
             // The 2nd StringBuilder is the output param that will get the response body.
-            success = rest.FullRequestSb("POST", "/2/paper/docs/get_metadata", sbResponse, sbResponseBody);
+            success = rest.FullRequestSb("POST", "/2/paper/docs/get_metadata", sbRequestBody, sbResponseBody);
 
             var respStatusCode = rest.ResponseStatusCode;
 
@@ -2865,7 +2865,7 @@ namespace DDCDropBox
                 string strmvt = string.Empty;
                 string strrlt = string.Empty;
 
-                PatternDRxDDCSet objApplicationData = null;
+                PatternDRxDDCSet objPatternSet = null;
 
                 // The tag string is read as XML with root "ps", and line breaks are removed first.
                 // Each pattern name is added as "'Name;". For example, two patterns A and B give
@@ -2876,16 +2876,16 @@ namespace DDCDropBox
                 strData = strData.Replace("\r", "");
                 objRoot.ElementName = "ps";
                 objRoot.IsNullable = true;
-                System.Xml.Serialization.XmlSerializer XmlSerializer = new System.Xml.Serialization.XmlSerializer(typeof(PatternDRxDDCSet), objRoot);
+                System.Xml.Serialization.XmlSerializer objSerializer = new System.Xml.Serialization.XmlSerializer(typeof(PatternDRxDDCSet), objRoot);
 
 
 
                 using (StringReader objStreamReader = new StringReader(strData))
                 {
-                    objApplicationData = (PatternDRxDDCSet)XmlSerializer.Deserialize(objStreamReader);
+                    objPatternSet = (PatternDRxDDCSet)objSerializer.Deserialize(objStreamReader);
 
 
-                    foreach (PatternDRxDDC objPatternDRx in objApplicationData.PatternsSP)
+                    foreach (PatternDRxDDC objPatternDRx in objPatternSet.PatternsSP)
                     {
                         strPatternList = strPatternList + "'" + objPatternDRx.Name + ";";
                     }
@@ -2973,29 +2973,29 @@ namespace DDCDropBox
             // Each value is read from the first occurrence of its marker.
             int iStartIndex = strTagStringA.IndexOf("<crm>");
             int iEndIndex = strTagStringA.IndexOf("</crm>");
-            string subSet = string.Empty;
+            string strCrmSection = string.Empty;
 
-            string strCount1 = string.Empty;
+            string strTemplateTags = string.Empty;
             strmvt = string.Empty;
             strrlt = string.Empty;
             strcount = string.Empty;
 
             if (iStartIndex >= 0 && iEndIndex >= 0)
             {
-                subSet = strTagStringA.Substring(iStartIndex + 5, iEndIndex - iStartIndex - 5);
+                strCrmSection = strTagStringA.Substring(iStartIndex + 5, iEndIndex - iStartIndex - 5);
             }
 
-            int iStartIndexTemp = subSet.IndexOf("<cps>");
-            int iEndIndexTemp = subSet.IndexOf("</cps>");
+            int iStartIndexTemp = strCrmSection.IndexOf("<cps>");
+            int iEndIndexTemp = strCrmSection.IndexOf("</cps>");
 
             if (iStartIndexTemp >= 0 && iEndIndexTemp >= 0)
             {
-                strCount1 = subSet.Substring(iStartIndexTemp + 5, iEndIndexTemp - iStartIndexTemp - 5);
+                strTemplateTags = strCrmSection.Substring(iStartIndexTemp + 5, iEndIndexTemp - iStartIndexTemp - 5);
             }
 
             // Each template name loses its opening "<t>" and gets a ";" for its closing tag. For
             // example, "<t>A</t><t>B</t>" becomes "A;B;".
-            StrTempList = strCount1.Replace("<t>", "");
+            StrTempList = strTemplateTags.Replace("<t>", "");
             StrTempList = StrTempList.Replace("</t>", ";");
 
             int iStartIndexmvt = strTagStringA.IndexOf("<mvt>");
@@ -3043,12 +3043,12 @@ namespace DDCDropBox
                 // The connection setting is XML-like text split on "</". Server, database, user,
                 // password and integrated-security flag are read in that order, each from the text
                 // after its last ">".
-                string[] strConnectionStringTxtSlitUsingSeparator = System.Text.RegularExpressions.Regex.Split(strConnectionString, "</");
-                string[] strServerNameTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSlitUsingSeparator[0], ">");
-                string[] strDatabaseNameTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSlitUsingSeparator[1], ">");
-                string[] strUserIDTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSlitUsingSeparator[2], ">");
-                string[] strPasswordTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSlitUsingSeparator[3], ">");
-                string[] strWinIntegratedSecurityTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSlitUsingSeparator[4], ">");
+                string[] strConnectionStringTxtSplitUsingSeparator = System.Text.RegularExpressions.Regex.Split(strConnectionString, "</");
+                string[] strServerNameTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSplitUsingSeparator[0], ">");
+                string[] strDatabaseNameTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSplitUsingSeparator[1], ">");
+                string[] strUserIDTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSplitUsingSeparator[2], ">");
+                string[] strPasswordTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSplitUsingSeparator[3], ">");
+                string[] strWinIntegratedSecurityTxtValue = System.Text.RegularExpressions.Regex.Split(strConnectionStringTxtSplitUsingSeparator[4], ">");
                 string strServerName = strServerNameTxtValue.LastOrDefault();
                 string strDatabasename = strDatabaseNameTxtValue.LastOrDefault();
                 string strUserID = strUserIDTxtValue.LastOrDefault();
@@ -3128,7 +3128,7 @@ namespace DDCDropBox
                     // The second connection opens the target database, where the result tables and
                     // indexes are created only when missing. Each statement has its own catch, so
                     // one failure does not stop the next table.
-                    string strConnectionString12 = new System.Data.SqlClient.SqlConnectionStringBuilder()
+                    string strDbConnectionString = new System.Data.SqlClient.SqlConnectionStringBuilder()
                     {
                         DataSource = m_DBInfo.ServerName,
                         InitialCatalog = m_DBInfo.DatabaseName,
@@ -3137,7 +3137,7 @@ namespace DDCDropBox
                         Password = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.Password,
                     }.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
 
-                    using (SqlConnection objConnection = new SqlConnection(strConnectionString12.TrimEnd(';') + ";Connection TimeOut=300"))
+                    using (SqlConnection objConnection = new SqlConnection(strDbConnectionString.TrimEnd(';') + ";Connection TimeOut=300"))
                     {
                         using (SqlCommand objSqlCommand = new SqlCommand())
                         {
@@ -3147,15 +3147,15 @@ namespace DDCDropBox
                             if (objConnection.State != System.Data.ConnectionState.Open)
                             {
                                 objConnection.Open();
-                                string Table_Name2 = "tblDropBoxSensitiveData";
+                                string strTableName = "tblDropBoxSensitiveData";
                                 try
                                 {
-                                    string strSQl = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + Table_Name2 + "' AND uid = 1 ) " +
+                                    string strSQl = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + strTableName + "' AND uid = 1 ) " +
                                                     "BEGIN " +
-                                                    "CREATE TABLE [dbo].[" + Table_Name2 + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
+                                                    "CREATE TABLE [dbo].[" + strTableName + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
                                                     " [_When][datetime] NULL,     [ServerName]  [nvarchar](256) NULL,      [ClassificationType]  [nvarchar](max) NULL,    [PropertyValue]  [nvarchar](2048) NULL,    [DataOwner] [nvarchar](256) NULL,    [InsertionTime]  [datetime] NULL,     [Confidence]  [nvarchar](50) NULL,    [ProfileId] [int] NULL, " +
                                                     " [LastAccessTime]  [datetime] NULL,     [FileName]  [nvarchar](256) NULL,    [FolderName]  [nvarchar](450) NULL,    [FilePath]  [nvarchar](450) NULL,    [FileNameId] [int] NULL, " +
-                                                    " [SiteCollectionURL]  [nvarchar](256) NULL,    [WebURL] nvarchar(450) NULL ,   [ObjectType] nvarchar(256) NULL ,   [ReservedStr1] nvarchar(max) NULL ,   [ReservedStr2] nvarchar(max) NULL ,   [ReservedInt1] int NULL ,   [ReservedInt2] bigint NULL ,   [ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + Table_Name2 + "] PRIMARY KEY CLUSTERED " +
+                                                    " [SiteCollectionURL]  [nvarchar](256) NULL,    [WebURL] nvarchar(450) NULL ,   [ObjectType] nvarchar(256) NULL ,   [ReservedStr1] nvarchar(max) NULL ,   [ReservedStr2] nvarchar(max) NULL ,   [ReservedInt1] int NULL ,   [ReservedInt2] bigint NULL ,   [ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + strTableName + "] PRIMARY KEY CLUSTERED " +
                                                     "( [Id] ASC ) WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = ON, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                                     ") " +
                                                     "CREATE NONCLUSTERED INDEX IX_tblDropboxSensitiveData_FileNameId ON tblDropboxSensitiveData ([FileNameId]) " +
@@ -3175,10 +3175,10 @@ namespace DDCDropBox
                                 }
                                 try
                                 {
-                                    Table_Name2 = "tblDropboxErrorInfo";
-                                    string strSQl2 = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + Table_Name2 + "' AND uid = 1 ) " +
+                                    strTableName = "tblDropboxErrorInfo";
+                                    string strSQl2 = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + strTableName + "' AND uid = 1 ) " +
                                                           "BEGIN " +
-                                                          "CREATE TABLE [" + Table_Name2 + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
+                                                          "CREATE TABLE [" + strTableName + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
                                                           "[ProfileId] [int] NULL, " +
                                                           "[ServerName]  [nvarchar](256) NULL, " +
                                                           "    [ClassifierType] [nvarchar](50) NULL, " +
@@ -3191,7 +3191,7 @@ namespace DDCDropBox
                                                           "[ReservedInt2] [int] NULL, " +
                                                           "[ReservedStr1] [nvarchar](2048) NULL, " +
                                                           "[ReservedStr2] [nvarchar](max) NULL, " +
-                                                          "[ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + Table_Name2 + "] PRIMARY KEY CLUSTERED " +
+                                                          "[ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + strTableName + "] PRIMARY KEY CLUSTERED " +
                                                           "( [Id] ASC ) WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = ON, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                                           ") " +
                                                           "CREATE NONCLUSTERED INDEX IX_tblDropboxErrorInfo_FileNamemId ON tblDropboxErrorInfo ([FileNameId])" +
@@ -3210,12 +3210,12 @@ namespace DDCDropBox
                                 }
                                 try
                                 {
-                                    Table_Name2 = "DropboxServerDetails";
+                                    strTableName = "DropboxServerDetails";
                                     // DropboxServerDetails is keyed on the server name with
                                     // IGNORE_DUP_KEY OFF, so inserting the same server twice
                                     // raises an error. The result tables instead drop duplicate
                                     // keys silently.
-                                    objSqlCommand.CommandText = " IF  NOT EXISTS (SELECT * FROM sys.tables WHERE name = N'" + Table_Name2 + "')   begin CREATE TABLE [dbo].[" + Table_Name2 + "](   [DropboxServer] [nvarchar](1024) NOT NULL,  CONSTRAINT [PK_" + Table_Name2 + "] PRIMARY KEY CLUSTERED ( [DropboxServer] ASC ) WITH   (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON)   ON [PRIMARY]) ON [PRIMARY] End";
+                                    objSqlCommand.CommandText = " IF  NOT EXISTS (SELECT * FROM sys.tables WHERE name = N'" + strTableName + "')   begin CREATE TABLE [dbo].[" + strTableName + "](   [DropboxServer] [nvarchar](1024) NOT NULL,  CONSTRAINT [PK_" + strTableName + "] PRIMARY KEY CLUSTERED ( [DropboxServer] ASC ) WITH   (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON)   ON [PRIMARY]) ON [PRIMARY] End";
                                     objSqlCommand.ExecuteNonQuery();
                                 }
                                 catch (Exception ex)
