@@ -152,8 +152,8 @@ namespace DDCDropBox
                 }
                 catch (Exception ex)
                 {
-                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message.ToString(), "");
-                    strErrorMsg = "Error: ConnectDropBoxApp " + ex.Message.ToString();
+                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message, "");
+                    strErrorMsg = "Error: ConnectDropBoxApp " + ex.Message;
                     return false;
                 }
             }
@@ -309,9 +309,9 @@ namespace DDCDropBox
                 }
                 catch (Exception ex)
                 {
-                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message.ToString(), "");
+                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message, "");
 
-                    strErrorMsg = "Error: ConnectDropBoxApp " + ex.Message.ToString();
+                    strErrorMsg = "Error: ConnectDropBoxApp " + ex.Message;
                     validate = false;
                     return null;
                 }
@@ -360,9 +360,9 @@ namespace DDCDropBox
                 }
                 catch (Exception ex)
                 {
-                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message.ToString(), "");
+                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message, "");
 
-                    strErrorMsg = "Error: ConnectDropBoxApp " + ex.Message.ToString();
+                    strErrorMsg = "Error: ConnectDropBoxApp " + ex.Message;
                     validate = false;
                     return null;
                 }
@@ -396,7 +396,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("GetTemplateIDForClassification Error : " + ex.Message.ToString(), "");
+                log.LogFile("GetTemplateIDForClassification Error : " + ex.Message, "");
                 strTempID = string.Empty;
             }
 
@@ -468,7 +468,7 @@ namespace DDCDropBox
             catch (Exception ex)
             {
                 strTempID = string.Empty;
-                log.LogFile("GetTemplateIDFromDropbox Error : " + ex.Message.ToString(), "");
+                log.LogFile("GetTemplateIDFromDropbox Error : " + ex.Message, "");
             }
 
             rest.Disconnect(1000);
@@ -649,7 +649,7 @@ namespace DDCDropBox
                 }
                 catch (Exception ex)
                 {
-                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message.ToString(), "");
+                    log.LogFile("Error: ConnectDropBoxApp " + ex.Message, "");
                     return null;
                 }
             }
@@ -681,7 +681,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error: ConnectDropBoxApp " + ex.Message.ToString(), "");
+                log.LogFile("Error: ConnectDropBoxApp " + ex.Message, "");
                 return null;
             }
             return rest;
@@ -822,7 +822,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error: EnumerateAllFilesAndFolders " + ex.Message.ToString(), "");
+                log.LogFile("Error: EnumerateAllFilesAndFolders " + ex.Message, "");
             }
         }
 
@@ -1710,7 +1710,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error: EnumerateAllFilesAndFolders " + ex.Message.ToString(), "");
+                log.LogFile("Error: EnumerateAllFilesAndFolders " + ex.Message, "");
             }
         }
 
@@ -1792,7 +1792,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error in ClassifySelectedFile, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Error in ClassifySelectedFile, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message, m_ProfileName);
             }
             return objDropBoxFileDetail;
         }
@@ -1860,7 +1860,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error in checkNewOrModifiedMain, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Error in checkNewOrModifiedMain, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message, m_ProfileName);
             }
             return bIsNewOrModifiedFile;
         }
@@ -2019,7 +2019,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error in GetTagFromFile, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Error in GetTagFromFile, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message, m_ProfileName);
             }
             return dicDropboxTags;
         }
@@ -2088,7 +2088,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error in Processing Selected File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Error in Processing Selected File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message, m_ProfileName);
                 objDropBoxFileDetail.bIsSuccess = false;
                 objDropBoxFileDetail.strErrorMessage = ex.Message;
             }
@@ -2178,7 +2178,7 @@ namespace DDCDropBox
             catch (Exception ex)
             {
                 objDropBoxFileDetail.bIsSuccess = false;
-                objDropBoxFileDetail.strErrorMessage = ex.Message.ToString();
+                objDropBoxFileDetail.strErrorMessage = ex.Message;
             }
 
             return new Tuple<string, DropBoxFileDetail>(strContent, objDropBoxFileDetail);
@@ -2249,7 +2249,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Outer Error in Processing Valid File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Outer Error in Processing Valid File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message, m_ProfileName);
                 objDropBoxFileDetail.bIsSuccess = false;
                 objDropBoxFileDetail.strErrorMessage = ex.Message;
                 return objDropBoxFileDetail;
@@ -2586,7 +2586,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Outer Error in Processing Valid File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Outer Error in Processing Valid File Main, Entity: " + objDropBoxFileDetail.strFilePath + ". Error: " + ex.Message, m_ProfileName);
                 objDropBoxFileDetail.bIsSuccess = false;
                 objDropBoxFileDetail.strErrorMessage = ex.Message;
 
@@ -2719,7 +2719,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error in ProcessFailedFiles_Main, Entity: " + strFilePath + ". Error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Error in ProcessFailedFiles_Main, Entity: " + strFilePath + ". Error: " + ex.Message, m_ProfileName);
 
             }
             GC.Collect();
@@ -2950,7 +2950,7 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                log.LogFile("Error in FailedReportTempfuntionForDB, error: " + ex.Message.ToString(), m_ProfileName);
+                log.LogFile("Error in FailedReportTempfuntionForDB, error: " + ex.Message, m_ProfileName);
                 string Message = ex.Message;
             }
         }
