@@ -1174,7 +1174,6 @@ namespace DDCDropBox
         public string GetUsersDetail(string authenticationString)
         {
             // This is main Object Which will serve API request.
-            string strAccessToken = authenticationString;
             string strResult = "";
             try
             {
@@ -1198,7 +1197,7 @@ namespace DDCDropBox
                                 Chilkat.JsonObject json = new Chilkat.JsonObject();
                                 // Provide the access token in the authorization header:
                                 rest.AddHeader("Content-Type", "application/json");
-                                rest.AddHeader("Authorization", "Bearer " + strAccessToken);
+                                rest.AddHeader("Authorization", "Bearer " + authenticationString);
 
                                 // Get the final response string.
                                 string responseStr = rest.FullRequestString("POST", "/2/team/members/list", json.Emit());
@@ -2291,10 +2290,6 @@ namespace DDCDropBox
             string strTagStringTemp = string.Empty;
             string strTagStringTemp1 = string.Empty;
 
-            strCountList = string.Empty;
-            strchecksumList = string.Empty;
-            strTagStringA = string.Empty;
-
             iLenDoc = strContent.Length;
 
             strTagStringTemp = string.Empty;
@@ -2420,8 +2415,7 @@ namespace DDCDropBox
                 string strPath = System.Reflection.Assembly.GetEntryAssembly().Location;
                 strPath = strPath.TrimEnd('\\');
                 DirectoryInfo directoryInfoObject = System.IO.Directory.GetParent(strPath.EndsWith("\\") ? strPath : (strPath + "\\"));
-                string strParentDirectoy = directoryInfoObject.Parent.FullName;
-                return strParentDirectoy;
+                return directoryInfoObject.Parent.FullName;
             }
         }
 
@@ -2504,7 +2498,6 @@ namespace DDCDropBox
         public List<string> GetPaperDocsIDs(string strFilePath, string AccessToken)
         {
             // This is main Object Which will serve API request.
-            string strAccessToken = AccessToken;
 
             List<string> lstdocid = new List<string>();
 
@@ -2634,10 +2627,6 @@ namespace DDCDropBox
             int iLenDoc;
             string strTagStringTemp = string.Empty;
             string strTagStringTemp1 = string.Empty;
-
-            strCountList = string.Empty;
-            strchecksumList = string.Empty;
-            strTagStringA = string.Empty;
 
             iLenDoc = strContent.Length;
 
@@ -2892,9 +2881,7 @@ namespace DDCDropBox
                 }
 
 
-                string strTagStringForComplianceCount = objDropBoxFileDetail.strTagCompliance;
-
-                GetCountTempList(strTagStringForComplianceCount, ref strTemplateList, ref strCount, ref strmvt, ref strrlt);
+                GetCountTempList(objDropBoxFileDetail.strTagCompliance, ref strTemplateList, ref strCount, ref strmvt, ref strrlt);
 
                 objDropBoxFileDetail.strPatternList = strPatternList;
 
