@@ -812,9 +812,6 @@ namespace DDCDropBox
 
                         log.LogFile(strTag + " path : " + json2.StringOf("entries[i].path_lower"), "");
 
-                        var sharing = json2.HasMember("entries[i].sharing_info");
-                        var has_claiemodified = json2.HasMember("entries[i].client_modified");
-
                         i = i + 1;
                     }
 
@@ -970,7 +967,6 @@ namespace DDCDropBox
             log.LogFile("DropBox Dataset Start : ", m_ProfileName);
 
             string strServerName = "";
-            string lAccessType = string.Empty;
 
             m_lProfileCheckSum = objProfile.ProfileChecksum;
             m_strProfilechecksum = m_lProfileCheckSum.ToString();
@@ -1311,7 +1307,6 @@ namespace DDCDropBox
                             }
                             catch (Exception ex)
                             {
-                                string Message = ex.Message;
                                 strErrorString = ex.Message;
                             }
                         }
@@ -1685,9 +1680,6 @@ namespace DDCDropBox
                                 log.LogFile(strTag + " path : " + json2.StringOf("entries[i].path_lower"), "");
                             }
 
-                            var sharing = json2.HasMember("entries[i].sharing_info");
-                            var has_claiemodified = json2.HasMember("entries[i].client_modified");
-
                             i = i + 1;
                         }
                         // After every entry on this page is handled, a true has_more sends the
@@ -1956,7 +1948,6 @@ namespace DDCDropBox
                 // Get the final response string.
                 string responseStr;
                 responseStr = rest.FullRequestString("POST", "/2/files/get_metadata", json.Emit());
-                string strPrint = string.Empty;
 
                 // Parse the JSON response.
                 Chilkat.JsonObject json2 = new Chilkat.JsonObject();
@@ -2029,9 +2020,6 @@ namespace DDCDropBox
         /// <returns></returns>
         public DropBoxFileDetail ProcessSelectedFileMain(Rest rest, XMLManager.Profile objProfile, DDEngine.DataDiscovery objDataDiscovery, DropboxClient dbx, DropBoxFileDetail objDropBoxFileDetail, string strAccessToken, bool bRoot)
         {
-            string sensitiveData = string.Empty;
-            string strUNCPath = string.Empty;
-            string FileName = string.Empty;
             string strFileExtension = string.Empty;
             try
             {
@@ -2193,16 +2181,11 @@ namespace DDCDropBox
         /// <param name="strAccessToken"></param>
         public DropBoxFileDetail ProcessValidFile_Main(Rest rest, XMLManager.Profile objProfile, DDEngine.DataDiscovery objDataDiscovery, DropboxClient dbx, DropBoxFileDetail objDropBoxFileDetail, string strAccessToken)
         {
-            string sensitiveData = string.Empty;
-            string strUNCPath = string.Empty;
-            string responseStr1 = string.Empty;
-            string strFileExtension = string.Empty;
             System.IO.Stream ObjStream = null;
             var output = new MemoryStream();
             string strLogPath = m_DllFolderPath + "\\DDCModule\\DropBoxCache\\" + m_ProfileName;
             DDEngine.ErrorDetail objError = new DDEngine.ErrorDetail();
             using Tagging objTagging = new Tagging();
-            string strPath = string.Empty;
             try
             {
                 // ".paper" documents are read through the Paper path and not through the download.
@@ -2255,9 +2238,6 @@ namespace DDCDropBox
             }
 
             string strContent = string.Empty;
-            string Count = string.Empty;
-            string listofpatturn = string.Empty;
-            string strSensitiveinfo = string.Empty;
             GetObjectData objGetObjectData = new GetObjectData();
             try
             {
@@ -2362,8 +2342,6 @@ namespace DDCDropBox
                 rest.AddHeader("Dropbox-API-Arg", json.Emit());
             }
 
-
-            Chilkat.Stream localFileWriter = new Chilkat.Stream();
 
             success = rest.SendReqNoBody("POST", "/2/files/download");
 
@@ -2543,16 +2521,11 @@ namespace DDCDropBox
 
         public DropBoxFileDetail ProcessValidFile_Main_RE(Chilkat.Rest rest, XMLManager.Profile objProfile, DDEngine.DataDiscovery objDataDiscovery, DropboxClient dbx, DropBoxFileDetail objDropBoxFileDetail, string strAccessToken, bool bOCREnable = false)
         {
-            string sensitiveData = string.Empty;
-            string strUNCPath = string.Empty;
-            string responseStr1 = string.Empty;
-            string strFileExtension = string.Empty;
             System.IO.Stream ObjStream = null;
             var output = new MemoryStream();
             string strLogPath = m_DllFolderPath + "\\DDCModule\\DropBoxCache\\" + m_ProfileName;
             DDEngine.ErrorDetail objError = new DDEngine.ErrorDetail();
             using Tagging objTagging = new Tagging();
-            string strPath = string.Empty;
 
             try
             {
@@ -2586,9 +2559,6 @@ namespace DDCDropBox
             }
 
             string strContent = string.Empty;
-            string Count = string.Empty;
-            string listofpatturn = string.Empty;
-            string strSensitiveinfo = string.Empty;
             GetObjectData objGetObjectData = new GetObjectData();
             // The OCR flag passed to GetItemContentDB is the bOCREnable argument. The profile
             // setting only changes the field.
@@ -2769,7 +2739,6 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                string Message = ex.Message;
             }
             return objDropBoxFileDetail;
         }
@@ -2825,7 +2794,6 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                string Message = ex.Message;
             }
             return objDropBoxFileDetail;
         }
@@ -2840,15 +2808,7 @@ namespace DDCDropBox
         {
             try
             {
-                var stringTemp = string.Empty;
-
                 var strPatternList = string.Empty;
-                var strCountList1 = string.Empty;
-                var strTemplateList1 = string.Empty;
-                string strListOFPolicy = string.Empty;
-                string strTagStringA = string.Empty;
-                string strCountList = string.Empty;
-                string strTempList = string.Empty;
                 string strTemplateList = string.Empty;
                 string strCount = string.Empty;
                 string strmvt = string.Empty;
@@ -2894,7 +2854,6 @@ namespace DDCDropBox
             }
             catch (Exception ex)
             {
-                string Message = ex.Message;
             }
             return objDropBoxFileDetail;
         }
@@ -2938,7 +2897,6 @@ namespace DDCDropBox
             catch (Exception ex)
             {
                 log.LogFile("Error in FailedReportTempfuntionForDB, error: " + ex.Message, m_ProfileName);
-                string Message = ex.Message;
             }
         }
 
@@ -3109,7 +3067,6 @@ namespace DDCDropBox
                     }
                     catch (Exception ex)
                     {
-                        string Message = ex.Message;
                     }
 
                     // The second connection opens the target database, where the result tables and
@@ -3158,7 +3115,6 @@ namespace DDCDropBox
                                 }
                                 catch (Exception ex)
                                 {
-                                    string Message = ex.Message;
                                 }
                                 try
                                 {
@@ -3193,7 +3149,6 @@ namespace DDCDropBox
 
                                 catch (Exception ex)
                                 {
-                                    string Message = ex.Message;
                                 }
                                 try
                                 {
@@ -3207,7 +3162,6 @@ namespace DDCDropBox
                                 }
                                 catch (Exception ex)
                                 {
-                                    string Message = ex.Message;
                                 }
 
                             }
@@ -3218,7 +3172,6 @@ namespace DDCDropBox
 
             catch (Exception ex)
             {
-                string Message = ex.Message;
             }
         }
 
