@@ -1652,7 +1652,6 @@ namespace DDCDropBox
                                     objDropBoxFileDetail.strFileName = strFileName;
                                     objDropBoxFileDetail.strServerName = strServerName;
                                     objDropBoxFileDetail.strFolderName = GetRootFolderName(strFilePath, bRoot);
-                                    objDropBoxFileDetail.strFolderPath = strFolderPath;
                                     objDropBoxFileDetail.strProfileID = objProfile.ProfileID;
                                     objDropBoxFileDetail.LastModifyServerTime = strdateServertime;
                                     objDropBoxFileDetail.LastModifyClientTime = strdateClientTime;
@@ -1756,7 +1755,6 @@ namespace DDCDropBox
                             // all parsed out of the tag strings. The fourth tag value is built as
                             // "<COUNT><MVT><RLT>".
                             if (!string.IsNullOrEmpty(objDropBoxFileDetail.strPatternList) &&
-                                  !string.IsNullOrEmpty(objDropBoxFileDetail.strPatternList) &&
                                   !string.IsNullOrEmpty(objDropBoxFileDetail.COUNT) &&
                                   !string.IsNullOrEmpty(objDropBoxFileDetail.MVT) &&
                                   !string.IsNullOrEmpty(objDropBoxFileDetail.RLT))
@@ -2359,7 +2357,6 @@ namespace DDCDropBox
                 success = rest.ReadRespSb(sbResponse);
                 if (success == true)
                 {
-                    sbResponse.GetAsString();
                 }
                 return returnStream;
             }
@@ -2729,7 +2726,7 @@ namespace DDCDropBox
                 // Records are batched in memory and written to a ".DBxtmp" file once the count
                 // passes 10, which means every 11th record. StartDropBoxClassification writes
                 // whatever remains at the end of the run.
-                if (iLocalSuccessFileCount != 0 && iLocalSuccessFileCount > 10)
+                if (iLocalSuccessFileCount > 10)
                 {
                     DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(strSuccessfileStack, m_ProfileName, ".DBxtmp");
 
@@ -2784,7 +2781,7 @@ namespace DDCDropBox
                 iLocalSuccessFileCount = iLocalSuccessFileCount + 1;
                 // This variant flushes after more than 100 records and works on the stack passed
                 // by reference, not on the field.
-                if (iLocalSuccessFileCount != 0 && iLocalSuccessFileCount > 100)
+                if (iLocalSuccessFileCount > 100)
                 {
                     DropBoxDbManager.LoadDropBoxSuccessDataIntoFile(strSuccessfileStack, m_ProfileName, ".DBxtmp");
 
@@ -2886,7 +2883,7 @@ namespace DDCDropBox
                 iLocalFailedFileCount = iLocalFailedFileCount + 1;
                 // Failed records are written to file once more than 100 have gathered. The rest
                 // are written at the end of StartDropBoxClassification.
-                if (iLocalFailedFileCount != 0 && iLocalFailedFileCount > 100)
+                if (iLocalFailedFileCount > 100)
                 {
                     DropBoxDbManager.LoadDropBoxFailedDataIntoFile(strFailedfileStack, m_ProfileName, ".DBxtmp");
 
