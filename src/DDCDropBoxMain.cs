@@ -999,7 +999,7 @@ namespace DDCDropBox
 
             switch (strCompType)
             {
-                case "dropbox":
+                case Macro.DropBox:
                     // Sharefolders[0].Server serves as the server name in reports, and
                     // Dataset.Username serves as the access token. At least one share folder must
                     // be configured, or this indexing throws.
@@ -1356,7 +1356,7 @@ namespace DDCDropBox
             {
                 if (bContinueLooping)
                 {
-                    if (objProfile.FileMask.Mode == "Include Selected")
+                    if (objProfile.FileMask.Mode == Macro.INCLUDE)
                     {
                         // Masks that contain a wildcard character after their first character are
                         // collected so they can be removed from the plain extension list. Index 1
@@ -1386,7 +1386,7 @@ namespace DDCDropBox
                         // passed through the normalisation unchanged, such as ".d?c", are removed.
                         m_FileEx = m_FileEx.Except(LWildCard).ToList();
                     }
-                    else if (objProfile.FileMask.Mode == "Exclude Selected")
+                    else if (objProfile.FileMask.Mode == Macro.EXCLUDE)
                     {
                         LWildCard = objProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
 
@@ -2029,7 +2029,7 @@ namespace DDCDropBox
                     // "Include Selected" processes only the listed extensions, "Exclude Selected"
                     // processes all but those, and any other mode processes every extension. In
                     // each case, an extension on the unsupported list goes to the failed report.
-                    if (objProfile.FileMask.Mode == "Include Selected")
+                    if (objProfile.FileMask.Mode == Macro.INCLUDE)
                     {
                         if (m_FileEx.FindIndex(x => x.Equals(strFileExtension, StringComparison.OrdinalIgnoreCase)) != -1)
                         {
@@ -2043,7 +2043,7 @@ namespace DDCDropBox
                             }
                         }
                     }
-                    else if (objProfile.FileMask.Mode == "Exclude Selected")
+                    else if (objProfile.FileMask.Mode == Macro.EXCLUDE)
                     {
                         if (m_FileEx.FindIndex(x => x.Equals(strFileExtension, StringComparison.OrdinalIgnoreCase)) == -1)
                         {
@@ -2665,7 +2665,7 @@ namespace DDCDropBox
                 }
                 else
                 {
-                    objFailedDataTable.ErrorMessage = "File type is not supported.";
+                    objFailedDataTable.ErrorMessage = Macro.ER_FILE_TYPE;
                 }
                 objFailedDataTable.ErrorTime = DateTime.Now.ToString();
                 objFailedDataTable.Criticality = "NA";
