@@ -565,7 +565,7 @@ namespace DDCDropBox
                         // input/output params for better performance.
                         json.EmitSb(sbRequestBody);
 
-                        // The FullRequestSbSb method takes 2 StringBuilders as params.
+                        // The FullRequestSb method takes 2 StringBuilders as params.
                         // The first StringBuilder contains the request body.
                         // The 2nd StringBuilder is the output param that will get the response body.
                         success = rest.FullRequestSb("POST", "/2/team/properties/template/add", sbRequestBody, sbResponseBody);
@@ -2394,7 +2394,7 @@ namespace DDCDropBox
             }
         }
 
-        #region  For the Papping API
+        #region  For the Paper API
         /// <summary>
         /// 
         /// </summary>
@@ -2500,7 +2500,7 @@ namespace DDCDropBox
             // input/output params for better performance.
             Chilkat.StringBuilder sbResponseBody = new Chilkat.StringBuilder();
 
-            // The FullRequestSbSb method takes 2 StringBuilders as params.
+            // The FullRequestSb method takes 2 StringBuilders as params.
             // The first StringBuilder contains the request body.
             // The 2nd StringBuilder is the output param that will get the response body.
             success = rest.FullRequestSb("POST", "/2/paper/docs/get_metadata", sbRequestBody, sbResponseBody);
