@@ -2357,6 +2357,7 @@ namespace DDCDropBox
                 success = rest.ReadRespSb(sbResponse);
                 if (success == true)
                 {
+                    sbResponse.GetAsString();
                 }
                 return returnStream;
             }
@@ -3088,15 +3089,15 @@ namespace DDCDropBox
                             if (objConnection.State != System.Data.ConnectionState.Open)
                             {
                                 objConnection.Open();
-                                string strTableName = "tblDropBoxSensitiveData";
+                                string Table_Name2 = "tblDropBoxSensitiveData";
                                 try
                                 {
-                                    string strSQl = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + strTableName + "' AND uid = 1 ) " +
+                                    string strSQl = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + Table_Name2 + "' AND uid = 1 ) " +
                                                     "BEGIN " +
-                                                    "CREATE TABLE [dbo].[" + strTableName + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
+                                                    "CREATE TABLE [dbo].[" + Table_Name2 + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
                                                     " [_When][datetime] NULL,     [ServerName]  [nvarchar](256) NULL,      [ClassificationType]  [nvarchar](max) NULL,    [PropertyValue]  [nvarchar](2048) NULL,    [DataOwner] [nvarchar](256) NULL,    [InsertionTime]  [datetime] NULL,     [Confidence]  [nvarchar](50) NULL,    [ProfileId] [int] NULL, " +
                                                     " [LastAccessTime]  [datetime] NULL,     [FileName]  [nvarchar](256) NULL,    [FolderName]  [nvarchar](450) NULL,    [FilePath]  [nvarchar](450) NULL,    [FileNameId] [int] NULL, " +
-                                                    " [SiteCollectionURL]  [nvarchar](256) NULL,    [WebURL] nvarchar(450) NULL ,   [ObjectType] nvarchar(256) NULL ,   [ReservedStr1] nvarchar(max) NULL ,   [ReservedStr2] nvarchar(max) NULL ,   [ReservedInt1] int NULL ,   [ReservedInt2] bigint NULL ,   [ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + strTableName + "] PRIMARY KEY CLUSTERED " +
+                                                    " [SiteCollectionURL]  [nvarchar](256) NULL,    [WebURL] nvarchar(450) NULL ,   [ObjectType] nvarchar(256) NULL ,   [ReservedStr1] nvarchar(max) NULL ,   [ReservedStr2] nvarchar(max) NULL ,   [ReservedInt1] int NULL ,   [ReservedInt2] bigint NULL ,   [ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + Table_Name2 + "] PRIMARY KEY CLUSTERED " +
                                                     "( [Id] ASC ) WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = ON, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                                     ") " +
                                                     "CREATE NONCLUSTERED INDEX IX_tblDropboxSensitiveData_FileNameId ON tblDropboxSensitiveData ([FileNameId]) " +
@@ -3115,10 +3116,10 @@ namespace DDCDropBox
                                 }
                                 try
                                 {
-                                    strTableName = "tblDropboxErrorInfo";
-                                    string strSQl2 = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + strTableName + "' AND uid = 1 ) " +
+                                    Table_Name2 = "tblDropboxErrorInfo";
+                                    string strSQl2 = "IF NOT EXISTS( SELECT [id] FROM dbo.sysobjects WHERE name = N'" + Table_Name2 + "' AND uid = 1 ) " +
                                                           "BEGIN " +
-                                                          "CREATE TABLE [" + strTableName + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
+                                                          "CREATE TABLE [" + Table_Name2 + "] ([Id] [int] IDENTITY(1,1) NOT NULL, " +
                                                           "[ProfileId] [int] NULL, " +
                                                           "[ServerName]  [nvarchar](256) NULL, " +
                                                           "    [ClassifierType] [nvarchar](50) NULL, " +
@@ -3131,7 +3132,7 @@ namespace DDCDropBox
                                                           "[ReservedInt2] [int] NULL, " +
                                                           "[ReservedStr1] [nvarchar](2048) NULL, " +
                                                           "[ReservedStr2] [nvarchar](max) NULL, " +
-                                                          "[ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + strTableName + "] PRIMARY KEY CLUSTERED " +
+                                                          "[ReservedDateTime] datetime NULL , CONSTRAINT [PK_" + Table_Name2 + "] PRIMARY KEY CLUSTERED " +
                                                           "( [Id] ASC ) WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = ON, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) " +
                                                           ") " +
                                                           "CREATE NONCLUSTERED INDEX IX_tblDropboxErrorInfo_FileNamemId ON tblDropboxErrorInfo ([FileNameId])" +
@@ -3149,12 +3150,12 @@ namespace DDCDropBox
                                 }
                                 try
                                 {
-                                    strTableName = "DropboxServerDetails";
+                                    Table_Name2 = "DropboxServerDetails";
                                     // DropboxServerDetails is keyed on the server name with
                                     // IGNORE_DUP_KEY OFF, so inserting the same server twice
                                     // raises an error. The result tables instead drop duplicate
                                     // keys silently.
-                                    objSqlCommand.CommandText = " IF  NOT EXISTS (SELECT * FROM sys.tables WHERE name = N'" + strTableName + "')   begin CREATE TABLE [dbo].[" + strTableName + "](   [DropboxServer] [nvarchar](1024) NOT NULL,  CONSTRAINT [PK_" + strTableName + "] PRIMARY KEY CLUSTERED ( [DropboxServer] ASC ) WITH   (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON)   ON [PRIMARY]) ON [PRIMARY] End";
+                                    objSqlCommand.CommandText = " IF  NOT EXISTS (SELECT * FROM sys.tables WHERE name = N'" + Table_Name2 + "')   begin CREATE TABLE [dbo].[" + Table_Name2 + "](   [DropboxServer] [nvarchar](1024) NOT NULL,  CONSTRAINT [PK_" + Table_Name2 + "] PRIMARY KEY CLUSTERED ( [DropboxServer] ASC ) WITH   (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON)   ON [PRIMARY]) ON [PRIMARY] End";
                                     objSqlCommand.ExecuteNonQuery();
                                 }
                                 catch (Exception ex)
