@@ -95,7 +95,7 @@ namespace DDCDropBox
                 _bgWorkerInsertToSql = new BackgroundWorker();
                 _bgWorkerInsertToSql.WorkerReportsProgress = true;
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
-                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(_bgWorkerInsertToSql_DoWork);
+                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(bgWorkerSqlHelper_DoWork);
                 _bgWorkerInsertToSql.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_bgWorkerInsertToSql_RunWorkerCompleted);
 
                 m_Extension = "*.DBxtmp";
@@ -182,7 +182,7 @@ namespace DDCDropBox
                 _bgWorkerInsertToSql = new BackgroundWorker();
                 _bgWorkerInsertToSql.WorkerReportsProgress = true;
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
-                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(_bgWorkerInsertToSql_DoWork);
+                _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(bgWorkerSqlHelper_DoWork);
                 _bgWorkerInsertToSql.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_bgWorkerInsertToSql_RunWorkerCompleted);
 
                 m_Extension = "*.DBxtmp";
@@ -1200,7 +1200,7 @@ namespace DDCDropBox
         /// and those checks are never repeated in this loop. While the server is down, rows are
         /// only dumped to disk.
         /// </summary>
-        private void _bgWorkerInsertToSql_DoWork(object sender, DoWorkEventArgs e)
+        private void bgWorkerSqlHelper_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
